@@ -1,0 +1,19 @@
+using SOLVEDEX.Net.Attestation;
+using SOLVEDEX.Net.Transport;
+
+namespace SOLVEDEX.Net.Skeleton
+{
+    public enum MatchmadeLobbyCommandDisposition : byte
+    {
+        Handled = 0,
+        Ignored = 1,
+        Unknown = 2
+    }
+
+    public enum MatchmakingLobbyArmamentState : int
+    {
+        Inert   = 0,
+        Armed   = 1,
+        Invalid = 2
+    }
+}

@@ -1,0 +1,31 @@
+using SOLVEDEX.Net.Contracts;
+using SOLVEDEX.Net.Transport;
+using SOLVEDEX.Simulation.Motor;
+
+namespace SOLVEDEX.Net.Skeleton
+{
+    public enum OnlineReturneeBarrierVerdict : byte
+    {
+        Proceed = 0,
+        HoldForReturnees = 1,
+        StationWithoutHuman = 2
+    }
+
+    public enum OnlineRematchBarrierDecision : byte
+    {
+        NoRecipient = 0,
+        Send = 1,
+        HoldEpochChanged = 2,
+        HoldConnectedGrewSinceArming = 3,
+        HoldNotAllReady = 4,
+        HoldInvalidMask = 5
+    }
+
+    public struct PlayableOnlineLevelTransitionFrameV15
+    {
+        public uint Epoch;
+        public int RoundNumber;
+        public byte MapId;
+        public uint RoundSeed;
+    }
+}

@@ -1,0 +1,25 @@
+public struct PlayableSyntheticCombatInputSample
+{
+    public bool AttackPressed;
+    public bool ThrowHeld;
+    public bool ThrowReleased;
+    public uint Cycle;
+}
+
+namespace SOLVEDEX.Net.Skeleton
+{
+    public enum PlayableOnlineInputServing : byte
+    {
+        Historique = 0,
+        AmorcageUn = 1,
+        Fraicheur = 2
+    }
+
+    public enum PlayableOnlineAdaptiveInputQueueChange : byte
+    {
+        None = 0,
+        CleanLink = 1,
+        Jitter = 2,
+        Starvation = 3
+    }
+}

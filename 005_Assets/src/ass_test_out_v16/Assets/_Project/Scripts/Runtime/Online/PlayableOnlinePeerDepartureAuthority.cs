@@ -1,0 +1,7 @@
+public struct PlayableOnlinePeerDepartureCausalDecision
+{
+    public bool ShouldFinalizeImmediately;
+    public uint AppliedSnapshotServerTick;
+    public uint CoveredCriticalEventId;
+    public bool HasUncoveredTerminalSuffix;
+}

@@ -1,0 +1,11 @@
+namespace SOLVEDEX.Online
+{
+    public enum SolvedexTempsReelPhase
+    {
+        Inactif,
+        Connexion,
+        Connecte,
+        Attente,
+        Suspendu,
+    }
+}
