@@ -2,27 +2,6 @@ using System;
 using System.Globalization;
 using System.Text;
 
-/// <summary>État mesuré du transport et du tampon de snapshots.</summary>
-public struct PlayableOnlineNetworkHealthSample
-{
-    public double WindowSeconds;
-    public double RttMilliseconds;
-    public double RttVariationMilliseconds;
-    public double RttP95Milliseconds;
-    public int RttSamples;
-    public double LossPercent;
-    public long SnapshotsReceived;
-    public double JitterP95Milliseconds;
-    public double SnapshotRateHz;
-    public double CushionMilliseconds;
-    public double FramesPerSecond;
-    public long UnderrunFrames;
-    public long CriticalStalls;
-    public double CriticalStallP95Milliseconds;
-    public int InputRedundancy;
-    public bool PredictionEnabled;
-}
-
 /// <summary>Fenêtre d'un cycle de ligne de santé : rétablie après chaque échantillon valide et après une rupture.</summary>
 public sealed class PlayableOnlineNetworkHealthWindow
 {

@@ -2,14 +2,6 @@ using System.Globalization;
 
 namespace SOLVEDEX.Net.Skeleton
 {
-    public enum OnlineRejoinVerdict
-    {
-        Retry,
-        AwaitLiveness,
-        Terminal,
-        TerminalUpdate,
-    }
-
     public struct OnlineRejoinDecision
     {
         public OnlineRejoinVerdict Verdict;

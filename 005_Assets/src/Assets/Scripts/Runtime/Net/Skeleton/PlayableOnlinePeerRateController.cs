@@ -1,5 +1,6 @@
 using System;
 using SOLVEDEX.Simulation;
+using SOLVEDEX.Net.Skeleton;
 
 /// <summary>
 /// Adapts one playable peer's state snapshot rate from receiver-owned feedback.

@@ -25,14 +25,6 @@ namespace SOLVEDEX.Net.Skeleton
         Support    = 4
     }
 
-    public enum PlayableOnlineBenchBotSeatResolution : byte
-    {
-        Disabled                = 0,
-        Armed                   = 1,
-        RefusedHostedProduction = 2,
-        RefusedInvalidMask      = 3
-    }
-
     public interface IBotBrain
     {
         void Init(in BotSeatProfile profil, int siege);

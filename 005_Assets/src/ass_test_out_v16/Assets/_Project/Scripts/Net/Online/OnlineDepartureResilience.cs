@@ -17,14 +17,6 @@ public struct PlayableOnlineWallClockSchedule
 
 namespace SOLVEDEX.Net.Skeleton
 {
-    public enum OnlineDepartureDisposition : byte
-    {
-        Empty = 0,
-        TerminalTwoPlayerSession = 1,
-        BotTakeoverContinue = 2,
-        BotTakeoverFinish = 3
-    }
-
     public enum OnlineSeatLossKind : byte
     {
         Absence = 0,

@@ -16,15 +16,6 @@ namespace SOLVEDEX.Net.Skeleton
         void EndSession(OnlineRejoinOutcome outcome, OnlineRejoinDecision decision);
     }
 
-    public enum OnlineRejoinAcceptVerdict : byte
-    {
-        Admit = 0,
-        AdmitReplacingSameAddress = 1,
-        AdmitEvictingOldest = 2,
-        RefuseSameAddressEngaged = 3,
-        RefuseTableFull = 4
-    }
-
     public struct OnlineRejoinAttempt
     {
         public string Address;

@@ -10,10 +10,4 @@ namespace SOLVEDEX.Net.Skeleton
         Unknown = 2
     }
 
-    public enum MatchmakingLobbyArmamentState : int
-    {
-        Inert   = 0,
-        Armed   = 1,
-        Invalid = 2
-    }
 }

@@ -11,16 +11,6 @@ namespace SOLVEDEX.Net.Skeleton
         StationWithoutHuman = 2
     }
 
-    public enum OnlineRematchBarrierDecision : byte
-    {
-        NoRecipient = 0,
-        Send = 1,
-        HoldEpochChanged = 2,
-        HoldConnectedGrewSinceArming = 3,
-        HoldNotAllReady = 4,
-        HoldInvalidMask = 5
-    }
-
     public struct PlayableOnlineLevelTransitionFrameV15
     {
         public uint Epoch;

@@ -15,11 +15,4 @@ namespace SOLVEDEX.Net.Skeleton
         Fraicheur = 2
     }
 
-    public enum PlayableOnlineAdaptiveInputQueueChange : byte
-    {
-        None = 0,
-        CleanLink = 1,
-        Jitter = 2,
-        Starvation = 3
-    }
 }
