@@ -1,0 +1,6 @@
+namespace Rewired {
+
+    public enum Pole { Positive, Negative }
+
+    public enum ControllerType { Keyboard, Joystick }
+}
