@@ -91,6 +91,8 @@ namespace UnityEngine
             }
         }
 
+        public void Normalize() { this = normalized; }
+
         public static float Dot(Vector2 a, Vector2 b) { return a.x * b.x + a.y * b.y; }
         public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
 

@@ -195,8 +195,8 @@ public static class PlayableOnlineSnapshotCausality
   public static bool ShouldSkipPredictionRestore(PlayerMotorContaminationFlags contaminationFlags)
   {
     return (contaminationFlags &
-            (PlayerMotorContaminationFlags.DiscontinuousTransform |
-             PlayerMotorContaminationFlags.ExternalMotion)) != 0;
+            (PlayerMotorContaminationFlags.Teleport |
+             PlayerMotorContaminationFlags.Pushback)) != 0;
   }
 
   public static bool IsEventWindowCoherent(

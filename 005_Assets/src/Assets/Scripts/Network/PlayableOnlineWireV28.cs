@@ -691,7 +691,7 @@ public static class PlayableOnlineSnapshotWireV28
         }
         frame.SelfTeleportTargetDiscId = cursor.ReadUInt();
         if (frame.SelfTeleportTargetDiscId != 0u
-            && (frame.SelfMotorState.actorState != PlayerMotorActorState.Normal
+            && (frame.SelfMotorState.actorState != PlayerMotorActorState.Alive
                 || (buffers.Actors[localSlot].ActivePowerup & 128) == 0))
         {
             reject = PlayableOnlineSnapshotRejectV28.SelfCoherence;

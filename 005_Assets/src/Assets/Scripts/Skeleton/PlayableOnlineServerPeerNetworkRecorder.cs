@@ -162,13 +162,13 @@ public sealed class PlayableOnlineServerPeerNetworkRecorder : IPlayerMotorInputQ
 
         switch (cause)
         {
-            case PlayerMotorInputDropCause.ResyncJump:
+            case PlayerMotorInputDropCause.Resync:
                 resyncDrops += count;
                 break;
-            case PlayerMotorInputDropCause.StaleDecay:
+            case PlayerMotorInputDropCause.Decay:
                 decayDrops += count;
                 break;
-            case PlayerMotorInputDropCause.RepetitionCap:
+            case PlayerMotorInputDropCause.Repetition:
                 repetitionDrops += count;
                 break;
             default:

@@ -189,7 +189,7 @@ namespace SOLVEDEX.Simulation.Motor
             var motorInput = new PlayerMotorInput(input.move, false, input.tick, state.fixedTick, false, false, false, default(Vector2), false);
             var result = PlayerMotorStep.StepFixed(in config, in state, in motorInput, environment);
             if (!result.Succeeded) { failure = ResultExitCause(result); return false; }
-            if (result.overlap.status != PlayerMotorExecutionStatus.Ok || result.firstSweep.hit || result.secondSweep.hit)
+            if (result.overlap.status != PlayerMotorOverlapStatus.Clear || result.firstSweep.hit || result.secondSweep.hit)
             { failure = HasNonStaticHit(result) ? PlayableOnlineLocalPathEchoExitCause.Dynamic : PlayableOnlineLocalPathEchoExitCause.Collision; return false; }
             if (result.state.fixedTick != input.tick || !result.state.HasFiniteCoreValues() ||
                 result.state.GetObservedContamination() != PlayerMotorContaminationFlags.None || !result.state.canWalk || !result.state.canRotate)
@@ -213,7 +213,7 @@ namespace SOLVEDEX.Simulation.Motor
             if ((contamination & PlayerMotorContaminationFlags.Teleport) != 0) return PlayableOnlineLocalPathEchoExitCause.Teleport;
             if ((contamination & PlayerMotorContaminationFlags.MovingFloor) != 0) return PlayableOnlineLocalPathEchoExitCause.MovingSupport;
             if (snapshot.statusActive || contamination != PlayerMotorContaminationFlags.None || !snapshot.actorAlive || !snapshot.characterVisible ||
-                snapshot.motor.actorState != ActorState.Normal || !snapshot.motor.colliderEnabled || !snapshot.motor.canWalk || !snapshot.motor.canRotate ||
+                snapshot.motor.actorState != PlayerMotorActorState.Alive || !snapshot.motor.colliderEnabled || !snapshot.motor.canWalk || !snapshot.motor.canRotate ||
                 snapshot.motor.isDashing || !Approximately(snapshot.motor.timeScaler, 1f) || !Approximately(snapshot.motor.slideFactor, 1f) ||
                 !Approximately(snapshot.motor.drag, config.defaultDrag))
                 return PlayableOnlineLocalPathEchoExitCause.Status;

@@ -39,40 +39,40 @@ namespace SOLVEDEX.Simulation.Motor {
                 return Failure(
                     state,
                     PlayerMotorExecutionStatus.InvalidConfig,
-                    PlayerMotorDashDecision.RejectedInvalidInput,
-                    PlayerMotorFailure.InvalidConfig,
+                    PlayerMotorDashDecision.RejectedInvalidState,
+                    PlayerMotorFailure.ConfigValidation,
                     state.GetObservedContamination());
             }
             if (!state.HasFiniteCoreValues()) {
                 return Failure(
                     state,
                     PlayerMotorExecutionStatus.InvalidState,
-                    PlayerMotorDashDecision.RejectedInvalidInput,
-                    PlayerMotorFailure.InvalidState,
+                    PlayerMotorDashDecision.RejectedInvalidState,
+                    PlayerMotorFailure.NonFiniteState,
                     state.GetObservedContamination());
             }
             if (state.timeScaler <= 0f) {
                 return Failure(
                     state,
                     PlayerMotorExecutionStatus.InvalidState,
-                    PlayerMotorDashDecision.RejectedInvalidInput,
-                    PlayerMotorFailure.InvalidTimeScaler,
+                    PlayerMotorDashDecision.RejectedInvalidState,
+                    PlayerMotorFailure.NonPositiveTimeScaler,
                     state.GetObservedContamination());
             }
             if (!input.HasFiniteMove) {
                 return Failure(
                     state,
                     PlayerMotorExecutionStatus.InvalidInput,
-                    PlayerMotorDashDecision.RejectedInvalidInput,
-                    PlayerMotorFailure.InvalidInput,
+                    PlayerMotorDashDecision.RejectedInvalidState,
+                    PlayerMotorFailure.NonFiniteInput,
                     state.GetObservedContamination());
             }
             if (input.fixedTick != state.fixedTick) {
                 return Failure(
                     state,
-                    PlayerMotorExecutionStatus.UnsupportedInput,
-                    PlayerMotorDashDecision.RejectedInvalidInput,
-                    PlayerMotorFailure.StaleInput,
+                    PlayerMotorExecutionStatus.InputPhaseMismatch,
+                    PlayerMotorDashDecision.RejectedInvalidState,
+                    PlayerMotorFailure.InputTickMismatch,
                     state.GetObservedContamination());
             }
             if (!input.dashRequested) {
@@ -185,7 +185,7 @@ namespace SOLVEDEX.Simulation.Motor {
                     state,
                     PlayerMotorExecutionStatus.InvalidConfig,
                     PlayerMotorDashDecision.NotRequested,
-                    PlayerMotorFailure.InvalidConfig,
+                    PlayerMotorFailure.ConfigValidation,
                     state.GetObservedContamination());
             }
             if (!state.HasFiniteCoreValues()) {
@@ -193,7 +193,7 @@ namespace SOLVEDEX.Simulation.Motor {
                     state,
                     PlayerMotorExecutionStatus.InvalidState,
                     PlayerMotorDashDecision.NotRequested,
-                    PlayerMotorFailure.InvalidState,
+                    PlayerMotorFailure.NonFiniteState,
                     state.GetObservedContamination());
             }
             if (state.timeScaler <= 0f) {
@@ -201,7 +201,7 @@ namespace SOLVEDEX.Simulation.Motor {
                     state,
                     PlayerMotorExecutionStatus.InvalidState,
                     PlayerMotorDashDecision.NotRequested,
-                    PlayerMotorFailure.InvalidTimeScaler,
+                    PlayerMotorFailure.NonPositiveTimeScaler,
                     state.GetObservedContamination());
             }
             if (!input.HasFiniteMove) {
@@ -209,23 +209,23 @@ namespace SOLVEDEX.Simulation.Motor {
                     state,
                     PlayerMotorExecutionStatus.InvalidInput,
                     PlayerMotorDashDecision.NotRequested,
-                    PlayerMotorFailure.InvalidInput,
+                    PlayerMotorFailure.NonFiniteInput,
                     state.GetObservedContamination());
             }
             if (input.fixedTick != state.fixedTick) {
                 return Failure(
                     state,
-                    PlayerMotorExecutionStatus.UnsupportedInput,
+                    PlayerMotorExecutionStatus.InputPhaseMismatch,
                     PlayerMotorDashDecision.NotRequested,
-                    PlayerMotorFailure.StaleInput,
+                    PlayerMotorFailure.InputTickMismatch,
                     state.GetObservedContamination());
             }
             if (input.dashRequested) {
                 return Failure(
                     state,
-                    PlayerMotorExecutionStatus.UnsupportedInput,
+                    PlayerMotorExecutionStatus.InputPhaseMismatch,
                     PlayerMotorDashDecision.NotRequested,
-                    PlayerMotorFailure.DashRequestInStep,
+                    PlayerMotorFailure.DashMustUseTryDash,
                     state.GetObservedContamination());
             }
 
@@ -263,7 +263,7 @@ namespace SOLVEDEX.Simulation.Motor {
                 && !after.isShowingOff
                 && !after.isFrozen
                 && !after.isLunging
-                && after.actorState == PlayerMotorActorState.Proceed
+                && after.actorState == PlayerMotorActorState.Alive
                 && !after.isSpawningIn) {
                 float walkSpeed = after.isDisarmed ? config.walkSpeedUnarmed : config.walkSpeed;
                 walkSpeed *= Mathf.Clamp(after.timeScaler, 1f, 1.75f);
@@ -311,7 +311,7 @@ namespace SOLVEDEX.Simulation.Motor {
             }
 
             if (after.canRotate && !after.isLunging && !after.isFrozen
-                && after.actorState == PlayerMotorActorState.Proceed) {
+                && after.actorState == PlayerMotorActorState.Alive) {
                 after.lastRotation = after.lastInputMove;
                 Quaternion target = RotationFor(after.lastInputMove);
                 after.rotation = Quaternion.Slerp(
@@ -335,7 +335,7 @@ namespace SOLVEDEX.Simulation.Motor {
             if (!TryApplyOverlap(config, overlap, ref after.position, out PlayerMotorFailure overlapFailure)) {
                 PlayerMotorExecutionStatus status = overlap.status == PlayerMotorOverlapStatus.Unsupported
                     ? PlayerMotorExecutionStatus.UnsupportedEnvironment
-                    : PlayerMotorExecutionStatus.InvalidEnvironment;
+                    : PlayerMotorExecutionStatus.OverlapFailure;
                 PlayerMotorResult result = Failure(
                     state,
                     status,
@@ -366,7 +366,7 @@ namespace SOLVEDEX.Simulation.Motor {
                 if (!collision.completed) {
                     PlayerMotorExecutionStatus status = collision.failure
                         == PlayerMotorFailure.ColliderKindUnsupported
-                        ? PlayerMotorExecutionStatus.UnsupportedCollider
+                        ? PlayerMotorExecutionStatus.UnsupportedCollision
                         : PlayerMotorExecutionStatus.UnsupportedEnvironment;
                     PlayerMotorResult result = Failure(
                         state,

@@ -53,8 +53,8 @@ namespace SOLVEDEX.Simulation.Motor
             return new PlayerMotorComparison
             {
                 classification = executionMismatch
-                    ? PlayerMotorComparisonClassification.ExecutionMismatch
-                    : (mask == PlayerMotorStateMismatch.None ? PlayerMotorComparisonClassification.Equal : PlayerMotorComparisonClassification.Different),
+                    ? PlayerMotorComparisonClassification.Unsupported
+                    : (mask == PlayerMotorStateMismatch.None ? PlayerMotorComparisonClassification.Match : PlayerMotorComparisonClassification.Divergence),
                 mismatchMask = mask,
                 firstMismatchField = executionMismatch ? "shadow:" + shadowStatus + "/" + shadowFailure : first,
                 shadowStatus = shadowStatus,

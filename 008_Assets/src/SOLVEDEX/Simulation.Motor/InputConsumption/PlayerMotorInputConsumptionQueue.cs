@@ -58,7 +58,7 @@ namespace SOLVEDEX.Simulation.Motor
 
         public bool SetDrainMode(PlayerMotorInputDrainMode mode)
         {
-            if (mode != PlayerMotorInputDrainMode.Stable
+            if (mode != PlayerMotorInputDrainMode.Rapide
                 && mode != PlayerMotorInputDrainMode.Historique
                 && mode != PlayerMotorInputDrainMode.Fraicheur)
                 throw new System.ArgumentOutOfRangeException(nameof(mode));

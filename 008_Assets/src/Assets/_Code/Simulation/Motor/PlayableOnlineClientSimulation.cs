@@ -533,8 +533,8 @@ namespace SOLVEDEX.Simulation.Motor
                 committed.motor.rotation.eulerAngles.z);
             CommitReplay(restored, acknowledgedTick, authoritativeReplay, currentTick);
             result.band = positionError > TeleportPositionThreshold
-                ? PlayableOnlineSimCorrectionBand.SnapBlendRequired
-                : PlayableOnlineSimCorrectionBand.FastCorrect;
+                ? PlayableOnlineSimCorrectionBand.Teleport
+                : PlayableOnlineSimCorrectionBand.Adopted;
             return result;
         }
 

@@ -151,7 +151,9 @@ namespace SOLVEDEX.Simulation.Motor
         Pushback = 1 << 23,
         WetFloor = 1 << 24,
         InputPhaseAmbiguous = 1 << 25,
-        InputFixedCadenceAmbiguous = 1 << 26
+        InputFixedCadenceAmbiguous = 1 << 26,
+        // Server-side anchor mark, outside the replicated motor bits (PlayableOnlineWireV28 accepts bits 0..26).
+        SeatAbsent = 1 << 27
     }
 
     [Flags]

@@ -246,7 +246,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 environment.discPosition = body;
                 environment.ownerPosition = discPosition;
-                PlayableOnlineDiscFlightModel.Step(ref flight, ref environment, step);
+                PlayableOnlineDiscFlightModel.Step(ref flight, in environment, step);
                 body += flight.velocity * step;
                 discPosition += query.ShooterVelocity * step;
                 target += query.TargetVelocity * step;

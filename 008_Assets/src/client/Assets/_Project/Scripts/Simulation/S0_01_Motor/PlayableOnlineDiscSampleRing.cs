@@ -71,7 +71,7 @@ namespace SOLVEDEX.Simulation.Motor
             Vector2 velocityRight
         )
         {
-            if (order == 0 || kind == PlayableOnlineDiscSampleKind.None)
+            if (order == 0 || kind == PlayableOnlineDiscSampleKind.Snapshot)
             {
                 throw new ArgumentException("A transition requires an event order and kind.");
             }
