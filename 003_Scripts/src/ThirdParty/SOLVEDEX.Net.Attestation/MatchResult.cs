@@ -169,7 +169,7 @@ namespace SOLVEDEX.Net.Attestation
                 CultureInfo.InvariantCulture);
         }
 
-        private static void AppendJsonString(
+        internal static void AppendJsonString(
             StringBuilder destination,
             string value)
         {

@@ -650,7 +650,7 @@ namespace SOLVEDEX.Net.Attestation
                         MatchResultExpirationReason.None);
                 case MatchResultAttemptDecision.Retry:
                     return new MatchResultDeliveryEvent(
-                        MatchResultDeliveryEventKind.RetryScheduled,
+                        MatchResultDeliveryEventKind.Retry,
                         item,
                         transportFailure,
                         statusCode,
@@ -852,7 +852,7 @@ namespace SOLVEDEX.Net.Attestation
             json.Append(']');
         }
 
-        private static string LowercaseHex(byte[] bytes)
+        internal static string LowercaseHex(byte[] bytes)
         {
             const string Digits = "0123456789abcdef";
             char[] text = new char[bytes.Length * 2];

@@ -204,28 +204,28 @@ namespace SOLVEDEX.Net.Skeleton
         {
             switch (refusal)
             {
-                case JoinAdmissionReason.MatchTerminal:
+                case JoinAdmissionReason.RejoinMatchOver:
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.Terminal, "match-termine");
-                case JoinAdmissionReason.NotAParticipant:
+                case JoinAdmissionReason.RejoinNotParticipant:
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.Terminal, "pas-participant");
-                case JoinAdmissionReason.SeatLeft:
+                case JoinAdmissionReason.RejoinSeatLeft:
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.Terminal, "siege-quitte");
-                case JoinAdmissionReason.SeatOccupied:
+                case JoinAdmissionReason.RejoinSeatBusy:
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.Retry, "siege-occupe");
-                case JoinAdmissionReason.TableFull:
+                case JoinAdmissionReason.RejoinCapacity:
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.Retry, "capacite");
-                case JoinAdmissionReason.JoinTicketReplayed:
+                case JoinAdmissionReason.TicketReplay:
                     // Passager bénin : attente de rejeu, hors budget de validation ; la boucle
                     // exige un nouveau ticket après des rejeux consécutifs.
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.Retry, TicketReplayCause,
                         minimumDelaySeconds: TicketReplayBackoffSeconds);
-                case JoinAdmissionReason.ParticipantAlreadyAdmitted:
+                case JoinAdmissionReason.AccountDuplicate:
                     // Cause distincte, hors budget de validation.
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.Retry, "compte-deja-admis");
-                case JoinAdmissionReason.JoinTicketExpired:
+                case JoinAdmissionReason.TicketExpired:
                     // Jeton expiré : un nouveau ticket, sans compter contre le budget de validation.
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.RetryWithNewTicket, "billet-expire");
-                case JoinAdmissionReason.AttemptExpired:
+                case JoinAdmissionReason.AdmissionExpired:
                     return OnlineRejoinDecision.Of(OnlineRejoinVerdict.Retry, "tentative-expiree");
                 case JoinAdmissionReason.None:
                     // Refus sans raison : compté contre le budget de validation.

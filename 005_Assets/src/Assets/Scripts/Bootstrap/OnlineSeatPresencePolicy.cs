@@ -82,13 +82,13 @@ namespace SOLVEDEX.Net.Skeleton
             int humanSeat, OnlineSeatPresence presence, bool alreadyWaiting)
         {
             if (matchOverOrRematch)
-                return JoinAdmissionReason.MatchEnded;
+                return JoinAdmissionReason.RejoinMatchOver;
             if (!ticketForThisMatch || humanSeat < 0 || presence == OnlineSeatPresence.Ai)
-                return JoinAdmissionReason.RejoinNoSeat;
+                return JoinAdmissionReason.RejoinNotParticipant;
             if (presence == OnlineSeatPresence.Left)
-                return JoinAdmissionReason.RejoinSeatGone;
+                return JoinAdmissionReason.RejoinSeatLeft;
             return presence != OnlineSeatPresence.Absent || alreadyWaiting
-                ? JoinAdmissionReason.RejoinReplacesPending : JoinAdmissionReason.None;
+                ? JoinAdmissionReason.RejoinSeatBusy : JoinAdmissionReason.None;
         }
 
         public static string Label(OnlineSeatPresence presence)

@@ -46,7 +46,7 @@ namespace SOLVEDEX.Net.Skeleton
                 }
                 if (message != JoinAdmissionHandshake.ClientHelloMessage)
                 {
-                    Reject(ref connection, JoinAdmissionReason.UnexpectedAdmissionMessage);
+                    Reject(ref connection, JoinAdmissionReason.AdmissionStateInvalid);
                     return;
                 }
 
@@ -76,7 +76,7 @@ namespace SOLVEDEX.Net.Skeleton
             }
             catch (Exception)
             {
-                Reject(ref connection, JoinAdmissionReason.InternalError);
+                Reject(ref connection, JoinAdmissionReason.AdmissionInternalFailure);
             }
         }
 
@@ -93,7 +93,7 @@ namespace SOLVEDEX.Net.Skeleton
             JoinAdmissionHello hello = default;
             if (reader.Length - reader.GetBytesRead() < 1)
             {
-                return Refusal(hello, JoinAdmissionReason.MalformedAdmission);
+                return Refusal(hello, JoinAdmissionReason.MessageLengthInvalid);
             }
             byte received = reader.ReadByte();
             hello.ReceivedVersion = received;
@@ -108,7 +108,7 @@ namespace SOLVEDEX.Net.Skeleton
             // is allocated or retained.
             if (reader.Length - reader.GetBytesRead() < 12)
             {
-                return Refusal(hello, JoinAdmissionReason.MalformedAdmission);
+                return Refusal(hello, JoinAdmissionReason.MessageLengthInvalid);
             }
             byte[] belt = new byte[8];
             for (int i = 0; i < belt.Length; i++) { belt[i] = reader.ReadByte(); }
@@ -122,7 +122,7 @@ namespace SOLVEDEX.Net.Skeleton
             if (ticketLength > 892 ||
                 remaining < ticketLength + 2)
             {
-                return Refusal(hello, JoinAdmissionReason.MalformedAdmission);
+                return Refusal(hello, JoinAdmissionReason.MessageLengthInvalid);
             }
             byte[] ticketBytes = new byte[ticketLength];
             for (int i = 0; i < ticketBytes.Length; i++) { ticketBytes[i] = reader.ReadByte(); }
@@ -130,7 +130,7 @@ namespace SOLVEDEX.Net.Skeleton
             if (spkiRemaining > 512 ||
                 reader.Length - reader.GetBytesRead() != spkiRemaining)
             {
-                return Refusal(hello, JoinAdmissionReason.MalformedAdmission);
+                return Refusal(hello, JoinAdmissionReason.MessageLengthInvalid);
             }
             byte[] spki = new byte[spkiRemaining];
             for (int i = 0; i < spki.Length; i++) { spki[i] = reader.ReadByte(); }
@@ -139,14 +139,14 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 if (ticketLength != 0 || spkiRemaining != 0)
                 {
-                    return Refusal(hello, JoinAdmissionReason.UnexpectedAdmissionTicket);
+                    return Refusal(hello, JoinAdmissionReason.TicketUnexpectedForInertServer);
                 }
                 hello.Verdict = JoinAdmissionHelloVerdict.AdmitWithoutTicket;
                 return hello;
             }
             if (ticketLength == 0)
             {
-                return Refusal(hello, JoinAdmissionReason.MissingAdmissionTicket);
+                return Refusal(hello, JoinAdmissionReason.TicketRequired);
             }
             string ticket;
             try
@@ -155,12 +155,48 @@ namespace SOLVEDEX.Net.Skeleton
             }
             catch (Exception)
             {
-                return Refusal(hello, JoinAdmissionReason.MalformedAdmissionTicket);
+                return Refusal(hello, JoinAdmissionReason.TicketFormatInvalid);
             }
             hello.Verdict = JoinAdmissionHelloVerdict.TicketPresented;
             hello.Ticket = ticket;
             hello.ClientSpki = spki;
             return hello;
+        }
+
+        /// <summary>
+        /// A ticket hello: a connection that already holds an attempt replays
+        /// its challenge (within the registry's replay budget); otherwise the
+        /// ticket is validated and reserved and a fresh challenge goes out.
+        /// Any refusal rejects the connection.
+        /// </summary>
+        public static void BeginOrReplay<TConnection>(
+            ref TConnection connection,
+            JoinAdmissionRegistry registry,
+            string ticket,
+            byte[] clientSpki)
+            where TConnection : IJoinAdmissionConnection
+        {
+            JoinAdmissionReason refusal;
+            JoinAdmissionAttempt attempt = connection.Attempt;
+            if (attempt != null
+                ? !registry.TryAcceptHelloReplay(attempt, out refusal)
+                : !registry.TryBegin(ticket, clientSpki,
+                    DateTimeOffset.UtcNow.ToUnixTimeSeconds(), out attempt, out refusal))
+            {
+                Reject(ref connection, refusal);
+                return;
+            }
+            connection.Attempt = attempt;
+            if (connection.SendServerChallenge(attempt.Nonce)
+                == JoinAdmissionSendResult.PeerUnreachable)
+            {
+                registry.Release(attempt);
+                connection.ReleaseUnreachable(ServerChallengeMessage);
+                return;
+            }
+            connection.FlushSend();
+            Debug.Log("[SOLVEDEXNet] " + connection.LogTag + "_ADMISSION_CHALLENGE_SENT replay="
+                + attempt.HelloReplayCount);
         }
 
         /// <summary>
@@ -176,7 +212,7 @@ namespace SOLVEDEX.Net.Skeleton
             if (registry == null || connection.Attempt == null ||
                 reader.Length - reader.GetBytesRead() < 2)
             {
-                Reject(ref connection, JoinAdmissionReason.UnexpectedAdmissionMessage);
+                Reject(ref connection, JoinAdmissionReason.AdmissionStateInvalid);
                 return;
             }
             int length = reader.ReadUShort();
@@ -184,13 +220,13 @@ namespace SOLVEDEX.Net.Skeleton
                 reader.Length - reader.GetBytesRead() != length)
             {
                 registry.Release(connection.Attempt);
-                Reject(ref connection, JoinAdmissionReason.AdmissionProofMismatch);
+                Reject(ref connection, JoinAdmissionReason.ProofLengthInvalid);
                 return;
             }
             byte[] signature = new byte[length];
             for (int i = 0; i < signature.Length; i++) { signature[i] = reader.ReadByte(); }
             JoinAdmissionReason refusal = default(JoinAdmissionReason);
-            if (!registry.TryComplete(connection.Attempt, signature, ref refusal))
+            if (!registry.TryComplete(connection.Attempt, signature, out refusal))
             {
                 Reject(ref connection, refusal);
                 return;
@@ -222,7 +258,7 @@ namespace SOLVEDEX.Net.Skeleton
             }
             catch (Exception)
             {
-                Reject(ref connection, JoinAdmissionReason.InternalError);
+                Reject(ref connection, JoinAdmissionReason.AdmissionInternalFailure);
                 return true;
             }
         }

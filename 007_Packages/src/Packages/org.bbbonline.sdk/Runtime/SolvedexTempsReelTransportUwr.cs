@@ -159,7 +159,7 @@ namespace SOLVEDEX.Online
                 else if (statutTerminal > 0)
                 {
                     string code = longueurDuCorpsDeRefus > 0
-                        ? SolvedexOnlineServicePrimitives.ReadServiceError(
+                        ? SOLVEDEX.Net.Attestation.MatchSeatEventResponsePolicy.ExtractReasonCode(
                             System.Text.Encoding.UTF8.GetString(corpsDeRefus, 0, longueurDuCorpsDeRefus))
                         : null;
                     recepteur.SurRefus(statutTerminal, code ?? string.Empty, LireRetryAfter(LireEnTete("Retry-After")));

@@ -156,7 +156,7 @@ namespace SOLVEDEX.Net.Attestation {
             byte[] match = Encoding.ASCII.GetBytes(matchId);
             byte[] account = Encoding.ASCII.GetBytes(accountId);
             if (match.Length != 36 || matchId.StartsWith("mth_", StringComparison.Ordinal) == false ||
-                account.Length != 36 || accountId.StartsWith("solvedex_", StringComparison.Ordinal) == false) {
+                account.Length != 41 || accountId.StartsWith("solvedex_", StringComparison.Ordinal) == false) {
                 throw new ArgumentException("join-proof-context-invalid");
             }
             byte[] result = new byte[8 + domain.Length + match.Length + account.Length + nonce.Length];
