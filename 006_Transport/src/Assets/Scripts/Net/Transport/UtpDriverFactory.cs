@@ -143,7 +143,7 @@ namespace SOLVEDEX.Net.Transport
                 {
                     switch (_transportKind)
                     {
-                        case TransportKind.UdpUtp:
+                        case TransportKind.UdpNative:
                             _driver = NetworkDriver.Create(_settings);
                             break;
                         case TransportKind.WebSocket:
