@@ -19,14 +19,16 @@ namespace Backend
         /// <summary>http://127.0.0.1:port, the address that the code's backend setting points at.</summary>
         public string BaseUrl { get { return app.Urls.First(); } }
 
-        /// <summary>Starts the stand-in on the given port of 127.0.0.1, or on a free one.</summary>
-        public static BackendStandIn Start(int port = 0)
+        /// <summary>Starts the stand-in on the given port of 127.0.0.1, or on a free one; over https with tls.</summary>
+        public static BackendStandIn Start(int port = 0, bool tls = false)
         {
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls("http://127.0.0.1:" + port);
+            if (tls) UseTls(builder, port);
             BackendStandIn backend = new BackendStandIn(builder.Build());
             backend.MapRealtime();
+            backend.MapServer();
             backend.app.Start();
             return backend;
         }

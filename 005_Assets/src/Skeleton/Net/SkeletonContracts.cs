@@ -1,6 +1,3 @@
-using SOLVEDEX.Simulation.Actor.Body;
-using SOLVEDEX.Net.Matchmaking;
-
 namespace SOLVEDEX.Net.Skeleton
 {
     public struct SeatAppearanceRefV27

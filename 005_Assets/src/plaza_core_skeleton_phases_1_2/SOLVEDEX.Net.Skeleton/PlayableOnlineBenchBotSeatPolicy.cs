@@ -24,7 +24,7 @@ namespace SOLVEDEX.Net.Skeleton
         {
             requestedMask = 0;
             if (raw == null) return PlayableOnlineBenchBotSeatResolution.Disabled;
-            if (environment != DeploymentEnvironment.Benchmark)
+            if (environment != DeploymentEnvironment.Development)
             {
                 return PlayableOnlineBenchBotSeatResolution.RefusedHostedProduction;
             }

@@ -33,7 +33,7 @@ namespace SOLVEDEX.Net.Skeleton
             DataStreamReader reader = default;
             NetworkPipeline pipeline = default;
             NetworkEvent.Type eventType;
-            while ((eventType = owner.PopEventForConnection(peer.Connection, ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+            while ((eventType = owner.PopEventForConnection(peer.Connection, out reader, out pipeline)) != NetworkEvent.Type.Empty)
             {
                 if (peer.ReleaseRequested)
                 {

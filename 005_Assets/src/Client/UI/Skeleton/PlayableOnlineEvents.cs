@@ -392,7 +392,7 @@ public static class PlayableOnlineEventProtocolV11
         if (evt.Type == PlayableOnlineEventType.PowerupCollected)
         {
             return evt.CausalInputTick == 0u && IsActorSlot(evt.SubjectSlot, actorCount) && evt.OtherSlot == -1 &&
-                evt.EntityId != 0u && evt.StateCode == (byte)PlayableObstacleStateCode.PowerupCollected &&
+                evt.EntityId != 0u && evt.StateCode == (byte)PlayableOnlinePowerupDestroyReason.Collected &&
                 OnlinePowerupReplicationPolicy.IsSingleProductPowerup(evt.StateData) &&
                 evt.StateX.Equals(0f) && evt.StateY.Equals(0f) && evt.StateValue.Equals(0f) &&
                 IsWorldPosition(evt.StatePositionX, evt.StatePositionY);
@@ -400,8 +400,8 @@ public static class PlayableOnlineEventProtocolV11
         if (evt.Type == PlayableOnlineEventType.PowerupDestroyed)
         {
             return evt.CausalInputTick == 0u && evt.SubjectSlot == -1 && evt.OtherSlot == -1 &&
-                evt.EntityId != 0u && evt.StateCode >= (byte)PlayableObstacleStateCode.PowerupClientTimedOut &&
-                evt.StateCode <= (byte)PlayableObstacleStateCode.PowerupCollectorQuarantined &&
+                evt.EntityId != 0u && evt.StateCode >= (byte)PlayableOnlinePowerupDestroyReason.Hazard &&
+                evt.StateCode <= (byte)PlayableOnlinePowerupDestroyReason.RoundCleanup &&
                 OnlinePowerupReplicationPolicy.IsValidPickupPower(evt.StateData) &&
                 evt.StateX.Equals(0f) && evt.StateY.Equals(0f) && evt.StateValue.Equals(0f) &&
                 IsWorldPosition(evt.StatePositionX, evt.StatePositionY);
@@ -426,7 +426,7 @@ public static class PlayableOnlineEventProtocolV11
         }
         if (evt.Type == PlayableOnlineEventType.PlayerTeleported)
         {
-            bool disc = evt.StateCode == 0 && evt.EntityId != 0u && evt.StateData == (int)OnlineTravelProduct.Blink;
+            bool disc = evt.StateCode == 0 && evt.EntityId != 0u && evt.StateData == OnlinePowerupReplicationPolicy.TeleportDisc;
             bool player = evt.StateCode == 1 && evt.EntityId == 0u && evt.StateData == 0;
             return evt.CausalInputTick == 0u && IsActorSlot(evt.SubjectSlot, actorCount) && evt.OtherSlot == -1 &&
                 (disc || player) && evt.StateValue.Equals(0f) &&

@@ -25,7 +25,7 @@ namespace SOLVEDEX.Net.Skeleton
         public const int MaximumNomOctets = 96;
         public const int CompteOctets = 16;
         public const string PrefixeDeCompte = "solvedex_";
-        public const int LongueurDUnCompte = 36;
+        public const int LongueurDUnCompte = 41;
         public const int MaximumChargeOctets = 681;
         public const int MaximumMessageOctets = 682;
         private const int MasqueDesSieges = 0x3F;
@@ -38,7 +38,7 @@ namespace SOLVEDEX.Net.Skeleton
         public static bool EstUnCompte(string compte)
         {
             if (compte == null || compte.Length != LongueurDUnCompte
-                || compte[0] != 'b' || compte[1] != 'b' || compte[2] != 'b' || compte[3] != '_')
+                || !compte.StartsWith(PrefixeDeCompte, StringComparison.Ordinal))
                 return false;
             for (int k = PrefixeDeCompte.Length; k < LongueurDUnCompte; k++)
             {
@@ -202,10 +202,7 @@ namespace SOLVEDEX.Net.Skeleton
                     if (fin - curseur < CompteOctets)
                     { refus = "seat_names_truncated:account"; return false; }
                     var compte = new char[LongueurDUnCompte];
-                    compte[0] = 'b';
-                    compte[1] = 'b';
-                    compte[2] = 'b';
-                    compte[3] = '_';
+                    PrefixeDeCompte.CopyTo(0, compte, 0, PrefixeDeCompte.Length);
                     for (int moitie = 0; moitie < CompteOctets; moitie++)
                     {
                         // Each byte carries two hexadecimal characters, high part first.

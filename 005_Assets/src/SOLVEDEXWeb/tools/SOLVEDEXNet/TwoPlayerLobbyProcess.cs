@@ -504,8 +504,8 @@ namespace SOLVEDEX.Net.Skeleton {
                                             + " reason=la-tranche-legacy-exige-ses-deux-pairs");
                                         return FailureExitCode;
                                     }
-                                    int launchSlot0Index = FindConnectionForSlot(peers, 0);
-                                    int launchSlot1Index = FindConnectionForSlot(peers, 1);
+                                    NetworkConnection launchSlot0Index = FindConnectionForSlot(peers, 0);
+                                    NetworkConnection launchSlot1Index = FindConnectionForSlot(peers, 1);
                                     return RemotePlaySliceProcess.RunServer(owner, launchSlot0Index, launchSlot1Index);
                                 }
                             }
@@ -562,7 +562,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                 = customLobbyPolicy.Evaluate(
                                     CountSeatedPresent(peers),
                                     CountUnseatedPeers(peers));
-                            if (customClose != CustomLobbyCloseDecision.Continue) {
+                            if (customClose != CustomLobbyCloseDecision.None) {
                                 JournaliserLaFermetureDuSalon(
                                     customClose, customLobbyPolicy);
                                 FermerLeSalonAvecSaRaison(

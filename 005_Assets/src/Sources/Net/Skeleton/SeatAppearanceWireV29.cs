@@ -10,7 +10,6 @@
 using System;
 using Unity.Collections;
 using SOLVEDEX.Net.Contracts;
-using SOLVEDEX.Net.Simulation;
 
 namespace SOLVEDEX.Net.Skeleton
 {

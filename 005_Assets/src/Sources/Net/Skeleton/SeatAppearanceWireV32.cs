@@ -5,7 +5,6 @@
  */
 using System;
 using SOLVEDEX.Net.Contracts;
-using SOLVEDEX.Net.Simulation;
 
 namespace SOLVEDEX.Net.Skeleton
 {

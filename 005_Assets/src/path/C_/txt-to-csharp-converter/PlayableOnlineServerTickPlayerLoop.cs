@@ -7,6 +7,10 @@ public static partial class PlayableOnlineServerTickPlayerLoop
     private static Action tickBeginHandler;
     private static Action tickEndCaptureHandler;
 
+    /// <summary>Marker system types: the tick begins before the fixed-update scripts and is captured after them.</summary>
+    public struct TickBegin { }
+    public struct TickEndCapture { }
+
     public static void InstallCurrent(Action onTickBegin, Action onTickEndCapture)
     {
         if (onTickBegin == null)

@@ -374,7 +374,7 @@ namespace SOLVEDEX.Net.Skeleton
                 return;
             }
 
-            if (path == PlayableOnlineTelemetryHotPath.SimulationRuntime)
+            if (path == PlayableOnlineTelemetryHotPath.RuntimeFrame)
             {
                 runtimeAllocatedBytes.Add(allocatedBytes);
             }

@@ -8,6 +8,7 @@ using SOLVEDEX.Simulation.Motor;
 using Unity.Collections;
 using Unity.Networking.Transport;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace SOLVEDEX.Net.Skeleton
 {
@@ -86,7 +87,7 @@ namespace SOLVEDEX.Net.Skeleton
                 State = PlayerMotorState.CreateReference(
                     Vector2.zero,
                     Vector2.right,
-                    ref Config);
+                    in Config);
             }
         }
 
@@ -288,8 +289,8 @@ namespace SOLVEDEX.Net.Skeleton
                 NetworkEvent.Type eventType;
                 while ((eventType = owner.PopEventForConnection(
                     connection,
-                    ref reader,
-                    ref pipeline)) != NetworkEvent.Type.Empty)
+                    out reader,
+                    out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (eventType == NetworkEvent.Type.Disconnect)
                     {
@@ -366,9 +367,11 @@ namespace SOLVEDEX.Net.Skeleton
                     nextHeartbeat += HeartbeatIntervalMilliseconds;
                     pendingSend = true;
                 }
+                // The server's proof window opens after the MATCH_START that starts this clock:
+                // one heartbeat interval of margin keeps Done inside it.
                 bool nominalComplete = slot == 0 && !doneSent && !inputSent &&
                     inputsSent >= TargetInputCount &&
-                    clock.ElapsedMilliseconds >= RemoteDurationMilliseconds;
+                    clock.ElapsedMilliseconds >= RemoteDurationMilliseconds + HeartbeatIntervalMilliseconds;
                 bool spectatorComplete = slot == 1 && finalSnapshotSeen && !doneSent;
                 if (nominalComplete)
                 {
@@ -442,8 +445,8 @@ namespace SOLVEDEX.Net.Skeleton
             NetworkEvent.Type eventType;
             while ((eventType = owner.PopEventForConnection(
                 peer.Connection,
-                ref reader,
-                ref pipeline)) != NetworkEvent.Type.Empty)
+                out reader,
+                out pipeline)) != NetworkEvent.Type.Empty)
             {
                 if (eventType == NetworkEvent.Type.Disconnect)
                 {
@@ -541,18 +544,18 @@ namespace SOLVEDEX.Net.Skeleton
                 runtime.DashRequested++;
                 PlayerMotorInput dashRequest = new PlayerMotorInput(
                     move,
-                    isFixedTick: true,
-                    inputSequence: sequence,
-                    observedMotorFixedTick: runtime.State.fixedTick,
-                    dashPressed: true,
-                    dashEdgeConsumed: true,
-                    dashRequestValid: true,
-                    upwardJumpNormal: Vector2.zero,
-                    roofTouchingThisStep: false);
+                    true,
+                    sequence,
+                    runtime.State.fixedTick,
+                    true,
+                    true,
+                    true,
+                    Vector2.zero,
+                    false);
                 PlayerMotorResult dashResult = PlayerMotorStep.TryDash(
-                    ref runtime.Config,
-                    ref runtime.State,
-                    ref dashRequest,
+                    in runtime.Config,
+                    in runtime.State,
+                    in dashRequest,
                     runtime.Environment);
                 if (!dashResult.Succeeded)
                 {
@@ -569,18 +572,18 @@ namespace SOLVEDEX.Net.Skeleton
             }
             PlayerMotorInput movement = new PlayerMotorInput(
                 move,
-                isFixedTick: false,
-                inputSequence: sequence,
-                observedMotorFixedTick: runtime.State.fixedTick,
-                dashPressed: dashRequested,
-                dashEdgeConsumed: dashRequested,
-                dashRequestValid: dashDecision == PlayerMotorDashDecision.Accepted,
-                upwardJumpNormal: Vector2.zero,
-                roofTouchingThisStep: false);
+                false,
+                sequence,
+                runtime.State.fixedTick,
+                dashRequested,
+                dashRequested,
+                dashDecision == PlayerMotorDashDecision.Accepted,
+                Vector2.zero,
+                false);
             PlayerMotorResult motorResult = PlayerMotorStep.StepFixed(
-                ref runtime.Config,
-                ref runtime.State,
-                ref movement,
+                in runtime.Config,
+                in runtime.State,
+                in movement,
                 runtime.Environment);
             if (!motorResult.Succeeded)
             {
@@ -724,7 +727,7 @@ namespace SOLVEDEX.Net.Skeleton
             bool dash)
         {
             DataStreamWriter writer = default;
-            if (owner.BeginSendCommandStream(connection, ref writer) != 0)
+            if (owner.BeginSendCommandStream(connection, out writer) != 0)
             {
                 throw new InvalidOperationException(
                     "UTP BeginSend failed for RemoteInput.");
@@ -757,7 +760,7 @@ namespace SOLVEDEX.Net.Skeleton
                 }
                 if (owner.BeginSendSnapshotStream(
                     peer.Connection,
-                    ref writer) != 0)
+                    out writer) != 0)
                 {
                     throw new InvalidOperationException(
                         "UTP BeginSend failed for RemoteSnapshot.");
@@ -861,7 +864,7 @@ namespace SOLVEDEX.Net.Skeleton
             uint sequence)
         {
             DataStreamWriter writer = default;
-            if (owner.BeginSendControlReliable(connection, ref writer) != 0)
+            if (owner.BeginSendControlReliable(connection, out writer) != 0)
             {
                 throw new InvalidOperationException(
                     "UTP BeginSend failed for remote control " + message + ".");

@@ -75,7 +75,7 @@ internal static partial class TwoPlayerLobbyProcess
                 false,
                 out int status,
                 out string stage);
-            if (messageResult != LobbySendResult.Queued)
+            if (messageResult != LobbySendResult.Sent)
             {
                 detail += " slot=" + peer.Slot.ToString()
                     + ",cause=" + messageResult.ToString()
@@ -209,7 +209,7 @@ internal static partial class TwoPlayerLobbyProcess
             if (!matchmadeLobby.Roster.TryFindSeat(matchmadeAccountId, out index))
             {
                 Debug.LogWarning("[SOLVEDEXNet] MATCHMADE_ADMISSION_REFUSED reason=compte-hors-roster");
-                RejectAdmission(owner, peer, JoinAdmissionReason.CatalogMismatch);
+                RejectAdmission(owner, peer, JoinAdmissionReason.RejoinNotParticipant);
                 return;
             }
 
@@ -219,7 +219,7 @@ internal static partial class TwoPlayerLobbyProcess
                 Debug.LogWarning(
                     "[SOLVEDEXNet] MATCHMADE_ADMISSION_REFUSED seat=" + index.ToString()
                     + " reason=siege-deja-occupe");
-                RejectAdmission(owner, peer, JoinAdmissionReason.CatalogMismatch);
+                RejectAdmission(owner, peer, JoinAdmissionReason.RejoinSeatBusy);
                 return;
             }
         }
@@ -230,7 +230,7 @@ internal static partial class TwoPlayerLobbyProcess
 
         if (index < 0)
         {
-            RejectAdmission(owner, peer, JoinAdmissionReason.CatalogMismatch);
+            RejectAdmission(owner, peer, JoinAdmissionReason.RejoinCapacity);
             return;
         }
         peer.Slot = index;
@@ -331,7 +331,7 @@ internal static partial class TwoPlayerLobbyProcess
         {
             owner.Pump();
             NetworkEvent.Type eventType;
-            while ((eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline))
+            while ((eventType = owner.PopEventForConnection(connection, out reader, out pipeline))
                 != NetworkEvent.Type.Empty)
             {
                 if (eventType == NetworkEvent.Type.Disconnect)
@@ -493,6 +493,7 @@ internal static partial class TwoPlayerLobbyProcess
             ? HeldPostMatchHeartbeats
             : 4;
         bool matchStarted = false;
+        bool ownReadyInFlight = readySent;
         PlayableOnlineCustomGameSnapshot matchStartSnapshot = null;
         MatchTuningV28 receivedMatchTuning = MatchTuningV28.Base;
         long nextPingMilliseconds = 0;
@@ -509,7 +510,7 @@ internal static partial class TwoPlayerLobbyProcess
             bool readyMustBeReasserted = false;
             owner.Pump();
             NetworkEvent.Type eventType;
-            while ((eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline))
+            while ((eventType = owner.PopEventForConnection(connection, out reader, out pipeline))
                 != NetworkEvent.Type.Empty)
             {
                 if (eventType == NetworkEvent.Type.Disconnect)
@@ -533,11 +534,16 @@ internal static partial class TwoPlayerLobbyProcess
                 {
                     PlayableOnlineCustomGameSnapshot snapshot = ReadCustomGameSnapshot(ref reader, message, false, maximumCastIndex);
                     AcceptCustomGameSnapshot(ref lobbySnapshot, snapshot);
+                    // One READY of this seat in flight at a time; the snapshot where it lands may
+                    // already have started the match, so it is no launch order.
+                    bool ownReadyLanded = ownReadyInFlight && lobbySnapshot.IsReady(slot);
+                    ownReadyInFlight &= !ownReadyLanded;
                     bool expectedSeatsReached = OnlineLobbyExpectedSeatsPolicy.AllowsLaunch(
                         ExpectedLobbySeats, lobbySnapshot);
                     readyMustBeReasserted = expectedSeatsReached
-                        && lobbySnapshot.HasSelection(slot) && !lobbySnapshot.IsReady(slot);
-                    launchOrderRequested = !readyMustBeReasserted
+                        && lobbySnapshot.HasSelection(slot) && !lobbySnapshot.IsReady(slot)
+                        && !ownReadyInFlight;
+                    launchOrderRequested = !ownReadyLanded && !readyMustBeReasserted
                         && OnlineLobbyLaunchPolicy.CanOrderLaunch(slot, lobbySnapshot)
                         && expectedSeatsReached;
                 }
@@ -598,7 +604,8 @@ internal static partial class TwoPlayerLobbyProcess
                     heartbeats = 0;
                     if (behavior != ClientBehavior.RemotePlay
                         && behavior != ClientBehavior.PlayableOnline
-                        && pendingNonce == 0)
+                        && pendingNonce == 0
+                        && stopwatch.ElapsedMilliseconds >= nextPingMilliseconds)
                     {
                         pendingNonce = nextNonce++;
                         RequireSent(SendMessage(owner, connection, LobbyMessage.Ping, 0, 0, pendingNonce, null),
@@ -628,6 +635,7 @@ internal static partial class TwoPlayerLobbyProcess
                 LobbySendResult ready = SendReadyUpdate(owner, connection, slot, true);
                 RequireSent(ready, LobbyMessage.Ready);
                 owner.FlushSend();
+                ownReadyInFlight = true;
                 if (readySent)
                 {
                     Debug.Log("[SOLVEDEXNet] SKELETON_READY_REASSERTED slot=" + slot.ToString()
@@ -707,7 +715,7 @@ internal static partial class TwoPlayerLobbyProcess
         {
             owner.Pump();
             NetworkEvent.Type eventType;
-            while ((eventType = owner.PopEventForConnection(connection, ref reader, ref pipeline))
+            while ((eventType = owner.PopEventForConnection(connection, out reader, out pipeline))
                 != NetworkEvent.Type.Empty)
             {
                 if (eventType == NetworkEvent.Type.Disconnect)

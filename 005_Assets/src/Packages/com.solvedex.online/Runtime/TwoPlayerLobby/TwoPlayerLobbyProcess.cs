@@ -38,7 +38,7 @@ namespace SOLVEDEX.Net.Skeleton
         const string BehaviorEnvironment = "SOLVEDEX_NET_SKELETON_BEHAVIOR";
 
         static System.Func<bool> runServerLoopPumpForTests;
-        const double MatchmadeStartGraceSeconds = 2.0;
+        internal const double MatchmadeStartGraceSeconds = 2.0;
 
         static System.Func<int, int> customGameSendForTests;
         static bool expectedLobbySeatsResolved;

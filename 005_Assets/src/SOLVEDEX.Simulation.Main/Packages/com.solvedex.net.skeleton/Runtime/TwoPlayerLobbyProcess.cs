@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using SOLVEDEX.Net.Attestation;
 using SOLVEDEX.Net.Bootstrap;
-using SOLVEDEX.Net.Bots;
 using SOLVEDEX.Net.Contracts;
 using SOLVEDEX.Net.Transport;
 using Unity.Collections;
@@ -330,7 +329,7 @@ namespace SOLVEDEX.Net.Skeleton
         {
             MatchmadeRoster roster = matchmadeLobby.Roster;
             string dureeMs = (recuperation.DureeSecondes * 1000d).ToString("0", CultureInfo.InvariantCulture);
-            if (recuperation.Etat == EtatDeRecuperationV27.Desactivee)
+            if (recuperation.Etat == EtatDeRecuperationV27.Inerte)
             {
                 return;
             }
@@ -456,7 +455,7 @@ namespace SOLVEDEX.Net.Skeleton
             ServerCustomGameState customGame)
         {
             customGame.AdvanceRevision();
-            byte sent = BroadcastRoster(owner, peers, customGame.CreateSnapshot(peers), "apparences-v27", excludedSlot: null);
+            byte sent = BroadcastRoster(owner, peers, customGame.CreateSnapshot(peers), "apparences-v27", seulementVers: null);
             double now = matchmadeLobby.NowSeconds;
             for (int index = 0; peers != null && index < peers.Length; index++)
             {

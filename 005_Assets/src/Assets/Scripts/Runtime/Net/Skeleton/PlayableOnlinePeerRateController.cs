@@ -560,7 +560,7 @@ public sealed class PlayableOnlinePeerRateController
                 2,
                 2,
                 hasChanged ? lastChangedAtSeconds : double.NegativeInfinity,
-                minimumSlope: 0.1);
+                riseSeconds: 0.1);
         int previous = currentRateHz;
         ChangeTo(
             PlayableOnlinePeerRatePolicy.StepDown(currentRateHz),
@@ -799,7 +799,7 @@ public sealed class PlayableOnlinePeerRateController
                 2,
                 2,
                 sentAfter,
-                minimumSlope: 0.1 * trendWindowSeconds))
+                riseSeconds: 0.1 * trendWindowSeconds))
             {
                 return false;
             }

@@ -44,7 +44,9 @@ namespace SOLVEDEX.Net.Skeleton
             MatchTuning = 25,
             RejoinAccepted = 26,
             MatchmadeSeatRewards = 27,
-            MatchmadeSeatEmoteWheel = 28
+            MatchmadeSeatEmoteWheel = 28,
+            Heartbeat = OnlineRuntimeHandoffWindowPolicy.ClientHeartbeat,
+            HeartbeatAck = OnlineRuntimeHandoffWindowPolicy.ClientHeartbeatAcknowledged
         }
 
         internal enum TeamConfigurationOperation : byte
@@ -269,8 +271,8 @@ namespace SOLVEDEX.Net.Skeleton
                     owner,
                     peer.Connection,
                     LobbyMessage.VersionRejected,
-                    (int)expectedVersion,
-                    (int)receivedVersion,
+                    expectedVersion,
+                    receivedVersion,
                     0u,
                     null));
             }

@@ -22,7 +22,7 @@ namespace SOLVEDEX.Net.Skeleton
         private const int NominalHeartbeatCount = 8;
         private const int RejectionLingerMilliseconds = 500;
         private const int CloseLingerMilliseconds = 250;
-        private const byte CurrentProtocolVersion = 1;
+        private const byte CurrentProtocolVersion = NetProtocolVersion.Current;
         private const string ProtocolVersionEnvironment = "SOLVEDEX_NET_SKELETON_VERSION";
         private enum LifecycleMessage : byte
         {
@@ -45,7 +45,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 ProcessRoleConfig config = ValidateDecision(decision);
                 side = config.TransportSide ==
-                    ProcessTransportSide.Server ? "server" : "client";
+                    ProcessTransportSide.Listener ? "server" : "client";
                 NetworkEndpoint endpoint = ParseEndpoint(config.Endpoint,
                     config.PlayableOnline);
                 byte protocolVersion = ResolveProtocolVersion();
@@ -72,7 +72,7 @@ namespace SOLVEDEX.Net.Skeleton
                 {
                     Debug.Log("[SOLVEDEXNet] TRANSPORT_CLIENT kind=WebSocket");
                 }
-                return config.TransportSide == ProcessTransportSide.Server
+                return config.TransportSide == ProcessTransportSide.Listener
                     ? TwoPlayerLobbyProcess.RunServer(owner, endpoint,
                         protocolVersion, maximumCastIndex, catalogFingerprint)
                     : TwoPlayerLobbyProcess.RunClient(owner, endpoint,
@@ -113,12 +113,12 @@ namespace SOLVEDEX.Net.Skeleton
             }
             ProcessRoleConfig config = decision.Config;
             bool serverPair =
-                config.Role == ProcessRole.AuthorityServer &&
-                config.TransportSide == ProcessTransportSide.Server;
+                config.Role == ProcessRole.DedicatedServer &&
+                config.TransportSide == ProcessTransportSide.Listener;
             bool clientPair =
-                config.Role == ProcessRole.WindowsClient &&
-                config.TransportSide == ProcessTransportSide.Client;
-            if (config.Environment != DeploymentEnvironment.LocalDev ||
+                config.Role == ProcessRole.OnlineClient &&
+                config.TransportSide == ProcessTransportSide.Connector;
+            if (config.Environment != DeploymentEnvironment.Development ||
                 (!serverPair && !clientPair))
             {
                 throw new InvalidOperationException(
@@ -137,7 +137,7 @@ namespace SOLVEDEX.Net.Skeleton
         private static UtpDriverOwner CreateOwner(
             ProcessRoleConfig config)
         {
-            return config.TransportSide == ProcessTransportSide.Server
+            return config.TransportSide == ProcessTransportSide.Listener
                 ? UtpDriverFactory.CreateServer(
                     config.WebSocketListen)
                 : UtpDriverFactory.Create(config.TransportKind);
@@ -242,7 +242,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 NetworkEvent.Type type;
                 while ((type = owner.PopEventForConnection(connection,
-                    ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                    out reader, out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (type == NetworkEvent.Type.Disconnect)
                     {
@@ -302,7 +302,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 NetworkEvent.Type type;
                 while ((type = owner.PopEventForConnection(connection,
-                    ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                    out reader, out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (type == NetworkEvent.Type.Disconnect)
                     {
@@ -388,7 +388,7 @@ namespace SOLVEDEX.Net.Skeleton
                     owner.Pump();
                     NetworkEvent.Type type;
                     while ((type = owner.PopEventForConnection(connection,
-                        ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                        out reader, out pipeline)) != NetworkEvent.Type.Empty)
                     {
                         if (type == NetworkEvent.Type.Connect)
                         {
@@ -436,7 +436,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 NetworkEvent.Type type;
                 while ((type = owner.PopEventForConnection(connection,
-                    ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                    out reader, out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (type == NetworkEvent.Type.Disconnect)
                     {
@@ -505,7 +505,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 NetworkEvent.Type type;
                 while ((type = owner.PopEventForConnection(connection,
-                    ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                    out reader, out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (type == NetworkEvent.Type.Disconnect)
                     {
@@ -575,7 +575,7 @@ namespace SOLVEDEX.Net.Skeleton
                 owner.Pump();
                 NetworkEvent.Type type;
                 while ((type = owner.PopEventForConnection(connection,
-                    ref reader, ref pipeline)) != NetworkEvent.Type.Empty)
+                    out reader, out pipeline)) != NetworkEvent.Type.Empty)
                 {
                     if (type == NetworkEvent.Type.Disconnect)
                     {
@@ -637,7 +637,7 @@ namespace SOLVEDEX.Net.Skeleton
         {
             DataStreamWriter writer = default;
             if (owner.BeginSendControlReliable(connection,
-                ref writer) != 0)
+                out writer) != 0)
             {
                 throw new InvalidOperationException(
                     "UTP BeginSend failed for " + message.ToString() + ".");
@@ -695,7 +695,7 @@ namespace SOLVEDEX.Net.Skeleton
         {
             DataStreamReader reader = default;
             NetworkPipeline pipeline = default;
-            while (owner.PopEventForConnection(connection, ref reader, ref pipeline)
+            while (owner.PopEventForConnection(connection, out reader, out pipeline)
                 != NetworkEvent.Type.Empty)
             {
             }

@@ -38,14 +38,14 @@ namespace SOLVEDEX.Net.Skeleton
                                 peer.ExpectedSequence += 1U;
                                 if (OnlineLobbyProducerBudget.ClassifyHeartbeat(peer.ProducerNowSeconds,
                                         peer.HeartbeatLastServedSeconds) ==
-                                    OnlineLobbyProducerBudget.HeartbeatDecision.Accept)
+                                    LobbyProducerDisposition.Serve)
                                 {
                                     peer.PendingPongSequence = pingSequence;
                                 }
                                 RetenterLePong(owner, peer);
                                 continue;
                             }
-                            if (qualifiedCode == (byte)LobbyMessage.RejoinCancel && reader.Length == 1)
+                            if (qualifiedCode == (byte)LobbyMessage.Close && reader.Length == 1)
                             {
                                 if (matchmadeLobby != null)
                                 {
@@ -62,7 +62,7 @@ namespace SOLVEDEX.Net.Skeleton
                                 if (heartbeatSequence <= peer.GraceHeartbeatLastSequence ||
                                     OnlineLobbyProducerBudget.ClassifyHeartbeat(peer.ProducerNowSeconds,
                                         peer.GraceHeartbeatLastReplySeconds) !=
-                                    OnlineLobbyProducerBudget.HeartbeatDecision.Accept)
+                                    LobbyProducerDisposition.Serve)
                                 {
                                     continue;
                                 }
@@ -153,7 +153,7 @@ namespace SOLVEDEX.Net.Skeleton
             if (peer.PendingPongSequence == 0U || peer.ReleaseRequested || peer.CloseRequested ||
                 OnlineLobbyProducerBudget.ClassifyHeartbeat(peer.ProducerNowSeconds,
                     peer.HeartbeatLastServedSeconds) !=
-                OnlineLobbyProducerBudget.HeartbeatDecision.Accept)
+                LobbyProducerDisposition.Serve)
             {
                 return;
             }

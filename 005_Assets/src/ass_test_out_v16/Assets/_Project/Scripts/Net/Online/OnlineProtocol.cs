@@ -34,6 +34,7 @@ namespace SOLVEDEX.Net.Skeleton
 
     public enum ClientIntentCode : byte
     {
+        None = 0,
         Background = 1,
         Foreground = 2,
         Quit = 3,

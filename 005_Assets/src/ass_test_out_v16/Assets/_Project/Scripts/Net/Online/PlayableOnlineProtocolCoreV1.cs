@@ -52,6 +52,12 @@ public enum PlayableOnlinePowerupDestroyReason : byte
     RoundCleanup = 5
 }
 
+public enum OnlineDeathCause : byte
+{
+    Floor = PlayableOnlineEventProtocolV11.FloorDeathStateCode,
+    BotFriendlyFire = 6
+}
+
 public enum PlayableOnlineMeleeFeedbackState : byte
 {
     MeleeClash = 0,

@@ -37,7 +37,7 @@ namespace SOLVEDEX.Net.Skeleton
             lastDeltaMilliseconds = Math.Max(0.0, now - lastAtMilliseconds);
             lastAtMilliseconds = Math.Max(lastAtMilliseconds, now); lastStage = stage;
             string detail = Token(rawDetail);
-            Debug.Log("[SOLVEDEXOnline] " + Tag
+            UnityEngine.Debug.Log("[SOLVEDEXOnline] " + Tag
                 + " generation=" + generation.ToString(CultureInfo.InvariantCulture)
                 + " flow=" + flow + " stage=" + stage
                 + " elapsedMs=" + lastElapsedMilliseconds.ToString("F3", CultureInfo.InvariantCulture)
