@@ -65,13 +65,13 @@ namespace SOLVEDEX.Tests
             return SeatAppearanceWireV27.DigestHex(vue);
         }
 
-        /// <summary>Two humans with appearance refs (Bob's digest given) and one persona seat.</summary>
+        /// <summary>Two humans with appearance refs (Bob's digest given) and one persona seat with a loadout.</summary>
         internal static string Roster(string bobDigest)
         {
             return "{\"mode\":\"ffa\",\"team_count\":0,\"seats\":["
                 + "{\"account_id\":\"" + Ana + "\",\"display_name\":\"Ana\",\"creature\":\"cast_1\",\"appearance\":{\"revision\":3,\"digest\":\"" + AnaDigest() + "\"}},"
                 + "{\"account_id\":\"" + Bob + "\",\"display_name\":\"Bob\",\"creature\":\"cast_1\",\"appearance\":{\"revision\":1,\"digest\":\"" + bobDigest + "\"}},"
-                + "{\"persona\":{\"persona_id\":\"p_cy\",\"public_id\":\"pub_cy\"},\"display_name\":\"Cy\"}]}";
+                + "{\"persona\":{\"persona_id\":\"p_cy\",\"public_id\":\"pub_cy\"},\"display_name\":\"Cy\",\"loadout\":{\"creature\":\"cast_1\",\"hats\":\"hat_top\"}}]}";
         }
 
         internal static HostedAttestationEnvironment Attestation(string endpoint)

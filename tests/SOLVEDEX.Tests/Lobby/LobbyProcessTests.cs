@@ -208,14 +208,7 @@ namespace SOLVEDEX.Tests
                     string account = "solvedex_" + new string('a', 32);
                     byte[] spki = key.ExportPublicKeySpki();
                     using (var peer = new TicketPeer(port))
-                    {
-                        peer.Send(Hello(Ticket(issuer, account, spki), spki));
-                        byte[] challenge = peer.Receive(JoinAdmissionHandshake.ServerChallengeMessage);
-                        byte[] proof = key.SignChallenge(MatchId, account, challenge.Skip(1).ToArray());
-                        peer.Send(new byte[] { JoinAdmissionHandshake.ClientProofMessage, 0, 1 }.Concat(proof).ToArray());
-                        Assert.Equal(NetProtocolVersion.Current, peer.Receive(2)[1]);
-                        Assert.Equal(0, peer.Receive(8)[1]);
-                    }
+                        Assert.Equal(0, peer.Admit(issuer, key, account, MatchId));
                     AwaitMarker(server, "SKELETON_ADMISSION_PROOF_OK");
                     AwaitMarker(server, "SKELETON_SLOT_ASSIGNED side=server slot=0");
 
@@ -238,9 +231,9 @@ namespace SOLVEDEX.Tests
             return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
-        private static string Ticket(RSA issuer, string account, byte[] clientSpki)
+        internal static string Ticket(RSA issuer, string account, byte[] clientSpki, string matchId = MatchId)
         {
-            string payload = "{\"v\":1,\"aud\":\"solvedex-game-join\",\"mid\":\"" + MatchId + "\",\"sub\":\"" + account
+            string payload = "{\"v\":1,\"aud\":\"solvedex-game-join\",\"mid\":\"" + matchId + "\",\"sub\":\"" + account
                 + "\",\"exp\":" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60) + ",\"jti\":\"" + Base64Url(RandomNumberGenerator.GetBytes(16))
                 + "\",\"cnf\":{\"jkt\":\"" + Base64Url(SHA256.HashData(clientSpki)) + "\"}}";
             string signed = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"kid\":\"test\",\"typ\":\"SOLVEDEX-JOIN\"}"))
@@ -249,7 +242,7 @@ namespace SOLVEDEX.Tests
         }
 
         /// <summary>ClientHello: version, the shipped catalog's fingerprint, the ticket and the client key.</summary>
-        private static byte[] Hello(string ticket, byte[] spki)
+        internal static byte[] Hello(string ticket, byte[] spki)
         {
             var catalog = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, ProcessBootstrap.CastCatalogFileName))
                 .Where(line => line.Trim().Length > 0).Select(line => line.Trim()).ToList();
@@ -263,7 +256,7 @@ namespace SOLVEDEX.Tests
         }
 
         /// <summary>The hosted game client's part, which holds tickets: a peer on the lobby's reliable pipeline.</summary>
-        private sealed class TicketPeer : IDisposable
+        internal sealed class TicketPeer : IDisposable
         {
             private readonly UtpDriverOwner owner = UtpDriverFactory.Create(TransportKind.UdpNative);
             private readonly NetworkConnection connection;
@@ -285,6 +278,18 @@ namespace SOLVEDEX.Tests
                 owner.FlushSend();
             }
 
+            /// <summary>Hello with a ticket for the account, proof of the key; the seat the server assigns.</summary>
+            public int Admit(RSA issuer, JoinEphemeralKey key, string account, string matchId)
+            {
+                byte[] spki = key.ExportPublicKeySpki();
+                Send(Hello(Ticket(issuer, account, spki, matchId), spki));
+                byte[] challenge = Receive(JoinAdmissionHandshake.ServerChallengeMessage);
+                byte[] proof = key.SignChallenge(matchId, account, challenge.Skip(1).ToArray());
+                Send(new byte[] { JoinAdmissionHandshake.ClientProofMessage, 0, 1 }.Concat(proof).ToArray());
+                Assert.Equal(NetProtocolVersion.Current, Receive(2)[1]);
+                return Receive(8)[1];
+            }
+
             /// <summary>The next message of that type, skipping the roster and other lobby messages.</summary>
             public byte[] Receive(byte type)
             {
@@ -292,10 +297,28 @@ namespace SOLVEDEX.Tests
                 {
                     DataStreamReader reader;
                     Assert.Equal(NetworkEvent.Type.Data, Next(out reader));
-                    var message = new byte[reader.Length];
-                    for (int i = 0; i < message.Length; i++) message[i] = reader.ReadByte();
+                    byte[] message = Bytes(reader);
                     if (message[0] == type) return message;
                 }
+            }
+
+            /// <summary>The next lobby message, or null when none has arrived.</summary>
+            public byte[] Poll()
+            {
+                owner.Pump();
+                DataStreamReader reader;
+                NetworkPipeline pipeline;
+                NetworkEvent.Type type = owner.PopEventForConnection(connection, out reader, out pipeline);
+                if (type == NetworkEvent.Type.Empty) return null;
+                Assert.Equal(NetworkEvent.Type.Data, type);
+                return Bytes(reader);
+            }
+
+            private static byte[] Bytes(DataStreamReader reader)
+            {
+                var message = new byte[reader.Length];
+                for (int i = 0; i < message.Length; i++) message[i] = reader.ReadByte();
+                return message;
             }
 
             private NetworkEvent.Type Next(out DataStreamReader reader)
