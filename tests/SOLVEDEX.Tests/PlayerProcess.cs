@@ -14,9 +14,10 @@ namespace SOLVEDEX.Tests
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();
 
-        public PlayerProcess(string arguments, IDictionary<string, string> environment = null)
+        public PlayerProcess(string arguments, IDictionary<string, string> environment = null,
+            string playerDirectory = null)
         {
-            string player = Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll");
+            string player = Path.Combine(playerDirectory ?? AppContext.BaseDirectory, "UnityPlayer.dll");
             var start = new ProcessStartInfo("dotnet", "\"" + player + "\" " + arguments)
             {
                 RedirectStandardOutput = true,

@@ -89,10 +89,13 @@ namespace SOLVEDEX.Tests
         }
 
         [Fact]
-        public void AnotherVersionAnotherCatalogAndAnUnknownFlagAreRefused()
+        public void AnotherVersionAnotherCatalogAnUnknownFlagAndAPartialHostedSettingAreRefused()
         {
             using (var unknown = new PlayerProcess(Endpoint(PlayerProcess.FreePort(), "client", "-solvedex-net-bogus")))
                 AssertExit(unknown, 70, "PROCESS_ROLE_CONFIG status=ERROR error=UNKNOWN_RESERVED_OPTION");
+            using (var partial = new PlayerProcess(Endpoint(PlayerProcess.FreePort(), "server"),
+                new Dictionary<string, string> { { "SOLVEDEX_HOSTED_MATCH_ID", "mth_" + new string('a', 32) } }))
+                AssertExit(partial, 70, "HOSTED_ATTESTATION_BOOT_REFUSED reason=hosted-attestation-environment-partial");
 
             int port = PlayerProcess.FreePort();
             string otherBuild = Path.Combine(Path.GetTempPath(), "solvedex-other-catalog-" + port);
@@ -108,20 +111,8 @@ namespace SOLVEDEX.Tests
                     using (var older = new PlayerProcess(Endpoint(port, "client"),
                         new Dictionary<string, string> { { "SOLVEDEX_NET_SKELETON_VERSION", "33" } }))
                         AssertExit(older, 70, "SKELETON_VERSION_REJECTED side=client expected=34 received=33");
-                    var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(otherBuild, "UnityPlayer.dll") + "\" " + Endpoint(port, "client"))
-                    {
-                        RedirectStandardOutput = true,
-                        RedirectStandardError = true,
-                        UseShellExecute = false
-                    };
-                    using (Process otherCatalog = Process.Start(start))
-                    {
-                        var errors = otherCatalog.StandardError.ReadToEndAsync();
-                        string output = otherCatalog.StandardOutput.ReadToEnd() + errors.Result;
-                        Assert.True(otherCatalog.WaitForExit(60000));
-                        Assert.True(otherCatalog.ExitCode == 70, output);
-                        Assert.Contains("SKELETON_CATALOG_REJECTED side=client action=refused", output);
-                    }
+                    using (var otherCatalog = new PlayerProcess(Endpoint(port, "client"), null, otherBuild))
+                        AssertExit(otherCatalog, 70, "SKELETON_CATALOG_REJECTED side=client action=refused");
                     AwaitMarker(server, "SKELETON_CATALOG_REJECTED side=server");
                     Assert.Contains("SKELETON_VERSION_REJECTED side=server expected=34 received=33", server.Output);
                 }

@@ -28,6 +28,13 @@ namespace SOLVEDEX.Net.Skeleton {
             var observedReady = new int[6];
             HostedAttestationEnvironment hostedAttestation
                 = HostedAttestationEnvironment.Current;
+            if (hostedAttestation.State
+                == HostedAttestationArmamentState.Invalid) {
+                UnityEngine.Debug.LogError(
+                    "[SOLVEDEXNet] HOSTED_ATTESTATION_BOOT_REFUSED reason="
+                    + hostedAttestation.FailureReason);
+                return FailureExitCode;
+            }
             JoinAdmissionRegistry admissionRegistry = hostedAttestation.IsArmed
                 ? new JoinAdmissionRegistry(hostedAttestation) : null;
             MatchmakingLobbyEnvironment matchmakingEnvironment
