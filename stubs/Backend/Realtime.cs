@@ -1,6 +1,6 @@
 // Stand-in for the backend's real-time channel, GET /me/realtime/v1 as server-sent events: a hello with the
-// topics, then heartbeats and the event and bye frames the test asks for; refusals with Retry-After and an
-// error body; a stream dropped on demand.
+// topics, then heartbeats and the event frames the test asks for; refusals with Retry-After and an error body;
+// a stream dropped on demand.
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
@@ -33,32 +33,23 @@ namespace Backend
 
         private readonly object gate = new object();
         private readonly Queue<(int status, string reasonCode, int retryAfter)> refusals = new Queue<(int, string, int)>();
+        private const int HeartbeatSeconds = 15, IdleTimeoutSeconds = 45;
+        private static readonly string[] Topics = { "mailbox", "chat" };
         private Flux current;
         private int connections;
-
-        public string[] Topics { get; set; } = { "mailbox", "chat" };
-        public int HeartbeatSeconds { get; set; } = 15;
-        public int IdleTimeoutSeconds { get; set; } = 45;
 
         /// <summary>Streams opened so far.</summary>
         public int Connections { get { lock (gate) return connections; } }
 
         /// <summary>The next request is answered with this status, reason code and Retry-After (0: none).</summary>
-        public void RefuseNext(int status, string reasonCode, int retryAfterSeconds = 0)
+        public void RefuseNext(int status, string reasonCode, int retryAfterSeconds)
         {
             lock (gate) refusals.Enqueue((status, reasonCode, retryAfterSeconds));
         }
 
-        public void Event(string topic, string reason, string room = "")
+        public void Event(string topic, string reason)
         {
-            Send(null, "event", new { topic, reason, room });
-        }
-
-        /// <summary>Sends a bye frame and ends the stream.</summary>
-        public void Bye(string code, int retryAfterSeconds = 0)
-        {
-            Flux flux = Send(null, "bye", new { code, retry_after_seconds = retryAfterSeconds });
-            if (flux != null) flux.Frames.Writer.TryComplete();
+            Send(null, "event", new { topic, reason, room = "" });
         }
 
         /// <summary>Cuts the current stream without a frame.</summary>
@@ -76,9 +67,8 @@ namespace Backend
             else lock (gate) if (refusals.Count > 0) refusal = refusals.Dequeue();
             if (refusal.status != 0)
             {
-                context.Response.StatusCode = refusal.status;
                 if (refusal.retryAfter > 0) context.Response.Headers.RetryAfter = refusal.retryAfter.ToString();
-                await context.Response.WriteAsJsonAsync(new { detail = new { reason_code = refusal.reasonCode } });
+                await ServerRoutes.Refuse(context, refusal.status, refusal.reasonCode);
                 return;
             }
 
@@ -120,18 +110,17 @@ namespace Backend
         }
 
         /// <summary>Queues a frame with the next sequence number on the stream (the current one when null).</summary>
-        private Flux Send(Flux flux, string type, object fields)
+        private void Send(Flux flux, string type, object fields)
         {
             lock (gate)
             {
                 flux = flux ?? current;
-                if (flux == null) return null;
+                if (flux == null) return;
                 JsonObject frame = JsonSerializer.SerializeToNode(fields).AsObject();
                 frame["v"] = 1;
                 frame["type"] = type;
                 frame["seq"] = ++flux.Seq;
                 flux.Frames.Writer.TryWrite(frame.ToJsonString());
-                return flux;
             }
         }
     }

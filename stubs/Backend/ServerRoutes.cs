@@ -175,7 +175,7 @@ namespace Backend
             await context.Response.WriteAsJsonAsync(new { message = "stopping" });
         }
 
-        private static Task Refuse(HttpContext context, int status, string reasonCode)
+        internal static Task Refuse(HttpContext context, int status, string reasonCode)
         {
             context.Response.StatusCode = status;
             return context.Response.WriteAsJsonAsync(new { detail = new { reason_code = reasonCode } });

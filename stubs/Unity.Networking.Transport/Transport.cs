@@ -3,7 +3,6 @@
 // DriverCore (connections and pipelines) over a UDP socket or a WebSocket (Carriers.cs).
 using System;
 using System.Net;
-using System.Net.Sockets;
 using Unity.Collections;
 using Unity.Jobs;
 using Unity.Networking.Transport.Utilities;
@@ -38,7 +37,7 @@ namespace Unity.Networking.Transport
         public enum Type : short { Empty = 0, Data = 1, Connect = 2, Disconnect = 3 }
     }
 
-    public enum NetworkFamily { Invalid = 0, Ipv4 = 2, Ipv6 = 23 }
+    public enum NetworkFamily { Ipv4 = 2, Ipv6 = 23 }
 
     public struct NetworkEndpoint
     {
@@ -50,15 +49,6 @@ namespace Unity.Networking.Transport
             if (!IPAddress.TryParse(address, out IPAddress ip)) return false;
             endpoint.EndPoint = new IPEndPoint(ip, port);
             return true;
-        }
-
-        public NetworkFamily Family
-        {
-            get
-            {
-                if (EndPoint == null) return NetworkFamily.Invalid;
-                return EndPoint.AddressFamily == AddressFamily.InterNetworkV6 ? NetworkFamily.Ipv6 : NetworkFamily.Ipv4;
-            }
         }
 
         public override string ToString() { return EndPoint == null ? "invalid" : EndPoint.ToString(); }

@@ -4,13 +4,11 @@ using System;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Temp = 2 }
 
-    public struct NativeArray<T> : IDisposable where T : struct
+    public struct NativeArray<T> where T : struct
     {
         private T[] items;
-
-        public NativeArray(int length, Allocator allocator) { items = new T[length]; }
 
         public NativeArray(T[] array, Allocator allocator)
         {
@@ -18,18 +16,7 @@ namespace Unity.Collections
             Array.Copy(array, items, array.Length);
         }
 
-        public bool IsCreated { get { return items != null; } }
-        public int Length { get { return items == null ? 0 : items.Length; } }
-
-        public T this[int index]
-        {
-            get { return items[index]; }
-            set { items[index] = value; }
-        }
-
         public T[] ToArray() { return items == null ? new T[0] : (T[])items.Clone(); }
-
-        public void Dispose() { items = null; }
 
         internal T[] Items { get { return items; } }
     }
@@ -40,19 +27,13 @@ namespace Unity.Collections
         private int length;
         private bool failedWrites;
 
-        public DataStreamWriter(int length, Allocator allocator) : this(new byte[length]) { }
-
-        public DataStreamWriter(NativeArray<byte> data) : this(data.Items ?? new byte[0]) { }
-
-        private DataStreamWriter(byte[] buffer)
+        public DataStreamWriter(int length, Allocator allocator)
         {
-            this.buffer = buffer;
-            length = 0;
+            buffer = new byte[length];
+            this.length = 0;
             failedWrites = false;
         }
 
-        public bool IsCreated { get { return buffer != null; } }
-        public int Capacity { get { return buffer == null ? 0 : buffer.Length; } }
         public int Length { get { return length; } }
         public bool HasFailedWrites { get { return failedWrites; } }
 
@@ -100,7 +81,6 @@ namespace Unity.Collections
 
         public bool IsCreated { get { return buffer != null; } }
         public int Length { get { return buffer == null ? 0 : buffer.Length; } }
-        public bool HasFailedReads { get { return failedReads; } }
         public int GetBytesRead() { return read; }
 
         private ulong Read(int size)

@@ -1,11 +1,11 @@
-// Stand-in for UnityEngine's core (Debug, Time, Application, Object/GameObject/MonoBehaviour,
-// attributes, Random, Animator, JsonUtility): only the members SOLVEDEX calls, running in a plain .NET process.
+// Stand-in for UnityEngine's core (Debug, Time, Application, the attributes, Random, Animator): only the
+// members SOLVEDEX calls, running in a plain .NET process.
 using System;
 using System.Diagnostics;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3 }
 
     public interface ILogger
     {
@@ -40,7 +40,6 @@ namespace UnityEngine
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
         private static double lastFrame;
 
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get { return (float)Clock.Elapsed.TotalSeconds; } }
         public static double realtimeSinceStartupAsDouble { get { return Clock.Elapsed.TotalSeconds; } }
@@ -57,7 +56,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isEditor { get { return false; } }
-        public static bool isPaused { get; set; }
         public static string persistentDataPath
         {
             get
@@ -88,7 +86,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
         public RuntimeInitializeLoadType loadType { get; }
     }
@@ -120,11 +117,7 @@ namespace UnityEngine
     public static class Random
     {
         /// <summary>The generator's whole state, captured and restored as one value.</summary>
-        [Serializable]
-        public struct State
-        {
-            internal uint s0, s1, s2, s3;
-        }
+        public struct State { }
 
         public static State state { get; set; }
     }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's Input System package (UnityEngine.InputSystem) and UnityEngine.KeyCode: keyboard,
 // mouse, gamepad and joystick devices whose control values a caller queues with
 // InputSystem.QueueDeltaStateEvent; InputSystem.Update() applies them and marks the frame boundary that
-// wasPressedThisFrame / wasReleasedThisFrame compare against. KeyCode and Key keep Unity's numbers and order.
+// wasPressedThisFrame compares against. KeyCode and Key keep Unity's numbers and order.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -122,9 +122,9 @@ namespace UnityEngine.InputSystem
 
         public static IReadOnlyList<InputDevice> devices { get { return added.ToArray(); } }
 
-        public static T AddDevice<T>(string name = null) where T : InputDevice, new()
+        public static T AddDevice<T>() where T : InputDevice, new()
         {
-            var device = new T { displayName = name ?? typeof(T).Name };
+            var device = new T { displayName = typeof(T).Name };
             AddDevice(device);
             return device;
         }
@@ -143,7 +143,7 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>Queues a new value for a control; the next Update() applies it.</summary>
-        public static void QueueDeltaStateEvent<TDelta>(InputControl control, TDelta delta, double time = -1)
+        public static void QueueDeltaStateEvent<TDelta>(InputControl control, TDelta delta)
             where TDelta : struct
         {
             var target = (InputControl<TDelta>)control;
@@ -264,7 +264,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed { get { return current >= PressPoint; } }
         public bool wasPressedThisFrame { get { return current >= PressPoint && previous < PressPoint; } }
-        public bool wasReleasedThisFrame { get { return current < PressPoint && previous >= PressPoint; } }
     }
 
     public class KeyControl : ButtonControl

@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name { get; set; }
-
         public static void Destroy(Object obj)
         {
             GameObject go = obj as GameObject;
@@ -32,16 +30,13 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
 
-        public GameObject() { }
-        public GameObject(string name) { this.name = name; }
+        public GameObject(string name) { }
 
         public T AddComponent<T>() where T : Component, new()
         {

@@ -58,14 +58,6 @@ namespace SOLVEDEX.Tests
             return file;
         }
 
-        /// <summary>Waits until the process has printed the marker (its output on failure).</summary>
-        private static void AwaitMarker(PlayerProcess process, string marker)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!process.Output.Contains(marker) && clock.ElapsedMilliseconds < 30000) Thread.Sleep(50);
-            Assert.True(process.Output.Contains(marker), process.Output);
-        }
-
         [Fact]
         public void TheServerFetchesTheAppearancesOverTlsAndFallsBackWhenTheBackendRefuses()
         {
@@ -80,9 +72,9 @@ namespace SOLVEDEX.Tests
                     using (PlayerProcess served = Server(backend, roster, certificate))
                     using (PlayerProcess fallback = Server(refusing, roster, certificate))
                     {
-                        AwaitMarker(served, "MATCHMADE_APPARENCES_SERVIES verifiees=2/3");
-                        AwaitMarker(served, "BACKEND_SONDE_HTTPS TLS OK");
-                        AwaitMarker(fallback, "MATCHMADE_APPARENCES_REPLI motif=backend-en-panne:appearances_unavailable statut=503");
+                        LobbyProcessTests.AwaitMarker(served, "MATCHMADE_APPARENCES_SERVIES verifiees=2/3");
+                        LobbyProcessTests.AwaitMarker(served, "BACKEND_SONDE_HTTPS TLS OK");
+                        LobbyProcessTests.AwaitMarker(fallback, "MATCHMADE_APPARENCES_REPLI motif=backend-en-panne:appearances_unavailable statut=503");
                     }
                     Assert.Contains(backend.Server.Received, r => r.route == "/server/match-appearances"
                         && (string)r.body["match_id"] == BackendReportTests.MatchId);
@@ -147,7 +139,7 @@ namespace SOLVEDEX.Tests
                     int port = PlayerProcess.FreePort();
                     using (PlayerProcess server = Server(backend, BackendReportTests.Roster(BackendReportTests.BobDigest()), certificate, issuer, port))
                     {
-                        AwaitMarker(server, "MATCHMADE_APPARENCES_SERVIES verifiees=2/3");
+                        LobbyProcessTests.AwaitMarker(server, "MATCHMADE_APPARENCES_SERVIES verifiees=2/3");
                         string[] accounts = { BackendReportTests.Bob, BackendReportTests.Ana };
                         var seats = new byte[2];
                         for (int p = 0; p < 2; p++)

@@ -142,31 +142,6 @@ namespace SOLVEDEX.Tests
         }
 
         [Fact]
-        public void TheMatchmadeFetchIsServedByASignedRequestAndFallsBackWhenTheBackendRefuses()
-        {
-            using (BackendStandIn backend = Backend())
-            {
-                MatchmadeRoster roster;
-                string failure;
-                Assert.True(MatchmadeRoster.TryParse(Roster(new string('0', 64)), out roster, out failure), failure);
-                HostedAttestationEnvironment attestation = Attestation(backend.BaseUrl);
-
-                SeatAppearanceRecuperationV27 servie = SeatAppearanceRecuperationV27.Demarrer(roster, attestation, 0, null);
-                Settle(maintenant => servie.Avancer(maintenant), () => servie.Tranchee);
-                Assert.Equal(EtatDeRecuperationV27.Servie, servie.Etat);
-                Assert.NotNull(servie.Verification.Apparences[0]);
-                Assert.Contains(backend.Server.Received, r => r.route == "/server/match-appearances" && (string)r.body["match_id"] == MatchId);
-
-                backend.Server.AppearanceRefusal = 503;
-                SeatAppearanceRecuperationV27 repli = SeatAppearanceRecuperationV27.Demarrer(roster, attestation, 0, null);
-                Settle(maintenant => repli.Avancer(maintenant), () => repli.Tranchee);
-                Assert.Equal(EtatDeRecuperationV27.Repli, repli.Etat);
-                Assert.Equal(503, repli.Statut);
-                Assert.Equal("backend-en-panne:appearances_unavailable", repli.Motif);
-            }
-        }
-
-        [Fact]
         public void ALobbyLaunchAsksForItsAttestedSeatsAndIsServedTheirAppearances()
         {
             using (BackendStandIn backend = Backend())

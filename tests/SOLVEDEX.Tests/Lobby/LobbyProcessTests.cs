@@ -46,7 +46,7 @@ namespace SOLVEDEX.Tests
             foreach (string marker in markers) Assert.True(process.Output.Contains(marker), marker + "\n" + process.Output);
         }
 
-        private static void AwaitMarker(PlayerProcess process, string marker)
+        internal static void AwaitMarker(PlayerProcess process, string marker)
         {
             Stopwatch clock = Stopwatch.StartNew();
             while (!process.Output.Contains(marker) && clock.ElapsedMilliseconds < 30000) Thread.Sleep(20);
@@ -235,10 +235,8 @@ namespace SOLVEDEX.Tests
         /// <summary>ClientHello: version, the shipped catalog's fingerprint, the ticket and the client key.</summary>
         internal static byte[] Hello(string ticket, byte[] spki)
         {
-            var catalog = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, ProcessBootstrap.CastCatalogFileName))
-                .Where(line => line.Trim().Length > 0).Select(line => line.Trim()).ToList();
             var hello = new List<byte> { JoinAdmissionHandshake.ClientHelloMessage, NetProtocolVersion.Current };
-            hello.AddRange(OnlineCastCatalogFingerprint.Compute(catalog));
+            hello.AddRange(OnlineCastCatalogFingerprint.Compute(ProcessBootstrap.LoadCastCatalog()));
             hello.AddRange(BitConverter.GetBytes((ushort)ticket.Length));
             hello.AddRange(Encoding.ASCII.GetBytes(ticket));
             hello.AddRange(BitConverter.GetBytes((ushort)spki.Length));

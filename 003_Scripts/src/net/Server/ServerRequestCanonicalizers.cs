@@ -62,7 +62,6 @@ namespace SOLVEDEX.Net.Attestation
     public static class ServerMatchClosingCanonicalizer
     {
         public const string Domain = "solvedex.match-closing.v1";
-        public const string RoutePath = "/server/match-closing";
 
         private static readonly Regex ReasonCodePattern = new Regex("^[a-z0-9_]{1,64}$", RegexOptions.CultureInvariant);
 
@@ -81,7 +80,6 @@ namespace SOLVEDEX.Net.Attestation
     public static class SeatAppearanceRequestCanonicalizer
     {
         public const string Domain = "solvedex.match-appearances.v1";
-        public const string RoutePath = "/server/match-appearances";
 
         public static bool TryCreateBody(byte[] secretUtf8, string matchId, DateTimeOffset sentAt,
             out byte[] body, out string refusal)
@@ -110,7 +108,6 @@ namespace SOLVEDEX.Net.Attestation
     public static class CustomSeatAppearanceRequestCanonicalizer
     {
         public const string Domain = "solvedex.custom-match-appearances.v1";
-        public const string RoutePath = "/server/custom-match-appearances";
         public const int MaximumSeats = 6;
         public const int MaximumCastIdLength = 256;
 

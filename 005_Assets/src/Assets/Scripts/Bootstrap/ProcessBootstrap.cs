@@ -61,7 +61,6 @@ namespace SOLVEDEX.Net.Bootstrap
             }
             Debug.Log("[SOLVEDEXNet] " + parsed.ToSafeDiagnosticString());
             MatchmakingLobbyEnvironment.InitializeCurrentProcess();
-            PlayableOnlineNetTuningEnvironment.InitializeCurrentProcess();
             HostedAttestationEnvironment.InitializeCurrentProcess();
             if (!decision.TransportStartAllowed)
             {
@@ -100,7 +99,7 @@ namespace SOLVEDEX.Net.Bootstrap
         }
 
         /// <summary>The ordered cast slugs the build ships, one a line.</summary>
-        private static IReadOnlyList<string> LoadCastCatalog()
+        internal static IReadOnlyList<string> LoadCastCatalog()
         {
             var slugs = new List<string>();
             foreach (string line in File.ReadAllLines(

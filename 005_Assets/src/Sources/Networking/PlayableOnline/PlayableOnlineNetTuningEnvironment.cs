@@ -4,37 +4,12 @@ using UnityEngine;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// One photograph of the process's network levers (snapshot rate, rate probe), taken once at
-    /// start and read through <see cref="Current"/>.
+    /// The process's network levers (snapshot rate, rate probe), checked once at start: a value
+    /// the policies refuse falls back to its default, and the fallback is logged.
     /// </summary>
-    public sealed class PlayableOnlineNetTuningEnvironment
+    public static class PlayableOnlineNetTuningEnvironment
     {
-        private static readonly object CurrentGate = new object();
-        private static PlayableOnlineNetTuningEnvironment current =
-            new PlayableOnlineNetTuningEnvironment(PlayableOnlineSnapshotRate.DefaultRateHz, true,
-                PlayableOnlinePeerRateProbePolicy.DefaultEnabled, true);
-
-        private PlayableOnlineNetTuningEnvironment(int snapshotRateHz, bool snapshotRateAccepted,
-            bool rateProbeEnabled, bool rateProbeAccepted)
-        {
-            SnapshotRateHz = snapshotRateHz;
-            SnapshotRateAccepted = snapshotRateAccepted;
-            RateProbeEnabled = rateProbeEnabled;
-            RateProbeAccepted = rateProbeAccepted;
-        }
-
-        public int SnapshotRateHz { get; }
-        public bool SnapshotRateAccepted { get; }
-        public bool RateProbeEnabled { get; }
-        public bool RateProbeAccepted { get; }
-
-        public static PlayableOnlineNetTuningEnvironment Current
-        {
-            get { lock (CurrentGate) return current; }
-        }
-
-        /// <summary>Captures, publishes and returns the process's network levers.</summary>
-        public static PlayableOnlineNetTuningEnvironment InitializeCurrentProcess()
+        public static void InitializeCurrentProcess()
         {
             string rawRate;
             bool rateAccepted;
@@ -43,17 +18,11 @@ namespace SOLVEDEX.Net.Skeleton
             bool probeAccepted = PlayableOnlinePeerRateProbePolicy.TryResolve(
                 Environment.GetEnvironmentVariable(PlayableOnlinePeerRateProbePolicy.EnvironmentVariable),
                 out probe);
-            var captured = new PlayableOnlineNetTuningEnvironment(rate, rateAccepted, probe, probeAccepted);
             if (!rateAccepted || !probeAccepted)
             {
                 Debug.LogWarning("[SOLVEDEXNet] NET_TUNING_REJECTED snapshotHz=" + rate +
                     " snapshotAccepted=" + (rateAccepted ? 1 : 0) + " rateProbe=" + (probe ? 1 : 0) +
                     " rateProbeAccepted=" + (probeAccepted ? 1 : 0) + " action=default");
-            }
-            lock (CurrentGate)
-            {
-                current = captured;
-                return current;
             }
         }
     }

@@ -13,10 +13,6 @@ namespace SOLVEDEX.Net.Transport
     /// </summary>
     public sealed class UtpDriverOwner : IDisposable
     {
-        private readonly UtpDriverProfile _profile;
-        private readonly TransportKind _transportKind;
-        private readonly NetworkPipeline _eventStream;
-        private readonly NetworkPipeline _timeStream;
         private readonly HashSet<NetworkConnection> _secondaryConnections = new HashSet<NetworkConnection>();
         private readonly HashSet<NetworkConnection> _remoteDisconnects = new HashSet<NetworkConnection>();
 
@@ -35,13 +31,9 @@ namespace SOLVEDEX.Net.Transport
             NetworkPipeline timeStream)
         {
             _driver = driver;
-            _profile = profile;
-            _transportKind = transportKind;
             ControlReliable = controlReliable;
             CommandStream = commandStream;
             SnapshotStream = snapshotStream;
-            _eventStream = eventStream;
-            _timeStream = timeStream;
         }
 
         public NetworkPipeline ControlReliable { get; }

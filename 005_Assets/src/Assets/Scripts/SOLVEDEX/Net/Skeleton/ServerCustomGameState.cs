@@ -50,10 +50,6 @@ namespace SOLVEDEX.Net.Skeleton
                     MatchmadeCastResolution resolution = MatchmadeLobbyPolicy.ResolveCastIndex(
                         roster.Seat(seat).CreatureSlug, orderedCatalogSlugs,
                         OnlineCastCatalogSlugs.IsRetired, defaultCast, out cast);
-                    if (!PlayableOnlineCustomGameSnapshot.IsCastIndexSelected(cast, maximumCastIndex))
-                    {
-                        cast = 0;
-                    }
                     castIndices[seat] = cast;
                     teamAssignments[seat] = roster.Seat(seat).Team;
                     matchmadeSeatMask |= (byte)(1 << seat);

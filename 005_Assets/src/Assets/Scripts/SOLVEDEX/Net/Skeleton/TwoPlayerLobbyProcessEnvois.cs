@@ -23,9 +23,8 @@ namespace SOLVEDEX.Net.Skeleton
         /// is aborted and reported as PayloadRefused.</summary>
         private static LobbySendResult SendLobbyPayload(UtpDriverOwner owner, NetworkConnection connection,
             LobbyMessage message, bool crierChaqueEchec, LobbyPayloadWriter write, out int utpStatus,
-            out int bytes, out string stage)
+            out string stage)
         {
-            bytes = 0;
             stage = "begin";
             utpStatus = owner.BeginSendControlReliable(connection, out DataStreamWriter writer);
             if (utpStatus != 0)
@@ -41,7 +40,6 @@ namespace SOLVEDEX.Net.Skeleton
                     " cause=" + (refusal ?? "writer-overflow") + " action=echec-du-pair-serveur-intact");
                 return LobbySendResult.PayloadRefused;
             }
-            bytes = writer.Length;
             stage = "end";
             utpStatus = owner.EndSend(writer);
             if (utpStatus < 0)
@@ -55,13 +53,12 @@ namespace SOLVEDEX.Net.Skeleton
         private static LobbySendResult SendMatchTuning(UtpDriverOwner owner, NetworkConnection connection,
             int slot, MatchTuningV28 tuning, bool crierChaqueEchec, out int utpStatus, out string stage)
         {
-            int bytes;
             LobbySendResult result = SendLobbyPayload(owner, connection, LobbyMessage.MatchTuning,
                 crierChaqueEchec, (ref DataStreamWriter writer, out string refusal) =>
                 {
                     refusal = null;
                     return MatchTuningWireV28.TryWrite(ref writer, tuning);
-                }, out utpStatus, out bytes, out stage);
+                }, out utpStatus, out stage);
             if (result == LobbySendResult.Sent)
             {
                 Debug.Log("[SOLVEDEXNet] MATCH_TUNING_SENT slot=" + slot + " " + tuning);
@@ -77,7 +74,7 @@ namespace SOLVEDEX.Net.Skeleton
                 (ref DataStreamWriter writer, out string refusal) => MatchmadePresentationWireV25.TryWrite(
                     ref writer, (byte)LobbyMessage.MatchPresentation, serverNowUnixMilliseconds,
                     deadlineUnixMilliseconds, seats, out refusal),
-                out _, out _, out _);
+                out _, out _);
         }
 
         /// <summary>One presentation seat per roster seat: its frozen cast and its display name.</summary>
@@ -105,7 +102,7 @@ namespace SOLVEDEX.Net.Skeleton
             return SendLobbyPayload(owner, connection, LobbyMessage.MatchmadeSeatLoadout, crierChaqueEchec,
                 (ref DataStreamWriter writer, out string refusal) => MatchmadeSeatLoadoutWireV26.TryWrite(
                     ref writer, (byte)LobbyMessage.MatchmadeSeatLoadout, seat, loadout, out refusal),
-                out _, out _, out _);
+                out _, out _);
         }
 
         private static LobbySendResult SendCustomSeatNames(UtpDriverOwner owner, NetworkConnection connection,
@@ -122,7 +119,7 @@ namespace SOLVEDEX.Net.Skeleton
                 (ref DataStreamWriter writer, out string refusal) => CustomSeatNamesWireV27.TryWrite(
                     ref writer, (byte)LobbyMessage.CustomSeatNames, occupation, noms, comptes, out ecrits,
                     out refusal),
-                out _, out _, out _);
+                out _, out _);
             octets = ecrits;
             return result;
         }

@@ -54,7 +54,6 @@ public enum PlayableOnlinePowerupDestroyReason : byte
 
 public enum OnlineDeathCause : byte
 {
-    Floor = PlayableOnlineEventProtocolV11.FloorDeathStateCode,
     BotFriendlyFire = 6
 }
 
