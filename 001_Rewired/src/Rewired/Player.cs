@@ -20,15 +20,68 @@ namespace Rewired {
         internal Player(int id, string name) {
             this.id = id;
             this.name = name;
-            controllers = new ControllerHelper(assignedJoysticks);
+            controllers = new ControllerHelper(this);
             foreach (int actionId in RewiredActions.AllIds) { actionStates.Add(actionId, new ActionState()); }
         }
 
-        public sealed class ControllerHelper {
-            public IList<Joystick> Joysticks { get; }
+        // Action invalide (-1 ou id inconnu) -> false / 0, jamais d'exception.
+        private ActionState State(int actionId) {
+            ActionState state;
+            return actionStates.TryGetValue(actionId, out state) ? state : null;
+        }
 
-            internal ControllerHelper(List<Joystick> joysticks) {
-                Joysticks = joysticks.AsReadOnly();
+        public bool GetButton(int actionId) { var s = State(actionId); return s != null && s.held; }
+        public bool GetButton(string actionName) { return GetButton(RewiredActions.GetId(actionName)); }
+        public bool GetButtonDown(int actionId) { var s = State(actionId); return s != null && s.down; }
+        public bool GetButtonDown(string actionName) { return GetButtonDown(RewiredActions.GetId(actionName)); }
+        public bool GetButtonUp(int actionId) { var s = State(actionId); return s != null && s.up; }
+        public bool GetButtonUp(string actionName) { return GetButtonUp(RewiredActions.GetId(actionName)); }
+        public bool GetButtonShortPressDown(int actionId) { var s = State(actionId); return s != null && s.shortPressDown; }
+        public bool GetButtonShortPressDown(string actionName) { return GetButtonShortPressDown(RewiredActions.GetId(actionName)); }
+        public float GetAxis(int actionId) { var s = State(actionId); return s != null ? s.axis : 0f; }
+        public float GetAxis(string actionName) { return GetAxis(RewiredActions.GetId(actionName)); }
+
+        public sealed class ControllerHelper {
+            private readonly Player player;
+
+            public IList<Joystick> Joysticks { get; }
+            public MapHelper maps { get; }
+
+            /// <summary>Le clavier est-il assigne a ce joueur (le joueur System l'a au depart) ?</summary>
+            public bool hasKeyboard {
+                get { return player.keyboardAssigned; }
+                set { player.keyboardAssigned = value; }
+            }
+
+            internal ControllerHelper(Player player) {
+                this.player = player;
+                Joysticks = player.assignedJoysticks.AsReadOnly();
+                maps = new MapHelper(player);
+            }
+
+            /// <summary>Assigne une manette (virtuelle le plus souvent) a ce joueur.</summary>
+            public void AddController(Joystick joystick, bool removeFromOtherPlayers) {
+                if (removeFromOtherPlayers) { CompatEngine.RemoveJoystickFromAllPlayers(joystick); }
+                player.assignedJoysticks.Add(joystick);
+            }
+
+            public sealed class MapHelper {
+                private readonly Player player;
+
+                internal MapHelper(Player player) { this.player = player; }
+
+                /// <summary>Active ou desactive les cartes clavier d'une categorie.</summary>
+                public void SetMapsEnabled(bool state, ControllerType controllerType, int categoryId) {
+                    foreach (var map in player.keyboardMaps) {
+                        if (map.controllerType == controllerType && map.categoryId == categoryId) { map.enabled = state; }
+                    }
+                }
+
+                /// <summary>Recharge les cartes par defaut des manettes du joueur.</summary>
+                public void LoadDefaultMaps(ControllerType controllerType) {
+                    if (controllerType != ControllerType.Joystick) { return; }
+                    foreach (var joystick in player.assignedJoysticks) { joystick.ResetMapsToDefault(); }
+                }
             }
         }
     }

@@ -130,5 +130,62 @@ namespace SOLVEDEX.Tests
             Assert.True(BindingsVivants.TryElementDeManette(4, out int throwButton));
             Assert.Equal(8, throwButton); // Throw: Y
         }
+
+        [Fact]
+        public void AKeyboardSeatPlayerReadsItsActionsByNameAndId()
+        {
+            var keyboard = InputSystem.AddDevice<Keyboard>();
+            StartHost();
+            var first = ReInput.players.Players[0];
+            Assert.True(ReInput.players.AllPlayers[0].controllers.hasKeyboard); // System
+            first.controllers.hasKeyboard = true;
+            Set(keyboard[Key.A], 1f);         // Move Horizontal, negative pole
+            Set(keyboard[Key.LeftShift], 1f); // Dash
+            Frame();
+            Assert.Equal(0f, first.GetAxis("Move Horizontal")); // category 4 starts disabled
+
+            first.controllers.maps.SetMapsEnabled(true, ControllerType.Keyboard, 4);
+            Frame();
+            Assert.Equal(-1f, first.GetAxis("Move Horizontal"));
+            Assert.True(first.GetButtonDown("Dash") && first.GetButton(2) && !first.GetButtonShortPressDown(2));
+            Assert.False(first.GetButton("Jump"));     // unknown action
+            Assert.Equal(0f, first.GetAxis(-1));
+
+            System.Threading.Thread.Sleep(120);
+            Frame();
+            Assert.True(first.GetButtonShortPressDown("Dash") && !first.GetButtonDown(2));
+            Set(keyboard[Key.LeftShift], 0f);
+            Frame();
+            Assert.True(first.GetButtonUp("Dash") && !first.GetButton("Dash"));
+        }
+
+        [Fact]
+        public void ControllersHandOnVirtualJoysticksAnyButtonDefaultMapsAndTimedVibration()
+        {
+            var pad = InputSystem.AddDevice<Gamepad>();
+            StartHost();
+            var second = ReInput.players.Players[1];
+            var touch = ReInput.controllers.CreateVirtualJoystick();
+            second.controllers.AddController(touch, true);
+            touch.SetButtonValue(8, true); // Y: Throw
+            Frame();
+            Assert.True(second.GetButtonDown("Throw"));
+            Assert.True(ReInput.controllers.GetAnyButtonDown() && ReInput.controllers.GetAnyButtonDown(ControllerType.Joystick));
+            Assert.False(ReInput.controllers.GetAnyButtonDown(ControllerType.Keyboard));
+
+            touch.maps[0].enabled = false;
+            Frame();
+            Assert.False(second.GetButton("Throw"));
+            second.controllers.maps.LoadDefaultMaps(ControllerType.Joystick);
+            Frame();
+            Assert.True(second.GetButton("Throw"));
+
+            var rumble = ReInput.players.Players[0].controllers.Joysticks.Single();
+            rumble.SetVibration(1, 0.8f, 0.05f);
+            Assert.Equal(0.8f, rumble.motorRight);
+            System.Threading.Thread.Sleep(80);
+            Frame();
+            Assert.Equal(0f, rumble.motorRight);
+        }
     }
 }

@@ -87,6 +87,11 @@ namespace Rewired {
             ApplyMotorSpeeds();
         }
 
+        /// <summary>Vibration d'un moteur, arretee apres duration secondes (0 : sans fin).</summary>
+        public void SetVibration(int motorIndex, float motorLevel, float duration) {
+            SetMotorTimed(motorIndex, motorLevel, duration);
+        }
+
         public int templateCount { get { return 1; } }
 
         private static readonly IList<IControllerTemplate> SharedTemplates =
