@@ -303,7 +303,7 @@ namespace SOLVEDEX.Net.Skeleton
 
         public bool PercentageTrue(float probability)
         {
-            return random.Next(0, 100) <= probability;
+            return random.Next(0, 100) < probability;
         }
 
         public int Range(int minimumInclusive, int maximumExclusive)
