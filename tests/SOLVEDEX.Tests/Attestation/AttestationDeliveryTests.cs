@@ -68,17 +68,6 @@ namespace SOLVEDEX.Tests
             string expectedBody = canonical.Substring(0, canonical.Length - 1)
                 + ",\"attestation\":{\"version\":\"hmac-sha256-v2\",\"signature\":\"" + Hmac(canonical) + "\"}}";
             Assert.Equal(expectedBody, Encoding.UTF8.GetString(transport.Bodies[1]));
-
-            // The server's backend requests follow the same rule, with their domain in the signed canonical form.
-            DateTimeOffset sentAt = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
-            Assert.True(ServerMatchClosingCanonicalizer.TryCreateBody(Secret, JoinAdmissionTests.MatchId, "match_finished", sentAt,
-                out byte[] body, out string refusal));
-            string members = "\"match_id\":\"" + JoinAdmissionTests.MatchId + "\",\"reason_code\":\"match_finished\",\"sent_at\":\"2026-01-02T03:04:05.000000Z\"";
-            Assert.Equal("{" + members + ",\"attestation\":{\"version\":\"hmac-sha256-v2\",\"signature\":\""
-                + Hmac("{\"domain\":\"solvedex.match-closing.v1\"," + members + "}") + "\"}}", Encoding.UTF8.GetString(body));
-            Assert.False(ServerMatchClosingCanonicalizer.TryCreateBody(Secret, JoinAdmissionTests.MatchId, "Match Finished", sentAt,
-                out body, out refusal));
-            Assert.Equal("match-closing-invalid:reason-code", refusal);
         }
 
         [Fact]

@@ -59,25 +59,18 @@ namespace SOLVEDEX.Tests
         }
 
         [Fact]
-        public void TheServerFetchesTheAppearancesOverTlsAndFallsBackWhenTheBackendRefuses()
+        public void TheServerFallsBackWhenTheBackendRefusesTheAppearances()
         {
             string certificate = CertificateFile();
             try
             {
-                using (BackendStandIn backend = Backend())
                 using (BackendStandIn refusing = Backend())
                 {
                     refusing.Server.AppearanceRefusal = 503;
-                    string roster = BackendReportTests.Roster(BackendReportTests.BobDigest());
-                    using (PlayerProcess served = Server(backend, roster, certificate))
-                    using (PlayerProcess fallback = Server(refusing, roster, certificate))
+                    using (PlayerProcess fallback = Server(refusing, BackendReportTests.Roster(BackendReportTests.BobDigest()), certificate))
                     {
-                        LobbyProcessTests.AwaitMarker(served, "MATCHMADE_APPARENCES_SERVIES verifiees=2/3");
-                        LobbyProcessTests.AwaitMarker(served, "BACKEND_SONDE_HTTPS TLS OK");
                         LobbyProcessTests.AwaitMarker(fallback, "MATCHMADE_APPARENCES_REPLI motif=backend-en-panne:appearances_unavailable statut=503");
                     }
-                    Assert.Contains(backend.Server.Received, r => r.route == "/server/match-appearances"
-                        && (string)r.body["match_id"] == BackendReportTests.MatchId);
                 }
             }
             finally
@@ -140,6 +133,7 @@ namespace SOLVEDEX.Tests
                     using (PlayerProcess server = Server(backend, BackendReportTests.Roster(BackendReportTests.BobDigest()), certificate, issuer, port))
                     {
                         LobbyProcessTests.AwaitMarker(server, "MATCHMADE_APPARENCES_SERVIES verifiees=2/3");
+                        LobbyProcessTests.AwaitMarker(server, "BACKEND_SONDE_HTTPS TLS OK");
                         string[] accounts = { BackendReportTests.Bob, BackendReportTests.Ana };
                         var seats = new byte[2];
                         for (int p = 0; p < 2; p++)

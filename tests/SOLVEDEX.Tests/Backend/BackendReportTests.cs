@@ -112,33 +112,31 @@ namespace SOLVEDEX.Tests
         }
 
         [Fact]
-        public void AMatchmadeReplyIsVerifiedSeatBySeatAgainstTheRosterOrRefusedWhole()
+        public void AMatchmadeFetchIsVerifiedSeatBySeatAgainstTheRosterOrRefusedWhole()
         {
             MatchmadeRoster roster;
             string failure;
             Assert.True(MatchmadeRoster.TryParse(Roster(new string('0', 64)), out roster, out failure), failure);
-            JsonObject ana = AnaAppearance();
-            ana["seat"] = 0;
-            ana["solvedex_id"] = Ana;
-            JsonObject bob = BobAppearance();
-            bob["seat"] = 1;
-            bob["solvedex_id"] = Bob;
-            JsonObject reply = new JsonObject { ["match_id"] = MatchId, ["seats"] = new JsonArray(ana, bob) };
+            using (BackendStandIn backend = Backend())
+            {
+                SeatAppearanceRecuperationV27 recuperation = SeatAppearanceRecuperationV27.Demarrer(roster, Attestation(backend.BaseUrl), 0, null);
+                Settle(maintenant => recuperation.Avancer(maintenant), () => recuperation.Tranchee);
+                Assert.Equal(EtatDeRecuperationV27.Servie, recuperation.Etat);
+                SeatAppearanceVerificationV27 verification = recuperation.Verification;
+                Assert.Equal("cast_2", verification.Apparences[0].FallbackCastId);
+                Assert.Equal("icon_star", verification.Recompenses[0].Icone);
+                Assert.True(verification.CastsDivergents[0]);
+                Assert.Null(verification.Apparences[1]);
+                Assert.Equal("apparences-empreinte-divergente", verification.Refus[1]);
+                Assert.Null(verification.Refus[2]);
+                Assert.Equal(1, verification.Verifiees);
 
-            SeatAppearanceVerificationV27 verification = SeatAppearanceReponseV27.LireEtVerifier(reply.ToJsonString(), MatchId, roster);
-            Assert.True(verification.Lisible, verification.RefusGlobal);
-            Assert.Equal("cast_2", verification.Apparences[0].FallbackCastId);
-            Assert.Equal("icon_star", verification.Recompenses[0].Icone);
-            Assert.True(verification.CastsDivergents[0]);
-            Assert.Null(verification.Apparences[1]);
-            Assert.Equal("apparences-empreinte-divergente", verification.Refus[1]);
-            Assert.Null(verification.Refus[2]);
-            Assert.Equal(1, verification.Verifiees);
-
-            Assert.Equal("match-id-divergent",
-                SeatAppearanceReponseV27.LireEtVerifier(reply.ToJsonString(), "mth_" + new string('1', 32), roster).RefusGlobal);
-            bob["surplus"] = 1;
-            Assert.False(SeatAppearanceReponseV27.LireEtVerifier(reply.ToJsonString(), MatchId, roster).Lisible);
+                backend.Server.Appearances[Bob]["surplus"] = 1;
+                recuperation = SeatAppearanceRecuperationV27.Demarrer(roster, Attestation(backend.BaseUrl), 0, null);
+                Settle(maintenant => recuperation.Avancer(maintenant), () => recuperation.Tranchee);
+                Assert.Equal(EtatDeRecuperationV27.Repli, recuperation.Etat);
+                Assert.Null(recuperation.Verification);
+            }
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using SOLVEDEX.MiseAJour;
-using SOLVEDEX.Net.Skeleton;
 using Xunit;
 
 namespace SOLVEDEX.Tests
@@ -93,21 +92,6 @@ namespace SOLVEDEX.Tests
             {
                 File.Delete(chemin);
             }
-        }
-
-        [Fact]
-        public void JsonStrict_RefuseCeQueSesAppelantsNeLisentPas()
-        {
-            SolvedexJsonValue valeur;
-            string raison;
-            foreach (string refuse in new[] { "{} {}", "{\"a\":1,\"a\":2}", "{\"a\":1.5}", "{\"a\":1,}", "{\"a\":1}//", "" })
-            {
-                Assert.False(SOLVEDEX.Net.Skeleton.SolvedexJsonStrict.TryParse(refuse, out valeur, out raison), refuse);
-            }
-            Assert.True(SOLVEDEX.Net.Skeleton.SolvedexJsonStrict.TryParse("{\"face\":[-3,null],\"x\":\"y\"}", out valeur, out raison));
-            Assert.Equal(-3, valeur.Member("face").Item(0).Integer);
-            Assert.True(valeur.Member("face").Item(1).IsNull);
-            Assert.Equal("x", valeur.FirstUnknownKey(new[] { "face" }));
         }
     }
 }

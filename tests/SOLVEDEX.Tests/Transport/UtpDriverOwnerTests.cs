@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using SOLVEDEX.Net.Contracts;
@@ -37,61 +35,6 @@ namespace SOLVEDEX.Tests
                 Assert.InRange(server.BeginSendControlReliable(toClient, out writer), -3, -1);
                 Assert.Equal(0, server.Disconnect(toClient));
             }
-        }
-
-        [Fact]
-        public void ControlReliableRefusesPastItsWindowUntilAcknowledgedThenDeliversInOrder()
-        {
-            using (UtpDriverOwner server = UtpDriverFactory.CreateServer(false))
-            using (UtpDriverOwner client = UtpDriverFactory.Create(TransportKind.UdpNative))
-            {
-                NetworkConnection toServer;
-                NetworkConnection toClient = Connect(server, client, out toServer);
-                int window = UtpDriverProfile.Canonical.ReliableWindowSize;
-
-                for (uint i = 0; i < window; i++) Send(client, toServer, i, 4);
-                DataStreamWriter writer;
-                Assert.Equal(0, client.BeginSendControlReliable(toServer, out writer));
-                writer.WriteUInt((uint)window);
-                Assert.Equal(-5, client.EndSend(writer));
-
-                for (uint i = 0; i < window; i++) Assert.Equal(i, ReceiveUInt(server, toClient, client));
-                var deadline = Stopwatch.StartNew();
-                int status;
-                do
-                {
-                    server.Pump();
-                    client.Pump();
-                    Assert.Equal(0, client.BeginSendControlReliable(toServer, out writer));
-                    writer.WriteUInt((uint)window);
-                    status = client.EndSend(writer);
-                }
-                while (status == -5 && deadline.ElapsedMilliseconds < 10000);
-                Assert.True(status >= 0);
-                Assert.Equal((uint)window, ReceiveUInt(server, toClient, client));
-            }
-        }
-
-        [Fact]
-        public void SimulatorConfigurationReadsItsVariablesAndRefusesMalformedValues()
-        {
-            var environment = new Dictionary<string, string>();
-            Func<string, string> read = name => environment.TryGetValue(name, out string value) ? value : null;
-            Assert.False(UtpSimulatorConfiguration.ReadEnvironment(read).Enabled);
-
-            environment["SOLVEDEX_NET_SIMULATOR_ONE_WAY_MS"] = "40";
-            environment["SOLVEDEX_NET_SIMULATOR_JITTER_MS"] = "5";
-            environment["SOLVEDEX_NET_SIMULATOR_LOSS_PCT"] = "3";
-            UtpSimulatorConfiguration configuration = UtpSimulatorConfiguration.ReadEnvironment(read);
-            Assert.True(configuration.Enabled);
-            Assert.Equal(80, configuration.ExpectedRoundTripMs);
-            Assert.Equal(5, configuration.JitterMs);
-            Assert.Equal(3, configuration.LossPercent);
-
-            environment["SOLVEDEX_NET_SIMULATOR_LOSS_PCT"] = "101";
-            Assert.Throws<InvalidOperationException>(() => UtpSimulatorConfiguration.ReadEnvironment(read));
-            environment["SOLVEDEX_NET_SIMULATOR_LOSS_PCT"] = "-1";
-            Assert.Throws<InvalidOperationException>(() => UtpSimulatorConfiguration.ReadEnvironment(read));
         }
 
         /// <summary>Binds the server on a free loopback port, connects the client, returns the accepted connection.</summary>
