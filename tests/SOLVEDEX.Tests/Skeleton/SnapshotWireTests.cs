@@ -186,5 +186,109 @@ namespace SOLVEDEX.Tests
             foreign[0] ^= 0xFF;
             Assert.False(PlayableOnlineSnapshotRecordingV28.TryRead(new MemoryStream(foreign), out _, out _));
         }
+
+        [Fact]
+        public void AVersion13SnapshotFillsItsCountedLengthAndItsSequenceMustNotBeZero()
+        {
+            var frame = new PlayableOnlineSnapshotWireFrameV13
+            {
+                SnapshotTick = 50u, SnapshotSequence = 6u, ServerTick = 51u,
+                Match = new PlayableOnlineSnapshotMatchWireV13 { GameState = 2, RoundNumber = 3, Score0 = 1, WinnerSlot = -1 },
+                Actors = new PlayableOnlineSnapshotActorWireV13[2],
+                Discs = new[] { new PlayableOnlineSnapshotDiscWireV13 { EntityId = 7u, OwnerSlot = 1 } }, DiscCount = 1,
+                Events = new[] { Death(0) }, EventCount = 1
+            };
+            var writer = new DataStreamWriter(1200, Allocator.Temp);
+            PlayableOnlineSnapshotWireV13.Write(ref writer, frame);
+            Assert.Equal(PlayableOnlineSnapshotWireV13.ByteCount(frame), writer.Length);
+
+            byte[] bytes = writer.AsNativeArray().ToArray();
+            var reader = new DataStreamReader(new NativeArray<byte>(bytes, Allocator.Temp));
+            Assert.Equal(PlayableOnlineSnapshotWireV13.MessageType, reader.ReadByte());
+            Assert.Equal(50u, reader.ReadUInt());
+            Assert.True(PlayableOnlineSnapshotProtocolV13.TryReadSequence(ref reader, out uint sequence));
+            Assert.Equal(6u, sequence);
+            Assert.Equal(51u, reader.ReadUInt());
+            Assert.Equal(2, bytes[PlayableOnlineSnapshotProtocolV13.HeaderAndActorCountBytes - 1]);
+            Assert.Equal(0, bytes[26]); // the winner slot, stored one up so that "none" is zero
+
+            Array.Clear(bytes, 5, 4); // a zero sequence is not a snapshot
+            reader = new DataStreamReader(new NativeArray<byte>(bytes, Allocator.Temp));
+            reader.ReadByte();
+            reader.ReadUInt();
+            Assert.False(PlayableOnlineSnapshotProtocolV13.TryReadSequence(ref reader, out _));
+
+            frame.SnapshotSequence = 0u;
+            Assert.Throws<ArgumentOutOfRangeException>(() => PlayableOnlineSnapshotWireV13.Write(ref writer, frame));
+            frame.SnapshotSequence = 6u;
+            frame.Actors = new PlayableOnlineSnapshotActorWireV13[3];
+            Assert.Throws<ArgumentOutOfRangeException>(() => PlayableOnlineSnapshotWireV13.Write(ref writer, frame));
+        }
+
+        private static PlayableOnlineSnapshotWireFrameV14 FrameV14()
+        {
+            var dynamics = new PlayableOnlineDynamicStateWireV14[2];
+            for (byte i = 0; i < 2; i++)
+                dynamics[i] = new PlayableOnlineDynamicStateWireV14
+                {
+                    Index = i, Flags = PlayableOnlineDynamicStateFlagsV14.MovingObstacle, Position = new Vector3(i + 1.5f, -2f, 0f),
+                    LinearVelocity = new Vector2(3f, 0f)
+                };
+            return new PlayableOnlineSnapshotWireFrameV14
+            {
+                SnapshotTick = 80u, SnapshotSequence = 9u, ServerTick = 81u,
+                Match = new PlayableOnlineSnapshotMatchWireV14
+                {
+                    GameState = 2, RoundNumber = 4, Scores = new[] { 2, -1, 0 }, Suicides = new byte[] { 0, 1, 0 }, WinnerSlot = 2,
+                    LatestEventId = 12u, LatestCriticalEventId = 11u
+                },
+                Actors = new PlayableOnlineSnapshotActorWireV14[3], Discs = new PlayableOnlineSnapshotDiscWireV14[0],
+                Powerups = new PlayableOnlineSnapshotPowerupWireV14[0], Decoys = new PlayableOnlineSnapshotDecoyWireV14[0],
+                Events = new PlayableOnlineEventFrame[0], DynamicTotalCount = 3, DynamicStates = dynamics, DynamicStateCount = 2
+            };
+        }
+
+        [Fact]
+        public void AVersion14SnapshotHeaderAndDynamicFrameReadBackAsWrittenAndAShortPacketIsRefused()
+        {
+            PlayableOnlineSnapshotWireFrameV14 sent = FrameV14();
+            var writer = new DataStreamWriter(1200, Allocator.Temp);
+            PlayableOnlineSnapshotWireV14.Write(ref writer, sent);
+            Assert.Equal(PlayableOnlineSnapshotWireV14.ByteCount(sent), writer.Length);
+            byte[] bytes = writer.AsNativeArray().ToArray();
+
+            var reader = new DataStreamReader(new NativeArray<byte>(bytes, Allocator.Temp));
+            Assert.True(PlayableOnlineSnapshotWireV14.TryReadHeader(ref reader, 3, new int[3], out uint tick, out uint sequence,
+                out uint serverTick, out var match));
+            Assert.Equal(new uint[] { 80u, 9u, 81u }, new[] { tick, sequence, serverTick });
+            Assert.Equal(new[] { 2, -1, 0 }, match.Scores);
+            Assert.Equal(new byte[] { 0, 1, 0 }, match.Suicides);
+            Assert.Equal(2, match.WinnerSlot);
+            Assert.Equal(11u, match.LatestCriticalEventId);
+            // three actors, then the empty disc page, powerup, decoy and event blocks
+            for (int skip = 0; skip < 3 * PlayableOnlineEventProtocolV11.ActorSnapshotBytes + 6; skip++) reader.ReadByte();
+            const int selfBytes = PlayableOnlineEventProtocolV11.SelfMotorStateBytes + PlayableOnlineEventProtocolV11.SelfActionStateBytes + 4;
+            var dynamics = new PlayableOnlineDynamicStateWireV14[2];
+            var atDynamics = reader;
+            Assert.True(PlayableOnlineSnapshotWireV14.TryReadDynamicFrame(ref reader, selfBytes, dynamics, out int total, out int count));
+            Assert.Equal(3, total);
+            Assert.Equal(2, count);
+            Assert.Equal(sent.DynamicStates[1].Position, dynamics[1].Position);
+            Assert.Equal(sent.DynamicStates[1].LinearVelocity, dynamics[1].LinearVelocity);
+            Assert.False(PlayableOnlineSnapshotWireV14.TryReadDynamicFrame(ref atDynamics, selfBytes - 1, dynamics, out _, out _)); // one byte left over
+
+            reader = new DataStreamReader(new NativeArray<byte>(bytes, Allocator.Temp));
+            Assert.False(PlayableOnlineSnapshotWireV14.TryReadHeader(ref reader, 2, new int[2], out _, out _, out _, out _));
+            Assert.Equal(0, reader.GetBytesRead());
+            byte[] shortHeader = bytes.AsSpan(0, PlayableOnlineEventProtocolV11.SnapshotHeaderBytes(3) - 1).ToArray();
+            reader = new DataStreamReader(new NativeArray<byte>(shortHeader, Allocator.Temp));
+            Assert.False(PlayableOnlineSnapshotWireV14.TryReadHeader(ref reader, 3, new int[3], out _, out _, out _, out _));
+            bytes[0] = PlayableOnlineSnapshotWireV14.MessageType + 1;
+            reader = new DataStreamReader(new NativeArray<byte>(bytes, Allocator.Temp));
+            Assert.False(PlayableOnlineSnapshotWireV14.TryReadHeader(ref reader, 3, new int[3], out _, out _, out _, out _));
+
+            sent.Match.WinnerSlot = 3;
+            Assert.Throws<ArgumentOutOfRangeException>(() => PlayableOnlineSnapshotWireV14.Write(ref writer, sent));
+        }
     }
 }
