@@ -17,7 +17,8 @@ namespace Rewired {
             if (actionId < 0) { return false; }
             if (TryElementVivant(actionId, out templateElementId)) { return true; }
 
-            return DefautsDeManette.TryPremierElement(actionId, out templateElementId);
+            templateElementId = -1;
+            return false;
         }
 
         public static bool TryToucheVivante(int actionId, int categorie, out KeyCode touche) {

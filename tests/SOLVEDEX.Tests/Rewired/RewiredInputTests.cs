@@ -127,6 +127,8 @@ namespace SOLVEDEX.Tests
             Assert.Equal(KeyCode.LeftShift, byDefault);
             Assert.True(BindingsVivants.TryToucheParDefautDuPole(0, cat, Pole.Negative, out KeyCode left));
             Assert.Equal(KeyCode.A, left);
+            Assert.False(BindingsVivants.TryElementDeManette(4, out _)); // no gamepad: no live binding to show
+            InputSystem.AddDevice<Gamepad>();
             Assert.True(BindingsVivants.TryElementDeManette(4, out int throwButton));
             Assert.Equal(8, throwButton); // Throw: Y
         }
