@@ -11,7 +11,7 @@ namespace SOLVEDEX.Net.Skeleton
         private const int Capacity = 64;
         private readonly double[] arrivedAtSeconds = new double[Capacity];
         private readonly double[] rttSeconds = new double[Capacity];
-        private readonly double[] baseBucketMinimum = new double[60];
+        private readonly double[] baseBucketMinimum = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(double.PositiveInfinity, 60));
         private int head;
         private int count;
         private long baseBucket = long.MinValue;
