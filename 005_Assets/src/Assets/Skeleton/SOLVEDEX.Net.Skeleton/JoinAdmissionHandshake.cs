@@ -98,7 +98,7 @@ namespace SOLVEDEX.Net.Skeleton
             byte received = reader.ReadByte();
             hello.ReceivedVersion = received;
             if (!NetProtocolVersion.IsCompatible(received) ||
-                protocolVersion != 34)
+                received != protocolVersion)
             {
                 hello.Verdict = JoinAdmissionHelloVerdict.VersionRejected;
                 return hello;
