@@ -421,7 +421,7 @@ namespace SOLVEDEX.Net.Skeleton
         /// </summary>
         public void CompleteDeparture(OnlineRejoinTarget target)
         {
-            OnlineRejoinTarget frozen = Target ?? target;
+            OnlineRejoinTarget frozen = Active && Target != null ? Target : target ?? Target;
 
             generation++;
             DisposeKey();
