@@ -32,6 +32,15 @@ namespace SOLVEDEX.Tests
             Assert.Equal(-incoming.x * PlayableOnlineDiscFlightModel.Bounciness, flight.velocity.x, 3);
             Assert.Equal(Vector2.left, flight.throwDirection);
             Assert.False(flight.isSpinning);
+
+            // A returning disc that hits a wall goes free; a step spends its free force once.
+            flight.phase = PlayableOnlineDiscFlightPhase.Returning;
+            flight.returnDirection = flight.velocity.normalized;
+            PlayableOnlineDiscFlightModel.ApplyBounce(ref flight, flight.velocity, Vector2.right, false, 0f, FixedDelta);
+            Assert.Equal(PlayableOnlineDiscFlightPhase.Free, flight.phase);
+            float freeStrength = flight.freeStrength;
+            PlayableOnlineDiscFlightModel.Step(ref flight, in environment, FixedDelta);
+            Assert.Equal(freeStrength * (1f - 20f * FixedDelta), flight.freeStrength, 3);
         }
 
         [Fact]

@@ -153,15 +153,6 @@ namespace SOLVEDEX.Simulation.Motor
                 state.velocity += CalculateThrow(ref state, fixedDeltaTime)
                     * (1.0f / Mass) * fixedDeltaTime * scale;
             }
-            else if (state.phase == PlayableOnlineDiscFlightPhase.Free)
-            {
-                state.velocity += CalculateFreeform(ref state, fixedDeltaTime)
-                    * (1.0f / Mass) * fixedDeltaTime;
-                if (state.velocity.magnitude < 10.0f)
-                {
-                    state.phase = PlayableOnlineDiscFlightPhase.Dropped;
-                }
-            }
 
             if (state.velocity.magnitude > 0.0f)
             {
