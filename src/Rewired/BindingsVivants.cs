@@ -25,11 +25,11 @@ namespace Rewired {
             touche = KeyCode.None;
             if (actionId < 0) { return false; }
 
-            var poles = ReInput.players.Players;
-            for (int i = 0; poles != null && i < poles.Count; i++) {
-                var pole = poles[i];
-                if (pole != null && pole.keyboardMaps != null &&
-                    TryToucheDans(pole.keyboardMaps, actionId, categorie, out touche)) {
+            var joueurs = ReInput.players.Players;
+            for (int i = 0; joueurs != null && i < joueurs.Count; i++) {
+                var joueur = joueurs[i];
+                if (joueur != null && joueur.keyboardMaps != null &&
+                    TryToucheDans(joueur.keyboardMaps, actionId, categorie, out touche)) {
                     return true;
                 }
             }
@@ -89,12 +89,12 @@ namespace Rewired {
         private static bool TryElementVivant(int actionId, out int templateElementId) {
             templateElementId = -1;
 
-            var poles = ReInput.players.Players;
-            for (int j = 0; poles != null && j < poles.Count; j++) {
-                var pole = poles[j];
-                if (pole == null) { continue; }
+            var joueurs = ReInput.players.Players;
+            for (int j = 0; joueurs != null && j < joueurs.Count; j++) {
+                var joueur = joueurs[j];
+                if (joueur == null) { continue; }
 
-                var manettes = pole.controllers.Joysticks;
+                var manettes = joueur.controllers.Joysticks;
                 for (int s = 0; manettes != null && s < manettes.Count; s++) {
                     var manette = manettes[s];
                     if (manette == null || manette.maps == null) { continue; }
