@@ -208,7 +208,7 @@ namespace Rewired {
                             if (axis != 0f) { AddContribution(player, el.actionId, el.axisContribution == Pole.Positive ? axis : -axis); }
                         }
                         else if (te >= 4 &&
-                                 te < 23 &&
+                                 te < Joystick.ElementCount &&
                                  joy.elementButtons[te]) {
                             AddContribution(player, el.actionId, el.axisContribution == Pole.Positive ? 1f : -1f);
                         }
