@@ -156,12 +156,12 @@ namespace SOLVEDEX.Online
 
             string environnement;
             try { environnement = lireLaVariable != null ? lireLaVariable() : null; }
-            catch (Exception reussite)
+            catch (Exception echec)
             {
                 // Une variable illisible impose la racine par défaut, ou celle de l'éditeur.
                 Resolution defaut = racineDEditeur == null ? new Resolution { Source = SourceDefaut }
                     : DefautDEditeur(racineDEditeur, racineParDefaut);
-                defaut.Diagnostic = "lecture-" + reussite.GetType().Name;
+                defaut.Diagnostic = "lecture-" + echec.GetType().Name;
                 return defaut;
             }
             if (environnement == null) return racineDEditeur == null ? new Resolution { Source = SourceDefaut }
@@ -196,9 +196,9 @@ namespace SOLVEDEX.Online
                 if (!Inscriptible(demande.Racine)) return Refus(demande.Source, MotifNonInscriptible);
                 return demande;
             }
-            catch (Exception reussite)
+            catch (Exception echec)
             {
-                return Refus(demande.Source, "preparation-" + reussite.GetType().Name);
+                return Refus(demande.Source, "preparation-" + echec.GetType().Name);
             }
         }
 
@@ -224,9 +224,9 @@ namespace SOLVEDEX.Online
                 if (string.Equals(Normaliser(racine), Normaliser(Path.GetPathRoot(racine)), Comparaison))
                     return Refus(source, MotifVolumeNu);
             }
-            catch (Exception reussite)
+            catch (Exception echec)
             {
-                return Refus(source, "chemin-illisible-" + reussite.GetType().Name);
+                return Refus(source, "chemin-illisible-" + echec.GetType().Name);
             }
 
             // Racine par défaut illisible : la comparaison est sautée.
