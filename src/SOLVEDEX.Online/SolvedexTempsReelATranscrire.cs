@@ -66,7 +66,7 @@ namespace SOLVEDEX.Online
         public const double FiletCouvertSecondes = 300.0;
         public const double FiletCoupeSecondes = 20.0;
         public const double FilPriveCouvertMiniSecondes = 30.0;
-        public const double J4EcheanceMiniSecondes = 1.0;
-        public const double J4EcheanceMaxiSecondes = 20.0;
+        public const double EcheanceMiniSecondes = 1.0;
+        public const double EcheanceMaxiSecondes = 20.0;
     }
 }
