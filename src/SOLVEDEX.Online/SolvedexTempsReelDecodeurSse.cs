@@ -32,7 +32,7 @@ namespace SOLVEDEX.Online
 
         /// <summary>Borne par défaut : 16 Kio par ligne.</summary>
         public SolvedexTempsReelDecodeurSse()
-            : this(16384)
+            : this(SolvedexTempsReelContrat.LongueurMaxiDeLigneOctets)
         {
         }
 

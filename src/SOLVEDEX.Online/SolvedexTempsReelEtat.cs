@@ -179,13 +179,13 @@ namespace SOLVEDEX.Online
             switch (phase)
             {
                 case SolvedexTempsReelPhase.Connexion:
-                    if (instant - Math.Max(debutTentative, repriseApresGel) >= 10.0)
+                    if (instant - Math.Max(debutTentative, repriseApresGel) >= SolvedexTempsReelContrat.AttenteDuHelloSecondes)
                         Terminer("hello-absent", string.Empty);
                     break;
                 case SolvedexTempsReelPhase.Connecte:
                     if (instant - Math.Max(dernierSigneDeVie, repriseApresGel) >= inactiviteToleree)
                         Terminer("inactivite", string.Empty);
-                    else if (!compteurRemisAZero && instant - connecteDepuis >= 60.0)
+                    else if (!compteurRemisAZero && instant - connecteDepuis >= SolvedexTempsReelContrat.RemiseAZeroApresSecondes)
                     {
                         compteurRemisAZero = true;
                         echecsConsecutifs = 0;
@@ -436,14 +436,14 @@ namespace SOLVEDEX.Online
             }
             if (statut == 503 && retryAfterSecondes > 0)
             {
-                double attente = Math.Min(retryAfterSecondes, 300.0);
+                double attente = Math.Min(retryAfterSecondes, SolvedexTempsReelContrat.RetryAfterIndisponibleMaxiSecondes);
                 Attendre(attente * (1.0 + 0.5 * Tirer()), cause, code);
                 return;
             }
             echecsConsecutifs++;
             echecsSansHello++;
             if (statut == 401) bearerRefuse = bearerDeLaTentative;
-            if (echecsSansHello >= 8)
+            if (echecsSansHello >= SolvedexTempsReelContrat.EchecsAvantDisjoncteur)
             {
                 SuspendreLeDisjoncteur(cause, code);
                 return;
@@ -516,7 +516,7 @@ namespace SOLVEDEX.Online
             AbandonnerLaConnexion();
             echecsConsecutifs++;
             echecsSansHello++;
-            if (echecsSansHello >= 8)
+            if (echecsSansHello >= SolvedexTempsReelContrat.EchecsAvantDisjoncteur)
             {
                 SuspendreLeDisjoncteur(causeDEchec, detail);
                 return;
@@ -576,8 +576,8 @@ namespace SOLVEDEX.Online
         private void ReconnecterToutDeSuite(string causeDeReprise, string codeDeReprise)
         {
             for (int i = reconnexionsImmediates.Count - 1; i >= 0; i--)
-                if (instant - reconnexionsImmediates[i] >= 60.0) reconnexionsImmediates.RemoveAt(i);
-            if (reconnexionsImmediates.Count >= 2)
+                if (instant - reconnexionsImmediates[i] >= SolvedexTempsReelContrat.FenetreDesReconnexionsImmediatesSecondes) reconnexionsImmediates.RemoveAt(i);
+            if (reconnexionsImmediates.Count >= SolvedexTempsReelContrat.ReconnexionsImmediatesMaxi)
             {
                 AttendreLeRecul(causeDeReprise + "-plafond", codeDeReprise);
                 return;
@@ -604,7 +604,7 @@ namespace SOLVEDEX.Online
         public static double DelaiDeRecul(int echecs, double tirage)
         {
             int numero = Math.Max(1, echecs);
-            double plafond = Math.Min(60.0, 1.0 * Math.Pow(2.0, Math.Min(numero - 1, 30)));
+            double plafond = Math.Min(SolvedexTempsReelContrat.ReculPlafondSecondes, SolvedexTempsReelContrat.ReculDeBaseSecondes * Math.Pow(2.0, Math.Min(numero - 1, 30)));
             double fraction = Math.Max(0.0, Math.Min(1.0, tirage));
             return plafond / 2.0 + fraction * plafond / 2.0;
         }
@@ -620,7 +620,7 @@ namespace SOLVEDEX.Online
         {
             InvaliderLaRotation();
             disjoncteurArme = true;
-            finDuDisjoncteur = instant + 900.0;
+            finDuDisjoncteur = instant + SolvedexTempsReelContrat.DisjoncteurSecondes;
             Passer(SolvedexTempsReelPhase.Suspendu, "disjoncteur-" + causeDEchec, detail);
         }
 

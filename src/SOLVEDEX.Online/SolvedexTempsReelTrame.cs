@@ -62,7 +62,7 @@ namespace SOLVEDEX.Online
         public static string Verifier(SolvedexTempsReelTrame trame, int dernierSeq, bool helloRecu)
         {
             if (trame == null) return ErreurIllisible;
-            if (trame.v != 1) return ErreurVersion;
+            if (trame.v != SolvedexTempsReelContrat.Version) return ErreurVersion;
             if (trame.seq != dernierSeq + 1) return ErreurSequence;
             bool hello = string.Equals(trame.type, "hello", StringComparison.Ordinal);
             if (!helloRecu)
@@ -83,7 +83,7 @@ namespace SOLVEDEX.Online
         {
             double sousLaBase = 2.0 * Math.Max(0, heartbeatSeconds);
             double sousLeAnnonce = Math.Max((double)idleTimeoutSeconds, sousLaBase);
-            return Math.Min(sousLeAnnonce, 120.0);
+            return Math.Min(sousLeAnnonce, SolvedexTempsReelContrat.InactiviteMaxiSecondes);
         }
 
         /// <summary>
