@@ -99,7 +99,7 @@ namespace SOLVEDEX.Net.Attestation {
             reason = JoinAdmissionReason.AdmissionInternalFailure;
             try {
                 if (signature == null || signature.Length != ProofSignatureLength) { reason = JoinAdmissionReason.ProofLengthInvalid; return false; }
-                if (nonce == null || nonce.Length != 32) { reason = JoinAdmissionReason.AdmissionStateInvalid; return false; }
+                if (nonce == null || nonce.Length != JoinAdmissionRegistry.NonceLength) { reason = JoinAdmissionReason.AdmissionStateInvalid; return false; }
                 RSAParameters clientKey;
                 if (!RsaSubjectPublicKeyInfo.TryDecodeCanonical(clientPublicKeySpki, out clientKey)) {
                     reason = JoinAdmissionReason.ClientPublicKeyInvalid; return false;
@@ -149,7 +149,7 @@ namespace SOLVEDEX.Net.Attestation {
         }
         public static byte[] BuildProofInput(string matchId, string accountId, byte[] nonce) {
             if (string.IsNullOrEmpty(matchId) || string.IsNullOrEmpty(accountId) || nonce == null ||
-                nonce.Length != 32 || !IsAscii(matchId) || !IsAscii(accountId)) {
+                nonce.Length != JoinAdmissionRegistry.NonceLength || !IsAscii(matchId) || !IsAscii(accountId)) {
                 throw new ArgumentException("join-proof-context-invalid");
             }
             byte[] domain = Encoding.ASCII.GetBytes(ProofDomain);
