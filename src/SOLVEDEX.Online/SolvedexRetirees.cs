@@ -52,7 +52,7 @@ namespace SOLVEDEX.Online
             Cosmetiques = cosmetiquesPoses;
         }
 
-        public static readonly SolvedexListeDeRetraits Aucune = new SolvedexListeDeRetraits(0, new List<SolvedexArticleRetire>(), new List<SolvedexArticleRetire>());
+        public static readonly SolvedexListeDeRetraits Aucune = new SolvedexListeDeRetraits(RevisionAbsente, new List<SolvedexArticleRetire>(), new List<SolvedexArticleRetire>());
 
         public long Revision { get; }
         public IList<SolvedexArticleRetire> Creatures { get; }
