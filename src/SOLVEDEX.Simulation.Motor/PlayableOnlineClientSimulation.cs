@@ -368,8 +368,7 @@ namespace SOLVEDEX.Simulation.Motor
                 acknowledgedTick = acknowledgedTick,
                 band = PlayableOnlineSimCorrectionBand.None,
             };
-            PlayerMotorState authoritativeReachability = authoritativeMotor;
-            if (!authoritativeReachability.HasFiniteCoreValues() ||
+            if (!authoritativeMotor.HasFiniteCoreValues() ||
                 authoritativeMotor.timeScaler <= 0f)
             {
                 return result;
