@@ -74,14 +74,14 @@ namespace SOLVEDEX.Simulation.Motor
             var maxDelta = PlayableOnlineDiscCuePolicy.ReturnOffsetSpeed * Mathf.Max(0.0f, unscaledDeltaTime);
             if (upcomingDiscontinuityEventId != 0
                 && ticksUntilDiscontinuity >= 0.0f
-                && ticksUntilDiscontinuity <= 6.0f)
+                && ticksUntilDiscontinuity <= PlayableOnlineDiscCuePolicy.ReturnUnwindTicks)
             {
                 if (unwindEventId != upcomingDiscontinuityEventId)
                 {
                     unwindEventId = upcomingDiscontinuityEventId;
                     offsetAtUnwindStart = offset;
                 }
-                var t = Mathf.Clamp01(ticksUntilDiscontinuity / 6.0f);
+                var t = Mathf.Clamp01(ticksUntilDiscontinuity / PlayableOnlineDiscCuePolicy.ReturnUnwindTicks);
                 offset = offsetAtUnwindStart * Mathf.SmoothStep(0.0f, 1.0f, t);
                 return offset;
             }
