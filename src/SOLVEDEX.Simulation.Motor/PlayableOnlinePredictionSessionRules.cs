@@ -413,8 +413,8 @@ namespace SOLVEDEX.Simulation.Motor
             float duration = 0.45f - power * 0.15f;
             float bounded = Mathf.Max(timeScaler, 0.01f);
             Vector2 velocity = normalized * strength * (1f / mass) * fixedDeltaTime * 9f * bounded + ownerVelocity;
-            if (velocity.magnitude > 192f)
-                velocity = Vector2.ClampMagnitude(velocity, 192f);
+            if (velocity.magnitude > PlayableOnlineDiscFlightModel.WireSafetySpeedCap)
+                velocity = Vector2.ClampMagnitude(velocity, PlayableOnlineDiscFlightModel.WireSafetySpeedCap);
             return new PlayableOnlineDiscThrowParameters(
                 normalized, velocity, strength, limit, duration, bounded);
         }
