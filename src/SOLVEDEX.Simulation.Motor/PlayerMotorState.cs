@@ -47,7 +47,7 @@ namespace SOLVEDEX.Simulation.Motor
         public PlayerMotorContaminationFlags contaminationFlags;
 
         public static PlayerMotorState CreateReference(Vector2 position, Vector2 facing) =>
-            CreateReference(position, facing, PlayerMotorConfig.CreateLegacyDefaults(0.016666f, 0.66f, 1.33f));
+            CreateReference(position, facing, PlayerMotorConfig.CreateLegacyDefaults(PlayerMotorConfig.LegacyFixedDelta, PlayerMotorConfig.LegacyColliderLocalRadius, PlayerMotorConfig.LegacyColliderLossyScaleX));
 
         public static PlayerMotorState CreateReference(
             Vector2 position,
