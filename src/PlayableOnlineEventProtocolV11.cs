@@ -410,8 +410,8 @@ public static class PlayableOnlineEventProtocolV11
         {
             return evt.CausalInputTick == 0u && evt.SubjectSlot >= -1 && evt.SubjectSlot < actorCount &&
                 evt.OtherSlot == -1 && evt.EntityId != 0u && IsStrictBooleanByte(evt.StateCode) &&
-                OnlinePowerupReplicationPolicy.IsValidProductMask(evt.StateData) && (evt.StateData & DecoySnapshotBytes) != 0 &&
-                (evt.StateData & 64) == 0 &&
+                OnlinePowerupReplicationPolicy.IsValidProductMask(evt.StateData) && (evt.StateData & OnlinePowerupReplicationPolicy.ExplosiveDisc) != 0 &&
+                (evt.StateData & OnlinePowerupReplicationPolicy.MultiDisc) == 0 &&
                 evt.StateX.Equals(0f) && evt.StateY.Equals(0f) && evt.StateValue.Equals(0f) &&
                 IsWorldPosition(evt.StatePositionX, evt.StatePositionY);
         }
@@ -420,7 +420,7 @@ public static class PlayableOnlineEventProtocolV11
             int expectedCode = (evt.StateData & 288) != 0 ? 4 : 5;
             return evt.CausalInputTick == 0u && IsActorSlot(evt.SubjectSlot, actorCount) && evt.OtherSlot == -1 &&
                 evt.EntityId != 0u && evt.StateCode == expectedCode &&
-                OnlinePowerupReplicationPolicy.IsValidProductMask(evt.StateData) && (evt.StateData & 64) != 0 &&
+                OnlinePowerupReplicationPolicy.IsValidProductMask(evt.StateData) && (evt.StateData & OnlinePowerupReplicationPolicy.MultiDisc) != 0 &&
                 evt.StateX.Equals(0f) && evt.StateY.Equals(0f) && evt.StateValue.Equals(0f) &&
                 IsWorldPosition(evt.StatePositionX, evt.StatePositionY);
         }
