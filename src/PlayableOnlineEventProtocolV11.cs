@@ -476,7 +476,7 @@ public static class PlayableOnlineEventProtocolV11
             IsFinite(cellSeconds) &&
             IsWorldPosition(cellWorldX, cellWorldY) &&
             cellSeconds > 0.0f &&
-            cellSeconds <= 8.0f;
+            cellSeconds <= PlantFireCellSecondsLimit;
     }
 
     /// Strict melee feedback codes. Only codes 1 and 5 may carry a StateValue of 1.
