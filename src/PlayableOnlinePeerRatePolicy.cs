@@ -142,7 +142,7 @@ public static class PlayableOnlinePeerRatePolicy {
     public static int CapacityRateHz(int playerCount) {
         if (playerCount < 2 || playerCount > 6)
             throw new ArgumentOutOfRangeException("playerCount");
-        return QueueBaseBucketCount;
+        return PlayableOnlineSnapshotRate.DefaultRateHz;
     }
 
     public static int InitialRateHz(int configuredCeilingHz, int playerCount) {
@@ -152,7 +152,7 @@ public static class PlayableOnlinePeerRatePolicy {
 
     public static int StepDown(int rateHz) {
         switch (PlayableOnlineSnapshotRate.SupportedOrDefault(rateHz)) {
-            case QueueBaseBucketCount: return 40;
+            case PlayableOnlineSnapshotRate.DefaultRateHz: return 40;
             case 40: return 30;
             default: return 20;
         }
@@ -163,7 +163,7 @@ public static class PlayableOnlinePeerRatePolicy {
         switch (PlayableOnlineSnapshotRate.SupportedOrDefault(rateHz)) {
             case 20: next = 30; break;
             case 30: next = 40; break;
-            default: next = QueueBaseBucketCount; break;
+            default: next = PlayableOnlineSnapshotRate.DefaultRateHz; break;
         }
         return ClampToCeiling(next, ceilingHz);
     }
@@ -232,8 +232,8 @@ public static class PlayableOnlinePeerRatePolicy {
         if (hitchTicks <= 0)
             throw new ArgumentOutOfRangeException("hitchTicks");
         int supportedRate = PlayableOnlineSnapshotRate.SupportedOrDefault(rateHz);
-        int hitchPackets = checked(hitchTicks * supportedRate + QueueBaseBucketCount - 1)
-            / QueueBaseBucketCount;
+        int hitchPackets = checked(hitchTicks * supportedRate + PlayableOnlineSnapshotRate.TickRateHz - 1)
+            / PlayableOnlineSnapshotRate.TickRateHz;
         return checked(pageCount * pairCount * hitchPackets);
     }
 
@@ -243,7 +243,7 @@ public static class PlayableOnlinePeerRatePolicy {
         if (hitchTicks <= 0)
             throw new ArgumentOutOfRangeException("hitchTicks");
         return pageCount * pairCount * (double)hitchTicks *
-            PlayableOnlineSnapshotRate.SupportedOrDefault(rateHz) / QueueBaseBucketCount;
+            PlayableOnlineSnapshotRate.SupportedOrDefault(rateHz) / PlayableOnlineSnapshotRate.TickRateHz;
     }
 
     private static int ClampToCeiling(int requestedRateHz, int ceilingHz) {
@@ -251,8 +251,8 @@ public static class PlayableOnlinePeerRatePolicy {
         int ceiling = PlayableOnlineSnapshotRate.SupportedOrDefault(ceilingHz);
         if (requested <= ceiling)
             return requested;
-        if (ceiling >= QueueBaseBucketCount)
-            return QueueBaseBucketCount;
+        if (ceiling >= PlayableOnlineSnapshotRate.DefaultRateHz)
+            return PlayableOnlineSnapshotRate.DefaultRateHz;
         if (ceiling >= 40)
             return 40;
         if (ceiling >= 30)
