@@ -16,7 +16,7 @@ public static class PlayableOnlineWireQuantizationV28
     public const float RotationStepDegrees = 360f / RotationSteps;
 
     public static int QuantizePosition(float value) =>
-        Saturate(RoundScaled(value, PositionScale), -2559999, PositionLimitSteps);
+        Saturate(RoundScaled(value, PositionScale), -PositionLimitSteps, PositionLimitSteps);
 
     public static float DequantizePosition(int steps) =>
         steps * PositionStep;
