@@ -70,7 +70,7 @@ public static class PlayableOnlineSnapshotWireV28
     public static int ByteCount(in PlayableOnlineSnapshotWireFrameV28 frame, int actorCount)
     {
         var withoutEvents = ByteCountWithoutEvents(in frame, actorCount);
-        if (withoutEvents < 0 || frame.EventCount < 0 || frame.EventCount > 12) return -1;
+        if (withoutEvents < 0 || frame.EventCount < 0 || frame.EventCount > PlayableOnlineEventProtocolV11.MaxEventsPerSnapshot) return -1;
         return withoutEvents + frame.EventCount * PlayableOnlineEventProtocolV11.EventPayloadBytes(actorCount);
     }
 
@@ -136,7 +136,7 @@ public static class PlayableOnlineSnapshotWireV28
     {
         var withoutEvents = ByteCountWithoutEvents(in frame, actorCount);
         if (withoutEvents < 0 || withoutEvents > MaximumSnapshotPayload) return 0;
-        return Math.Min(12,
+        return Math.Min(PlayableOnlineEventProtocolV11.MaxEventsPerSnapshot,
             (MaximumSnapshotPayload - withoutEvents) / PlayableOnlineEventProtocolV11.EventPayloadBytes(actorCount));
     }
 
@@ -277,7 +277,7 @@ public static class PlayableOnlineSnapshotWireV28
             || frame.DynamicStateCount < 0 || frame.DynamicStateCount > MaximumDynamicStatesPerSnapshot
             || (frame.DynamicStateCount > 0
                 && (frame.DynamicStates == null || frame.DynamicStateCount > frame.DynamicStates.Length))
-            || frame.EventCount < 0 || frame.EventCount > 12 || frame.EventStart < 0
+            || frame.EventCount < 0 || frame.EventCount > PlayableOnlineEventProtocolV11.MaxEventsPerSnapshot || frame.EventStart < 0
             || (frame.EventCount > 0 && (frame.Events == null
                 || frame.EventStart + frame.EventCount > frame.Events.Length)))
         {
@@ -408,7 +408,7 @@ public static class PlayableOnlineSnapshotWireV28
         }
         if (!IsValidEventWindow(frame.Events, frame.EventStart, frame.EventCount, frame.ServerTick,
                 frame.CriticalWatermark, actorCount, out refusal)) return false;
-        if (frame.DynamicStateCount > Math.Min(frame.DynamicTotalCount, 8)
+        if (frame.DynamicStateCount > Math.Min(frame.DynamicTotalCount, MaximumDynamicStatesPerSnapshot)
             || frame.DynamicTotalCount < 0 || frame.DynamicTotalCount > byte.MaxValue)
         {
             refusal = PlayableOnlineSnapshotRejectV28.DynamicCount;
@@ -603,7 +603,7 @@ public static class PlayableOnlineSnapshotWireV28
         }
         frame.EventCount = cursor.ReadByte();
         var eventBytes = PlayableOnlineEventProtocolV11.EventPayloadBytes(actorCount);
-        if (frame.EventCount > 12 || frame.EventCount > buffers.Events.Length)
+        if (frame.EventCount > PlayableOnlineEventProtocolV11.MaxEventsPerSnapshot || frame.EventCount > buffers.Events.Length)
         {
             reject = PlayableOnlineSnapshotRejectV28.EventCount;
             return false;
@@ -625,7 +625,7 @@ public static class PlayableOnlineSnapshotWireV28
         }
         frame.DynamicTotalCount = cursor.ReadByte();
         frame.DynamicStateCount = cursor.ReadByte();
-        if (frame.DynamicStateCount > Math.Min(frame.DynamicTotalCount, 8)
+        if (frame.DynamicStateCount > Math.Min(frame.DynamicTotalCount, MaximumDynamicStatesPerSnapshot)
             || frame.DynamicStateCount > buffers.DynamicStates.Length)
         {
             reject = PlayableOnlineSnapshotRejectV28.DynamicCount;
@@ -1028,7 +1028,7 @@ public static class PlayableOnlineSnapshotWireV28
         var discPowerup = 0;
         if ((flags & 64) != 0)
         {
-            if (Remaining(ref cursor) < 5)
+            if (Remaining(ref cursor) < DiscPowerupFieldBytes)
             {
                 reject = PlayableOnlineSnapshotRejectV28.Length;
                 return false;
@@ -1151,7 +1151,7 @@ public static class PlayableOnlineSnapshotWireV28
         var vy = cursor.ReadShort();
         var wave = cursor.ReadShort();
         if (!IsWorldSteps(x) || !IsWorldSteps(y) || !IsWorldSteps(z)
-            || wave < -28800 || wave > 28800)
+            || wave < -PlayableOnlineWireQuantizationV28.AngularVelocityLimitSteps || wave > PlayableOnlineWireQuantizationV28.AngularVelocityLimitSteps)
         {
             reject = PlayableOnlineSnapshotRejectV28.DynamicState;
             return false;
@@ -1259,7 +1259,7 @@ public static class PlayableOnlineSnapshotWireV28
 
     private static bool IsWorldSteps(int steps)
     {
-        return steps >= -2559999 && steps <= 2559999;
+        return steps >= -PlayableOnlineWireQuantizationV28.PositionLimitSteps && steps <= PlayableOnlineWireQuantizationV28.PositionLimitSteps;
     }
 
     private static int Remaining(ref DataStreamReader cursor)
