@@ -1149,9 +1149,9 @@ public static class PlayableOnlineSnapshotWireV28
         var rotation = cursor.ReadUShort();
         var vx = cursor.ReadShort();
         var vy = cursor.ReadShort();
-        var wave = cursor.ReadShort();
+        var angularVelocity = cursor.ReadShort();
         if (!IsWorldSteps(x) || !IsWorldSteps(y) || !IsWorldSteps(z)
-            || wave < -PlayableOnlineWireQuantizationV28.AngularVelocityLimitSteps || wave > PlayableOnlineWireQuantizationV28.AngularVelocityLimitSteps)
+            || angularVelocity < -PlayableOnlineWireQuantizationV28.AngularVelocityLimitSteps || angularVelocity > PlayableOnlineWireQuantizationV28.AngularVelocityLimitSteps)
         {
             reject = PlayableOnlineSnapshotRejectV28.DynamicState;
             return false;
@@ -1166,7 +1166,7 @@ public static class PlayableOnlineSnapshotWireV28
         state.LinearVelocity = new Vector2(
             PlayableOnlineWireQuantizationV28.DequantizeVelocity(vx),
             PlayableOnlineWireQuantizationV28.DequantizeVelocity(vy));
-        state.AngularVelocityDegrees = PlayableOnlineWireQuantizationV28.DequantizeAngularVelocity(wave);
+        state.AngularVelocityDegrees = PlayableOnlineWireQuantizationV28.DequantizeAngularVelocity(angularVelocity);
         if (!IsValidDynamicStructure(state, totalCount)
             || !PlayableOnlineDynamicFrameProtocolV14.IsValidState(state, totalCount))
         {
