@@ -421,11 +421,11 @@ public sealed class PlayableOnlineServerPeerNetworkRecorder : IPlayerMotorInputQ
     /// <summary>Rounds a bounded count; a NaN — a histogram empty by construction — folds to zero.</summary>
     private static long RoundedCount(double value)
     {
-        return PlayableOnlineServerNetworkRecorder.RoundedBounded(value, 2000000000L);
+        return PlayableOnlineServerNetworkRecorder.RoundedBounded(value, PlayableOnlineServerNetworkRecorder.MaximumCount);
     }
 
     private static long RoundedMicroseconds(double value)
     {
-        return PlayableOnlineServerNetworkRecorder.RoundedBounded(value, 600000000L);
+        return PlayableOnlineServerNetworkRecorder.RoundedBounded(value, PlayableOnlineServerNetworkRecorder.MaximumMicroseconds);
     }
 }
