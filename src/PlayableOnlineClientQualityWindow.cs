@@ -112,7 +112,7 @@ public sealed class PlayableOnlineClientQualityWindow
 
         return new PlayableOnlineQualityFeedbackV15
         {
-            SnapshotLossBasisPoints = (ushort)Math.Min(10000ul, lossBasisPoints),
+            SnapshotLossBasisPoints = (ushort)Math.Min(PlayableOnlineQualityFeedbackWireV15.MaximumLossBasisPoints, lossBasisPoints),
             UnderrunFrames = (ushort)Math.Min(
                 ushort.MaxValue,
                 underrunCount),
