@@ -29,10 +29,10 @@ public static class PlayableOnlineDynamicContactSolverV14
         in PlayableOnlineDynamicStateWireV14 state,
         in PlayableOnlineDynamicPenetrationV14 penetration)
     {
-        if ((state.Flags & 4) == 0)
+        if ((state.Flags & PlayableOnlineDynamicStateFlagsV14.Moving) == 0)
             return Vector2.zero;
 
-        if ((state.Flags & 128) != 0)
+        if ((state.Flags & PlayableOnlineDynamicStateFlagsV14.Rotating) != 0)
         {
             var offset = penetration.ContactMidpoint - (Vector2)state.Position;
             var radians = state.AngularVelocityDegrees * Mathf.Deg2Rad;
