@@ -242,7 +242,7 @@ public static class PlayableOnlineDynamicEmissionPolicyV14
         nextCursor = cursor;
         skippedCount = 0;
         firstSkippedIndex = -1;
-        if (totalCount < 0 || totalCount > 255 ||
+        if (totalCount < 0 || totalCount > PlayableOnlineDynamicRefreshPolicyV14.MaximumRegistryCount ||
             registryStates == null || registryStates.Length < totalCount ||
             destination == null)
             return false;
@@ -310,8 +310,8 @@ public static class PlayableOnlineDynamicFrameProtocolV14
         int stateCount,
         int totalCount)
     {
-        if (totalCount < 0 || totalCount > 255 ||
-            stateCount < 0 || stateCount > 2 ||
+        if (totalCount < 0 || totalCount > PlayableOnlineDynamicRefreshPolicyV14.MaximumRegistryCount ||
+            stateCount < 0 || stateCount > PlayableOnlineDynamicRefreshPolicyV14.MaximumStatesPerSnapshot ||
             stateCount > totalCount || states == null ||
             stateCount > states.Length ||
             (totalCount == 0 && stateCount != 0) ||
