@@ -162,7 +162,7 @@ namespace SOLVEDEX.Net.Skeleton
                 refus = "siege-hors-session";
                 return false;
             }
-            if (indexDeRoue < 0 || indexDeRoue >= 8)
+            if (indexDeRoue < 0 || indexDeRoue >= SeatRewardsV29.NombreDEmplacementsDeRoue)
             {
                 refus = "emplacement-hors-roue";
                 return false;

@@ -9,7 +9,7 @@ namespace SOLVEDEX.Net.Skeleton
         public const int MaximumPlayedBytes = 71;
         public static byte[] EncoderLaDemande(int indexDeRoue)
         {
-            if (indexDeRoue < 0 || indexDeRoue >= 8)
+            if (indexDeRoue < 0 || indexDeRoue >= SeatRewardsV29.NombreDEmplacementsDeRoue)
             {
                 return null;
             }
@@ -40,7 +40,7 @@ namespace SOLVEDEX.Net.Skeleton
             }
 
             int candidat = charge[debut];
-            if (candidat >= 8)
+            if (candidat >= SeatRewardsV29.NombreDEmplacementsDeRoue)
             {
                 refus = "emote-request-slot";
                 return false;

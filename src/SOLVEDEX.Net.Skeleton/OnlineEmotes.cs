@@ -76,7 +76,7 @@ namespace SOLVEDEX.Net.Skeleton
                 siege = siegeLocal;
             }
 
-            if (indexDeRoue < 0 || indexDeRoue >= 8)
+            if (indexDeRoue < 0 || indexDeRoue >= SeatRewardsV29.NombreDEmplacementsDeRoue)
             {
                 refus = "emplacement-hors-roue";
                 return false;
