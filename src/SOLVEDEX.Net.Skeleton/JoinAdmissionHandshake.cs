@@ -110,7 +110,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 return Refusal(hello, JoinAdmissionReason.MessageLengthInvalid);
             }
-            byte[] belt = new byte[8];
+            byte[] belt = new byte[OnlineCastCatalogFingerprint.Length];
             for (int i = 0; i < belt.Length; i++) { belt[i] = reader.ReadByte(); }
             if (!OnlineCastCatalogFingerprint.Matches(belt, catalogFingerprint))
             {
@@ -119,7 +119,7 @@ namespace SOLVEDEX.Net.Skeleton
             }
             int ticketLength = reader.ReadUShort();
             int remaining = reader.Length - reader.GetBytesRead();
-            if (ticketLength > 892 ||
+            if (ticketLength > JoinTicketValidator.MaximumTicketAsciiLength ||
                 remaining < ticketLength + 2)
             {
                 return Refusal(hello, JoinAdmissionReason.MessageLengthInvalid);
@@ -127,7 +127,7 @@ namespace SOLVEDEX.Net.Skeleton
             byte[] ticketBytes = new byte[ticketLength];
             for (int i = 0; i < ticketBytes.Length; i++) { ticketBytes[i] = reader.ReadByte(); }
             int spkiRemaining = reader.ReadUShort();
-            if (spkiRemaining > 512 ||
+            if (spkiRemaining > JoinTicketValidator.MaximumClientSpkiLength ||
                 reader.Length - reader.GetBytesRead() != spkiRemaining)
             {
                 return Refusal(hello, JoinAdmissionReason.MessageLengthInvalid);
@@ -216,7 +216,7 @@ namespace SOLVEDEX.Net.Skeleton
                 return;
             }
             int length = reader.ReadUShort();
-            if (length != 256 ||
+            if (length != JoinTicketValidator.ProofSignatureLength ||
                 reader.Length - reader.GetBytesRead() != length)
             {
                 registry.Release(connection.Attempt);
@@ -348,7 +348,7 @@ namespace SOLVEDEX.Net.Skeleton
             ref DataStreamWriter writer,
             byte[] nonce)
         {
-            if (nonce == null || nonce.Length != 32)
+            if (nonce == null || nonce.Length != JoinAdmissionRegistry.NonceLength)
             {
                 return false;
             }
