@@ -52,7 +52,7 @@ namespace SOLVEDEX.Net.Skeleton
         /// <returns>true exactly once, on the transition that leaves a seated match alone.</returns>
         public bool ObserveOccupancy(byte occupiedMask)
         {
-            if ((occupiedMask & ~0x3F) != 0)
+            if ((occupiedMask & ~OnlineSessionPolicy.MaximumOccupiedMask) != 0)
             {
                 throw new ArgumentOutOfRangeException("occupiedMask");
             }

@@ -429,7 +429,7 @@ namespace SOLVEDEX.Net.Skeleton
         /// <summary>Occupied seats that have not delivered a selection.</summary>
         public static byte ComputeAiSeatMask(byte occupiedMask, byte deliveredMask)
         {
-            return (byte)(occupiedMask & ~deliveredMask & 0x3F);
+            return (byte)(occupiedMask & ~deliveredMask & OnlineSessionPolicy.MaximumOccupiedMask);
         }
 
         /// <summary>
