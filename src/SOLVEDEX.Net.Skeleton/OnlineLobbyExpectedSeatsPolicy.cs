@@ -14,7 +14,7 @@ namespace SOLVEDEX.Net.Skeleton
 
         public static bool IsUsableExpectation(int expectedSeats)
         {
-            return expectedSeats >= 2 && expectedSeats <= 6;
+            return expectedSeats >= OnlineSessionPolicy.MinimumPlayers && expectedSeats <= OnlineSessionPolicy.MaximumPlayers;
         }
 
         /// <summary>
