@@ -592,7 +592,8 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 return false;
             }
-            if (presentationSeconds < 1 || presentationSeconds > 120)
+            if (presentationSeconds < MatchmakingLobbyEnvironment.MinimumPresentationSeconds ||
+                presentationSeconds > MatchmakingLobbyEnvironment.MaximumPresentationSeconds)
             {
                 return false;
             }
