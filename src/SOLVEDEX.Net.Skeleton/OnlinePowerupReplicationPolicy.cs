@@ -230,7 +230,7 @@ namespace SOLVEDEX.Net.Skeleton
             out float reviveProgress)
         {
             reverse = (byte)(metadata & ReverseTimerMask);
-            index = (int)((metadata >> 6) & 31u) - 1;
+            index = (int)((metadata >> 6) & DisguiseIndexMask) - 1;
             seed = (byte)((metadata >> 11) & DisguiseSeedMask);
             counterchargeRemaining = ((metadata >> 16) & 0xffu) / 60f;
             rescueSpent = (metadata & (1u << 24)) != 0;
@@ -592,10 +592,10 @@ namespace SOLVEDEX.Net.Skeleton
         {
             uint packed = unchecked((uint)packedState);
             activePowerupMask = (int)(packed & LowPowerupMask);
-            reverseTimerQuantum = (byte)((packed >> 16) & ReverseTimerMask);
-            int rawIndex = (int)((packed >> 22) & 0x1fu);
+            reverseTimerQuantum = (byte)((packed >> ReverseTimerShift) & ReverseTimerMask);
+            int rawIndex = (int)((packed >> DisguiseIndexShift) & DisguiseIndexMask);
             disguiseIndex = rawIndex - 1;
-            disguiseSeed = (byte)((packed >> 27) & DisguiseSeedMask);
+            disguiseSeed = (byte)((packed >> DisguiseSeedShift) & DisguiseSeedMask);
             if (!IsValidProductMask(activePowerupMask)
                 || ((activePowerupMask & ReverseInputs) == 0
                     && reverseTimerQuantum != 0)
