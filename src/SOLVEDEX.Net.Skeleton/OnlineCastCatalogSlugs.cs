@@ -62,8 +62,7 @@ namespace SOLVEDEX.Net.Skeleton
 				}
 				copy[index] = orderedSlugs[index];
 			}
-			StringComparer ordinalIgnoreCase = StringComparer.OrdinalIgnoreCase;
-			HashSet<string> publishedRetired = new HashSet<string>(ordinalIgnoreCase);
+			HashSet<string> publishedRetired = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			if (retiredSlugs != null)
 			{
 				foreach (string retired in retiredSlugs)
