@@ -168,8 +168,8 @@ namespace SOLVEDEX.Net.Skeleton
                 { refus = "seat_names_name_on_empty_seat"; return false; }
                 if ((masqueDesComptes & ~masqueDesSieges) != 0)
                 { refus = "seat_names_account_on_empty_seat"; return false; }
-                var noms2 = new string[6];
-                for (int k = 0; k < noms2.Length; k++)
+                var nomsLus = new string[6];
+                for (int k = 0; k < nomsLus.Length; k++)
                 {
                     if ((masqueDesNoms & (1 << k)) == 0)
                         continue;
@@ -192,10 +192,10 @@ namespace SOLVEDEX.Net.Skeleton
                     // defect, never rewritten.
                     if (!Attestation.SeatDisplayName.EstNormalise(nom))
                     { refus = "seat_names_name_not_normalized"; return false; }
-                    noms2[k] = nom;
+                    nomsLus[k] = nom;
                 }
-                var comptes2 = new string[6];
-                for (int k = 0; k < comptes2.Length; k++)
+                var comptesLus = new string[6];
+                for (int k = 0; k < comptesLus.Length; k++)
                 {
                     if ((masqueDesComptes & (1 << k)) == 0)
                         continue;
@@ -210,13 +210,13 @@ namespace SOLVEDEX.Net.Skeleton
                         compte[PrefixeDeCompte.Length + 2 * moitie] = Hexadecimaux[octet >> 4];
                         compte[PrefixeDeCompte.Length + 2 * moitie + 1] = Hexadecimaux[octet & 0xF];
                     }
-                    comptes2[k] = new string(compte);
+                    comptesLus[k] = new string(compte);
                 }
                 if (curseur != fin)
                 { refus = "seat_names_trailing_bytes"; return false; }
                 occupation = (byte)masqueDesSieges;
-                noms = noms2;
-                comptes = comptes2;
+                noms = nomsLus;
+                comptes = comptesLus;
                 return true;
             }
             catch (Exception exception)
