@@ -76,8 +76,8 @@ namespace SOLVEDEX.Net.Skeleton
             // The buffer is full: the oldest is the following one to go.
             if (nombre >= PlafondParFenetre)
             {
-                double plus = acceptees[prochain];
-                if (maintenant - plus < FenetreSecondes - marge)
+                double plusAncienne = acceptees[prochain];
+                if (maintenant - plusAncienne < FenetreSecondes - marge)
                 {
                     return "plafond";
                 }
