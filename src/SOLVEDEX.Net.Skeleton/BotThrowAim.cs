@@ -308,7 +308,7 @@ namespace SOLVEDEX.Net.Skeleton
             var step = perceived.StepSeconds > 0f ? perceived.StepSeconds : DefaultStepSeconds;
             var delay = LaunchDelaySteps * step;
             var normalized = Mathf.Clamp01(perceived.AimPower);
-            var speed = 45f * (1f + normalized * 0.5f);
+            var speed = PlayableOnlineDiscFlightModel.BaseSpeedLimit * (1f + normalized * 0.5f);
 
             var targetPosition = perceived.TargetPosition + perceived.TargetVelocity * delay;
             var shooter = perceived.ShooterPosition + perceived.ShooterVelocity * delay;
