@@ -5,14 +5,14 @@ using SOLVEDEX.Net.Attestation;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// The client half of playable rejoin (M2.6): plan D2.6.2, ADR-0052 §5 and section 9. It
+    /// The client half of playable rejoin: ADR-0052 §5 and section 9. It
     /// owns the whole campaign - loss intake, backoff, ticket/connect attempts, waiting for the
     /// deterministic runtime and the final verdict - while the lobby stays a measured ACL and
     /// the same tick the code that hands the peer end back. It never pulses a snapshot boundary
-    /// and never touches the match: the deterministic simulation is not rolled back (plan D2.6.2).
+    /// and never touches the match: the deterministic simulation is not rolled back.
     ///
     /// Every state lives in ticks, never in wall-clock seconds comparisons: the queue's elapsed
-    /// clock feeds them, once per frame (F003). The handed-back peer stays unsubscribed while
+    /// clock feeds them, once per frame. The handed-back peer stays unsubscribed while
     /// this object runs, which is what turns a *second* loss into a queued
     /// NetworkEvent.Type.Disconnect instead of a negotiation against a half-dead peer.
     /// </summary>
@@ -148,7 +148,7 @@ namespace SOLVEDEX.Net.Skeleton
                 return OnlineRejoinLossVerdict.Reconnect;
             }
 
-            // The match is frozen HERE on the local observation (plan D2.6.2). Only the *lobby*
+            // The match is frozen HERE on the local observation. Only the *lobby*
             // fact is supplied back: `target` may carry a different key when the ended match
             // found something else in the meantime, in which case the frozen match stays the
             // subject.
@@ -214,7 +214,7 @@ namespace SOLVEDEX.Net.Skeleton
         }
 
         /// <summary>
-        /// The player asked for this campaign from the title screen (Reprendre, B4.5): no loss
+        /// The player asked for this campaign from the title screen (Reprendre): no loss
         /// was observed and no network effect exists yet, so the campaign starts in Scheduled and
         /// its first attempt is due immediately.
         /// </summary>
@@ -241,7 +241,7 @@ namespace SOLVEDEX.Net.Skeleton
         }
 
         /// <summary>
-        /// One frame of the campaign, fed the queue's frame clock (F003). Advances the scheduled
+        /// One frame of the campaign, fed the queue's frame clock. Advances the scheduled
         /// wait, the start pings and the backoff deadline; the stage waits keep their own ceiling
         /// through the safety net.
         /// </summary>
@@ -256,7 +256,7 @@ namespace SOLVEDEX.Net.Skeleton
             if (endPending)
             {
                 // Absorbed from the loss callback so the caller can show the ended passage in the
-                // same tick instead of re-entering the lobby (plan invariant: one surface).
+                // same tick instead of re-entering the lobby (invariant: one surface).
                 endPending = false;
                 effects.EndSession(pendingEndOutcome, pendingEndDecision);
                 return;
@@ -384,7 +384,7 @@ namespace SOLVEDEX.Net.Skeleton
         }
 
         /// <summary>
-        /// The player quit from the rejoin panel (back to the title, plan D2.6.2): no mask, no
+        /// The player quit from the rejoin panel (back to the title): no mask, no
         /// backoff left running. False when there was nothing to abandon.
         /// </summary>
         public bool Abandon(string cause)
@@ -756,7 +756,7 @@ namespace SOLVEDEX.Net.Skeleton
         }
 
         // One notification per campaign tick at most: the obligations (verdict, tunnel, clock,
-        // mask) all settle before anyone observes the new stage (plan D2.6.2, obligation 4).
+        // mask) all settle before anyone observes the new stage.
         private void Raise()
         {
             changePending = true;

@@ -18,7 +18,7 @@ namespace SOLVEDEX.Net.Skeleton
         }
     }
 
-    // P1.7 owns only the presentation latch that turns the server's authoritative
+    // This code owns only the presentation latch that turns the server's authoritative
     // hit mask into a total Unity-clock freeze. FreezeFrames itself is not a server
     // latch: the authoritative MotorSimulationController sends explicit transitions.
     // This ledger retains just that edge fact, while gameplay/message observation

@@ -119,7 +119,7 @@ namespace SOLVEDEX.Net.Skeleton
             return true;
         }
 
-        // Phase 10's existing client wire carries one remote actor model and must
+        // The existing client wire carries one remote actor model and must
         // reject any SequenceChanged cause other than RemoteA. The server's N>2
         // bootstrap sends another human a singular Initialize before any human
         // resources exist, sidestepping both gaps without a coordinated handshake.
