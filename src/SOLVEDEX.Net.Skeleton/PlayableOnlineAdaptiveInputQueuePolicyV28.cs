@@ -12,7 +12,7 @@ namespace SOLVEDEX.Net.Skeleton
     }
 
     /// <summary>
-    /// Client-only hysteresis for the v4.9 lean/safe input queue. It observes
+    /// Client-only hysteresis for the lean/safe input queue. It observes
     /// accepted client-tick arrivals and starvation, never server slack or rtt.
     /// </summary>
     public sealed class PlayableOnlineAdaptiveInputQueuePolicyV28

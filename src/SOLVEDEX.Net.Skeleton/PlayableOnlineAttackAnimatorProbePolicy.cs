@@ -3,7 +3,7 @@ using UnityEngine;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// Pure helpers for the v4.5 attack Animator receipt probe. The probe is a
+    /// Pure helpers for the attack Animator receipt probe. The probe is a
     /// receipt-to-state microscope only: it never changes gameplay timing.
     /// </summary>
     public static class PlayableOnlineAttackAnimatorProbePolicy
