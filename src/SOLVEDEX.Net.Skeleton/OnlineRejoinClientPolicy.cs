@@ -332,7 +332,7 @@ namespace SOLVEDEX.Net.Skeleton
         /// <summary>
         /// VERSION DU PROTOCOLE de la partie : seul le protocole 34 est rejoignable.
         /// </summary>
-        public static bool IsRejoinableProtocol(int matchProtocolVersion) => matchProtocolVersion == 34;
+        public static bool IsRejoinableProtocol(int matchProtocolVersion) => matchProtocolVersion == NetProtocolVersion.Current;
 
         /// <summary>
         /// Sortie PROPRE d'un match au protocole divergent.

@@ -591,7 +591,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 UnityEngine.Debug.Log("[SOLVEDEXNet] REJOIN_TICKET_OTHER_PROTOCOL match=" + reply.MatchId
                                       + " proto=" + reply.ProtocolVersion.ToString(CultureInfo.InvariantCulture)
-                                      + " client=" + ((byte)34).ToString(CultureInfo.InvariantCulture)
+                                      + " client=" + NetProtocolVersion.Current.ToString(CultureInfo.InvariantCulture)
                                       + " action=terminal-sans-connexion");
                 Fail(otherProtocol);
                 return;
