@@ -208,7 +208,7 @@ namespace SOLVEDEX.Net.Skeleton
             UnityEngine.Debug.Log("[SOLVEDEXNet] PLAYABLE_REJOIN_LOSS_TAKEN " + decision.ToString()
                                   + (frozen.Inert ? " mode=inerte" : " match=" + frozen.MatchId)
                                   + " validation=" + loop.ValidationFailures + "/"
-                                  + 2);
+                                  + OnlineRejoinClientPolicy.ValidationFailureLimitPerMatch);
             Raise();
             return OnlineRejoinLossVerdict.Reconnect;
         }
