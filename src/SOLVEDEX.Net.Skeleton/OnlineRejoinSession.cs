@@ -188,9 +188,9 @@ namespace SOLVEDEX.Net.Skeleton
                 // The match is over: the ended session is handed to the owner on the next tick
                 // (ADR-0052: an ended match ends the campaign).
                 bool ownVerdict = string.Equals(decision.Cause, "voluntary-departure", StringComparison.Ordinal);
-                bool masked = decision.Verdict == OnlineRejoinVerdict.TerminalUpdate;
+                bool needsUpdate = decision.Verdict == OnlineRejoinVerdict.TerminalUpdate;
                 LastOutcome = ownVerdict ? OnlineRejoinOutcome.Departed
-                    : masked ? OnlineRejoinOutcome.TerminalUpdate : OnlineRejoinOutcome.Terminal;
+                    : needsUpdate ? OnlineRejoinOutcome.TerminalUpdate : OnlineRejoinOutcome.Terminal;
                 endPending = true;
                 pendingEndOutcome = LastOutcome;
                 pendingEndDecision = decision;
