@@ -41,8 +41,8 @@ namespace SOLVEDEX.Net.Skeleton
         {
             bool present;
             bool accepted;
-            double seconds = Resolve(readEnvironment, AllLeftTimeoutEnvironment, 60.0,
-                MinimumAllLeftTimeoutSeconds, 15.0 * 60.0, out present, out accepted);
+            double seconds = Resolve(readEnvironment, AllLeftTimeoutEnvironment, DedicatedServerEmptyShutdownPolicy.AllLeftTimeoutSeconds,
+                MinimumAllLeftTimeoutSeconds, MaximumAllLeftTimeoutSeconds, out present, out accepted);
             if (present && !accepted)
                 Debug.LogWarning("[SOLVEDEXNet] PLAYABLE_PRESENCE_LEVER_REJECTED name=" + AllLeftTimeoutEnvironment +
                     " fallbackSeconds=" + seconds.ToString("F1", CultureInfo.InvariantCulture));
