@@ -10,7 +10,7 @@ namespace SOLVEDEX.Net.Skeleton
     public static class OnlineSeatApparences
     {
         private static readonly object Gate = new object();
-        private static readonly SeatAppearanceV27[] seats = new SeatAppearanceV27[6];
+        private static readonly SeatAppearanceV27[] seats = new SeatAppearanceV27[OnlineSessionPolicy.MaximumPlayers];
         private static Origine origine = Origine.Aucune;
 
         /// <summary><c>"NET_APPARENCE"</c> : la famille des lignes de publication.</summary>

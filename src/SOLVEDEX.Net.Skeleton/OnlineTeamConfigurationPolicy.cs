@@ -33,7 +33,7 @@ namespace SOLVEDEX.Net.Skeleton
         /// <summary>True when the claimed slot (0 to 5) is set in the revoked-slot mask.</summary>
         public static bool IsRevokedEmitterSlot(int claimedSourceSlot, int revokedSlotMask)
         {
-            return claimedSourceSlot >= 0 && claimedSourceSlot < 6 && (revokedSlotMask & (1 << claimedSourceSlot)) != 0;
+            return claimedSourceSlot >= 0 && claimedSourceSlot < OnlineSessionPolicy.MaximumPlayers && (revokedSlotMask & (1 << claimedSourceSlot)) != 0;
         }
 
         public static string ValidateTeamCount(int peerSlot, int claimedSourceSlot, bool matchStarted, int requestedTeamCount)

@@ -56,7 +56,7 @@ namespace SOLVEDEX.Net.Skeleton
                                                    int timeEffectsWireValue,
                                                    int maximumCastIndex)
             : this(revision, mapId, scoreGoal, castIndices, hatIndices, readyMask, occupiedMask,
-                   timeEffectsWireValue, NoTeams, new int[6], maximumCastIndex, matchmade: false)
+                   timeEffectsWireValue, NoTeams, new int[OnlineSessionPolicy.MaximumPlayers], maximumCastIndex, matchmade: false)
         {
         }
 
@@ -109,7 +109,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 throw new ArgumentException("Custom-game teams must cover every lobby seat.", "teamAssignments");
             }
-            if ((occupiedMask & ~0x3F) != 0)
+            if ((occupiedMask & ~OnlineSessionPolicy.MaximumOccupiedMask) != 0)
             {
                 throw new ArgumentOutOfRangeException("occupiedMask");
             }
