@@ -27,7 +27,9 @@ namespace SOLVEDEX.Net.Skeleton
         /// <summary>Range check of a requested team, without transport identity.</summary>
         public static bool IsAssignmentRequestValid(int teamCount, int requestedTeam)
         {
-            return teamCount >= 2 && teamCount <= 3 && requestedTeam >= 1 && requestedTeam <= teamCount;
+            return teamCount >= PlayableOnlineCustomGameSnapshot.MinimumOnlineTeamCount
+                && teamCount <= PlayableOnlineCustomGameSnapshot.MaximumOnlineTeamCount
+                && requestedTeam >= 1 && requestedTeam <= teamCount;
         }
 
         /// <summary>True when the claimed slot (0 to 5) is set in the revoked-slot mask.</summary>
