@@ -211,7 +211,7 @@ namespace SOLVEDEX.Net.Skeleton
         {
             SeatAppearanceV27 entry = OnlineSeatApparences.Get(siege);
             if (entry == null) return string.Empty;
-            SeatAppearanceSlotV27 slot = entry.Emplacement(3);
+            SeatAppearanceSlotV27 slot = entry.Emplacement(SeatAppearanceV27.EmplacementBoomerangs);
             return slot.Kind != SeatAppearanceSlotKind.Catalog ? string.Empty : slot.ContentKey;
         }
 
