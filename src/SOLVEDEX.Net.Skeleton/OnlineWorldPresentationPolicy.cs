@@ -47,7 +47,7 @@ namespace SOLVEDEX.Net.Skeleton
         /// </summary>
         public static bool ShouldPlayTileSplash(float previousFloorZ, float currentFloorZ)
         {
-            return currentFloorZ > 1f && previousFloorZ < 1f;
+            return currentFloorZ > TileSplashDepth && previousFloorZ < TileSplashDepth;
         }
 
         /// <summary>
