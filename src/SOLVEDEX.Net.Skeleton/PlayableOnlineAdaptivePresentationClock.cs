@@ -110,7 +110,7 @@ namespace SOLVEDEX.Net.Skeleton
 
         public PlayableOnlineAdaptivePresentationClock(
             double nowSeconds = 0.0d,
-            int initialSnapshotRateHz = 60,
+            int initialSnapshotRateHz = PlayableOnlineSnapshotRate.DefaultRateHz,
             bool leanModeEnabled = false)
             : this(
                 nowSeconds,
