@@ -695,9 +695,9 @@ namespace SOLVEDEX.Net.Skeleton
             bool upstreamDrought = maximumAdvanceTicks <= NegligibleArrivalJitterMilliseconds ||
                 advanceTicks > maximumAdvanceTicks + NegligibleArrivalJitterMilliseconds;
             double arrivalQuantumSeconds = arrivalQuantumTicks / TickRate;
-            bool pastGrossWarpouille = nowSeconds - newestReadyProgressAtSeconds >
+            bool nextArrivalOverdue = nowSeconds - newestReadyProgressAtSeconds >
                 arrivalQuantumSeconds + NegligibleArrivalJitterMilliseconds;
-            bool underrun = frameSeconds > 0.0d && upstreamDrought && pastGrossWarpouille;
+            bool underrun = frameSeconds > 0.0d && upstreamDrought && nextArrivalOverdue;
             double effectiveAdvanceTicks = Math.Min(advanceTicks, maximumAdvanceTicks);
 
             // Block when no ready tick exists ahead; otherwise hold a
