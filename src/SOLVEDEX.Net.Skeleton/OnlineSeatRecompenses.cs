@@ -49,10 +49,10 @@ namespace SOLVEDEX.Net.Skeleton
                 if (recompenses.Length < bornes) bornes = recompenses.Length;
                 for (int slot = 0; slot < bornes; slot++)
                 {
-                    SeatAppearanceV27 k = apparences[slot];
-                    if (k == null || recompenses[slot] == null || k.Seat != slot) continue;
+                    SeatAppearanceV27 apparence = apparences[slot];
+                    if (apparence == null || recompenses[slot] == null || apparence.Seat != slot) continue;
                     seats[slot] = recompenses[slot];
-                    revisions[slot] = k.Revision;
+                    revisions[slot] = apparence.Revision;
                 }
             }
         }
