@@ -88,17 +88,17 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 if (sorties[j].motif.Length != 0) continue;
                 Siege secours = sieges[j];
-                int alea = secours.castAutoritaire;
+                int castAutoritaire = secours.castAutoritaire;
                 if (occupes == null)
                 {
-                    sorties[j].castVisible = alea;
+                    sorties[j].castVisible = castAutoritaire;
                     sorties[j].motif = MotifSansCast;
                 }
-                else if (EstLibre(occupes, alea))
+                else if (EstLibre(occupes, castAutoritaire))
                 {
-                    sorties[j].castVisible = alea;
+                    sorties[j].castVisible = castAutoritaire;
                     sorties[j].motif = MotifCastAutoritaire;
-                    Occuper(occupes, alea);
+                    Occuper(occupes, castAutoritaire);
                 }
                 else
                 {
