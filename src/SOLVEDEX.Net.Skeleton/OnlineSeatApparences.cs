@@ -108,9 +108,8 @@ namespace SOLVEDEX.Net.Skeleton
         /// </summary>
         public static void JournaliserLaPublication(string cote)
         {
-            byte masque = MasquePublie;
             Debug.Log("[SOLVEDEXNet] NET_APPARENCE_PUBLIEES side=" + cote
-                + " masque=" + masque);
+                + " masque=" + MasquePublie);
         }
     }
 }
