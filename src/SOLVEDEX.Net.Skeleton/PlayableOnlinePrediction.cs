@@ -2,7 +2,7 @@ using System;
 
 namespace SOLVEDEX.Net.Skeleton
 {
-    // Pure V2.15 behavior switches, testable without launching the Unity/UTP host.
+    // Pure behavior switches, testable without launching the Unity/UTP host.
     public static class PlayableOnlinePredictionPolicy
     {
         public static bool TryResolve(

@@ -3,7 +3,7 @@ using SOLVEDEX.Net.Attestation;
 
 namespace SOLVEDEX.Net.Skeleton
 {
-    // V2.25 foundation: registries + one launch-snapshot packet.
+    // Foundation: registries + one launch-snapshot packet.
     public sealed class PlayableOnlineRejoinFoundations
     {
         private readonly JoinAdmissionAttempt[] seatAdmissions;
@@ -36,7 +36,7 @@ namespace SOLVEDEX.Net.Skeleton
             return seatAdmissions[slot];
         }
 
-        // V2.29.2: moves a seat from an event-owned registry to the stable
+        // Moves a seat from an event-owned registry to the stable
         // one-seat proof handed to that seat's wrapper process. Null is
         // meaningful only when no match registry exists (AI/no-token).
         public bool ReplaceSeatAdmission(
@@ -123,7 +123,7 @@ namespace SOLVEDEX.Net.Skeleton
         {
         }
 
-        // V3.2: the durable launch packet owns the frozen 23 per-seat rewards
+        // The durable launch packet owns the frozen 23 per-seat rewards
         // component.
         internal PlayableOnlineLaunchPacket(PlayableOnlineCustomGameSnapshot frozenConfig,
             MatchTuningV28 matchTuning,

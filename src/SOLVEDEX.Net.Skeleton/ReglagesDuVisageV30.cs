@@ -4,7 +4,7 @@ using System.Text;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// V3.30: garde pure et immuable des quinze valeurs d'apparence faciale.
+    /// Garde pure et immuable des quinze valeurs d'apparence faciale.
     /// Les valeurs ont l'ordre LeftEye, RightEye, Mouth et le champ Visible,
     /// X, Y, TailleBasePourcentage, RotationZ. Les refus, l'ordre et
     /// l'encodage binaire sont communs aux deux chemins en ligne.

@@ -6,7 +6,7 @@ using Unity.Collections;
 namespace SOLVEDEX.Net.Skeleton
 {
     /// <summary>
-    /// Codec canonique du stage 27, pur et sans liste par octet :
+    /// Codec canonique, pur et sans liste par octet :
     /// <code>
     /// schema_version (u8 = 1 ou 2) · seat (u8) · appearance_revision (u32 LE)
     /// flags (u8 : bit0 corps · bit1 fallback_cast_id · bit2 placements
