@@ -24,7 +24,7 @@ namespace SOLVEDEX.Net.Skeleton
             out PlayableOnlineLevelTransitionFrameV15 frame)
         {
             frame = default(PlayableOnlineLevelTransitionFrameV15);
-            if (reader.Length - (int)reader.GetBytesRead() != PayloadBytes)
+            if (reader.Length - reader.GetBytesRead() != PayloadBytes)
                 return false;
 
             frame.Epoch = reader.ReadUInt();

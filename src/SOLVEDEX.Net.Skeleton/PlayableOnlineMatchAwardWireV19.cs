@@ -100,7 +100,7 @@ namespace SOLVEDEX.Net.Skeleton
             frame = default(PlayableOnlineMatchAwardFrameV19);
             if (!OnlineSessionPolicy.IsSupportedPlayerCount(
                     expectedActorCount)
-                || reader.Length - (int)reader.GetBytesRead()
+                || reader.Length - reader.GetBytesRead()
                     != PayloadBytes(expectedActorCount))
                 return false;
 
