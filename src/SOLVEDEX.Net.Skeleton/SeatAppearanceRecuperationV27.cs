@@ -375,8 +375,7 @@ namespace SOLVEDEX.Net.Skeleton
                                 }
                                 using (System.IO.Stream flux = await reponse.Content.ReadAsStreamAsync().ConfigureAwait(false))
                                 {
-                                    byte[] lu = await LireBorne(flux, plafondOctets, annulation.Token).ConfigureAwait(false);
-                                    reponseReduite.Corps = lu;
+                                    reponseReduite.Corps = await LireBorne(flux, plafondOctets, annulation.Token).ConfigureAwait(false);
                                 }
                                 if (reponseReduite.Corps == null)
                                 {
