@@ -108,7 +108,7 @@ namespace SOLVEDEX.Net.Skeleton
         public bool TryWindowMinimum(double nowSeconds, double windowSeconds, double sentAfterSeconds, int minimumSamples, out double minimumSeconds)
         {
             double oldestArrival = nowSeconds - windowSeconds;
-            bool burstPending = !lastInBurst;
+            bool hasSampleOutsideBurst = !lastInBurst;
             double minimum = double.PositiveInfinity;
             int accepted = 0;
             for (int i = 0; i < count; i++)
@@ -122,14 +122,14 @@ namespace SOLVEDEX.Net.Skeleton
 
                 if (arrivedAt < burstReleasedAtSeconds)
                 {
-                    burstPending = true;
+                    hasSampleOutsideBurst = true;
                 }
 
                 minimum = System.Math.Min(minimum, rttSeconds[index]);
                 accepted++;
             }
 
-            bool result = burstPending && accepted >= System.Math.Max(1, minimumSamples);
+            bool result = hasSampleOutsideBurst && accepted >= System.Math.Max(1, minimumSamples);
             minimumSeconds = result ? minimum : double.NaN;
             return result;
         }
