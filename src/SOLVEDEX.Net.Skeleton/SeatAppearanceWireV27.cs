@@ -584,13 +584,13 @@ namespace SOLVEDEX.Net.Skeleton
                 bool point = true;
                 for (int axe = 0; axe < 7; axe++)
                 {
-                    int couru;
-                    if (!lecteur.Octet(out couru))
+                    int octet;
+                    if (!lecteur.Octet(out octet))
                     {
                         refus = "seat_appearance_truncated:placements." + nom;
                         return false;
                     }
-                    int valeur = (sbyte)(byte)couru;
+                    int valeur = (sbyte)(byte)octet;
                     if (valeur < -100 || valeur > 100)
                     {
                         refus = "seat_appearance_placement_invalid:" + nom + "." + CosmeticPlacement.NomsDesAxes[axe];

@@ -183,18 +183,18 @@ namespace SOLVEDEX.Net.Skeleton
             char[] ascii = new char[longueur];
             for (int i = 0; i < longueur; i++)
             {
-                byte position = donnees[lecture + i];
-                if (position > 127)
+                byte valeur = donnees[lecture + i];
+                if (valeur > 127)
                 {
                     refus = "seat_appearance_reward_key_not_ascii:disc.skin";
                     return false;
                 }
-                if (position < 32 || position == 127)
+                if (valeur < 32 || valeur == 127)
                 {
                     refus = "seat_appearance_reward_key_not_printable:disc.skin";
                     return false;
                 }
-                ascii[i] = (char)position;
+                ascii[i] = (char)valeur;
             }
             skin = new string(ascii);
             curseur = lecture + longueur;
@@ -381,20 +381,20 @@ namespace SOLVEDEX.Net.Skeleton
                 char[] ascii = new char[longueur];
                 for (int octet = 0; octet < longueur; octet++)
                 {
-                    byte position = donnees[curseur + octet];
+                    byte valeur = donnees[curseur + octet];
                     // Une clé est lue octet par octet : au-delà de 0x7F, elle
                     // deviendrait silencieusement une autre clé.
-                    if (position > 127)
+                    if (valeur > 127)
                     {
                         refus = "seat_appearance_reward_key_not_ascii:" + nomDuChamp;
                         return false;
                     }
-                    if (position < 32 || position == 127)
+                    if (valeur < 32 || valeur == 127)
                     {
                         refus = "seat_appearance_reward_key_not_printable:" + nomDuChamp;
                         return false;
                     }
-                    ascii[octet] = (char)position;
+                    ascii[octet] = (char)valeur;
                 }
                 curseur += longueur;
                 cles[i] = new string(ascii);
