@@ -203,16 +203,16 @@ namespace SOLVEDEX.Net.Skeleton
             if (reponse.Statut != 200)
             {
                 // Diagnostics identify backend outage versus contract refusals.
-                string canal = CodeDeRefus(reponse.Corps);
+                string code = CodeDeRefus(reponse.Corps);
                 switch (reponse.Statut)
                 {
-                    case 404: Trancher("snapshot-absent" + canal, 404); return;
-                    case 410: Trancher("match-termine" + canal, 410); return;
-                    case 403: Trancher("attestation-refusee" + canal, 403); return;
+                    case 404: Trancher("snapshot-absent" + code, 404); return;
+                    case 410: Trancher("match-termine" + code, 410); return;
+                    case 403: Trancher("attestation-refusee" + code, 403); return;
                     default:
                         Trancher((reponse.Statut >= 500
                             ? "backend-en-panne"
-                            : "statut-inattendu") + canal, reponse.Statut);
+                            : "statut-inattendu") + code, reponse.Statut);
                         return;
                 }
             }
