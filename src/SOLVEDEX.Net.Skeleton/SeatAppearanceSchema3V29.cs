@@ -320,13 +320,13 @@ namespace SOLVEDEX.Net.Skeleton {
         public int Seat { get { return VueSchema2.Seat; } }
         public uint Revision { get { return VueSchema2.Revision; } }
         public byte SchemaVersion {
-            get { return Recompenses.DisqueConnu ? (byte)5 : Recompenses.VisageConnu ? (byte)4 : (byte)3; }
+            get { return Recompenses.DisqueConnu ? SeatAppearanceWireV29.SchemaVersionDisque : Recompenses.VisageConnu ? SeatAppearanceWireV29.SchemaVersionVisage : SeatAppearanceWireV29.SchemaVersion; }
         }
         public static bool TryCreate(SeatAppearanceV27 vueSchema2, SeatRewardsV29 recompenses,
                                      out SeatAppearanceV29 apparence, out string refus) {
             apparence = null; refus = null;
             if (vueSchema2 == null) { refus = "seat_appearance_absent"; return false; }
-            if (vueSchema2.SchemaVersion != 2) {
+            if (vueSchema2.SchemaVersion != SeatAppearanceWireV27.SchemaVersionPlacements) {
                 refus = "seat_appearance_schema3_view_not_schema2"; return false;
             }
             if (recompenses == null) { refus = "seat_appearance_rewards_absent"; return false; }

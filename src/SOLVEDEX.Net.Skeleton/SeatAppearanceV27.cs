@@ -214,7 +214,7 @@ namespace SOLVEDEX.Net.Skeleton
             out string refus)
         {
             return TryCreate(
-                1,
+                SeatAppearanceWireV27.SchemaVersion,
                 seat,
                 revision,
                 fallbackCastId,
@@ -251,7 +251,7 @@ namespace SOLVEDEX.Net.Skeleton
             appearance = null;
             refus = null;
 
-            if (schemaVersion != 1 && schemaVersion != 2)
+            if (schemaVersion != SeatAppearanceWireV27.SchemaVersion && schemaVersion != SeatAppearanceWireV27.SchemaVersionPlacements)
             {
                 refus = "seat_appearance_schema_unknown";
                 return false;
@@ -260,13 +260,13 @@ namespace SOLVEDEX.Net.Skeleton
             // Une orientation autre que Default n'est TRANSPORTABLE qu'en schéma 2 : refusée, jamais
             // fabriquée, dans tout autre schéma.
             if ((!placementHats.EstDefaut || !placementGlasses.EstDefaut || !placementShoes.EstDefaut) &&
-                schemaVersion != 2)
+                schemaVersion != SeatAppearanceWireV27.SchemaVersionPlacements)
             {
                 refus = "seat_appearance_placements_schema_refused";
                 return false;
             }
 
-            if (seat < 0 || seat > 63)
+            if (seat < 0 || seat > SeatAppearanceWireV27.MaximumSeatIndex)
             {
                 refus = "seat_appearance_seat_invalid";
                 return false;
@@ -414,7 +414,7 @@ namespace SOLVEDEX.Net.Skeleton
                     sb.Append(Placement(i).ToString());
                 }
             }
-            if (SchemaVersion != 1)
+            if (SchemaVersion != SeatAppearanceWireV27.SchemaVersion)
             {
                 sb.Append(" schema=").Append(SchemaVersion.ToString(CultureInfo.InvariantCulture));
             }
