@@ -128,7 +128,7 @@ namespace SOLVEDEX.Net.Skeleton
                         return "seat_appearance_slot_invalid:" + name;
                     return RefusDeClef(slot.ContentKey, name);
                 case SeatAppearanceSlotKind.Generated:
-                    if (index == 3)
+                    if (index == SeatAppearanceV27.EmplacementBoomerangs)
                         return "seat_appearance_generated_slot_refused:" + name;
                     if (slot.ContentKey.Length != 0)
                         return "seat_appearance_slot_invalid:" + name;
@@ -235,7 +235,7 @@ namespace SOLVEDEX.Net.Skeleton
                     var placement = appearance.Placement(emplacement);
                     if (placement.EstDefaut)
                         continue;
-                    for (int axe = 0; axe < 7; axe++)
+                    for (int axe = 0; axe < CosmeticPlacement.NombreDeValeurs; axe++)
                         sortie[curseur++] = placement.OctetDuFil(axe);
                 }
             }
@@ -506,7 +506,7 @@ namespace SOLVEDEX.Net.Skeleton
                         slots[i] = SeatAppearanceSlotV27.DuCatalogue(clef);
                         break;
                     case 2:
-                        if (i == 3)
+                        if (i == SeatAppearanceV27.EmplacementBoomerangs)
                         {
                             refus = "seat_appearance_generated_slot_refused:" + name;
                             return false;
@@ -564,13 +564,13 @@ namespace SOLVEDEX.Net.Skeleton
                 refus = "seat_appearance_placements_mask_invalid";
                 return false;
             }
-            if ((masque & (1 << 3)) != 0)
+            if ((masque & (1 << SeatAppearanceV27.EmplacementBoomerangs)) != 0)
             {
                 refus = "seat_appearance_placement_slot_refused:"
-                    + SeatAppearanceV27.NomsDesEmplacements[3];
+                    + SeatAppearanceV27.NomsDesEmplacements[SeatAppearanceV27.EmplacementBoomerangs];
                 return false;
             }
-            var lignes = new int[7];
+            var lignes = new int[CosmeticPlacement.NombreDeValeurs];
             for (int emplacement = 0; emplacement < PlacementSlotCount; emplacement++)
             {
                 if ((masque & (1 << emplacement)) == 0)
@@ -582,7 +582,7 @@ namespace SOLVEDEX.Net.Skeleton
                     return false;
                 }
                 bool point = true;
-                for (int axe = 0; axe < 7; axe++)
+                for (int axe = 0; axe < CosmeticPlacement.NombreDeValeurs; axe++)
                 {
                     int octet;
                     if (!lecteur.Octet(out octet))
@@ -591,7 +591,7 @@ namespace SOLVEDEX.Net.Skeleton
                         return false;
                     }
                     int valeur = (sbyte)(byte)octet;
-                    if (valeur < -100 || valeur > 100)
+                    if (valeur < CosmeticPlacement.Minimum || valeur > CosmeticPlacement.Maximum)
                     {
                         refus = "seat_appearance_placement_invalid:" + nom + "." + CosmeticPlacement.NomsDesAxes[axe];
                         return false;
@@ -720,7 +720,7 @@ namespace SOLVEDEX.Net.Skeleton
             byte[] canonical;
             if (!TryEncode(appearance, out canonical, out refus))
                 return false;
-            if (appearance.Seat >= 6)
+            if (appearance.Seat >= OnlineSessionPolicy.MaximumPlayers)
             {
                 refus = "seat_appearance_seat_outside_session";
                 return false;
@@ -759,7 +759,7 @@ namespace SOLVEDEX.Net.Skeleton
                     donnees[i] = reader.ReadByte();
                 if (!TryDecode(donnees, 0, donnees.Length, out appearance, out refus))
                     return false;
-                if (appearance.Seat >= 6)
+                if (appearance.Seat >= OnlineSessionPolicy.MaximumPlayers)
                 {
                     appearance = null;
                     refus = "seat_appearance_seat_outside_session";
