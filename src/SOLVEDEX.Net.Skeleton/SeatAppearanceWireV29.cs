@@ -31,7 +31,7 @@ namespace SOLVEDEX.Net.Skeleton
 
         /// <summary>Taille du bloc canonique du visage dans le canonique, voir
         /// <see cref="ReglagesDuVisageV30"/>.</summary>
-        public const int FaceBlockBytes = 16;
+        public const int FaceBlockBytes = ReglagesDuVisageV30.OctetsDuBloc;
 
         /// <summary>Variante du schéma 4 qui prolonge son bloc du visage d'un
         /// bloc du disque : même canonique à l'unique octet de version près.</summary>
@@ -45,7 +45,7 @@ namespace SOLVEDEX.Net.Skeleton
 
         /// <summary>Taille d'un bloc du disque dont l'identifiant atteint les
         /// soixante-quatre octets.</summary>
-        public const int DiscBlockWorstCaseBytes = 2 + 64;
+        public const int DiscBlockWorstCaseBytes = 2 + SeatRewardsV29.MaximumKeyBytes;
 
         private static readonly int[] DebutDesGroupes = new int[] { 0, 5, 10, 11 };
         private static readonly int[] TailleDesGroupes = new int[] { 5, 5, 1, 8 };
@@ -64,12 +64,12 @@ namespace SOLVEDEX.Net.Skeleton
         /// <summary>Taille d'un bloc canonique des récompenses dont toutes les
         /// récompenses sont absentes : un octet de compte par groupe et un
         /// octet de longueur nulle par clé.</summary>
-        public const int RewardsBlockMinimumBytes = NombreDeGroupes + 19;
+        public const int RewardsBlockMinimumBytes = NombreDeGroupes + SeatRewardsV29.NombreDeCles;
 
         /// <summary>Taille d'un bloc canonique dont chaque récompense atteint
         /// soixante-quatre octets.</summary>
         public const int RewardsBlockWorstCaseBytes = RewardsBlockMinimumBytes
-            + 19 * 64;
+            + SeatRewardsV29.NombreDeCles * SeatRewardsV29.MaximumKeyBytes;
 
         /// <summary>Plus grand canonique légal accepté au décodage.</summary>
         public const int MaximumCanonicalBytes = 2176;
@@ -85,12 +85,12 @@ namespace SOLVEDEX.Net.Skeleton
         /// longueur puis octets), puis les trois groupes carte, effets et créature
         /// avec des clés de soixante-quatre octets.</summary>
         public const int MaximumRewardsMessageBytes = RewardsMessageHeaderBytes + 1 + MaximumNomOctets
-            + 3 + 11 * (1 + 64);
+            + 3 + SeatRewardsV29.NombreDeClesVisibles * (1 + SeatRewardsV29.MaximumKeyBytes);
 
         /// <summary>Plus grand message de la part roue : en-tête, groupe de la roue
         /// avec des clés de soixante-quatre octets, bloc du visage et pire bloc du
         /// disque — la roue ne porte jamais de nom.</summary>
-        public const int MaximumWheelMessageBytes = RewardsMessageHeaderBytes + 1 + 8 * (1 + 64)
+        public const int MaximumWheelMessageBytes = RewardsMessageHeaderBytes + 1 + SeatRewardsV29.NombreDEmplacementsDeRoue * (1 + SeatRewardsV29.MaximumKeyBytes)
             + FaceBlockBytes + DiscBlockWorstCaseBytes;
 
         /// <summary>Refus pour un nom qui ne peut pas être envoyé tel quel, ou
@@ -170,7 +170,7 @@ namespace SOLVEDEX.Net.Skeleton
                 return false;
             }
             int longueur = donnees[lecture++];
-            if (longueur > 64)
+            if (longueur > SeatRewardsV29.MaximumKeyBytes)
             {
                 refus = "seat_appearance_reward_key_too_long:disc.skin";
                 return false;
@@ -316,7 +316,7 @@ namespace SOLVEDEX.Net.Skeleton
             out SeatRewardsV29 recompenses, out string refus)
         {
             recompenses = null;
-            string[] cles = new string[19];
+            string[] cles = new string[SeatRewardsV29.NombreDeCles];
             if (!LireLesGroupes(donnees, ref curseur, fin, cles, 0, 3, out refus))
             {
                 return false;
@@ -368,7 +368,7 @@ namespace SOLVEDEX.Net.Skeleton
                     cles[i] = string.Empty;
                     continue;
                 }
-                if (longueur > 64)
+                if (longueur > SeatRewardsV29.MaximumKeyBytes)
                 {
                     refus = "seat_appearance_reward_key_too_long:" + nomDuChamp;
                     return false;
@@ -422,7 +422,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 return false;
             }
-            if (schema2.Length == 0 || schema2[0] != 2)
+            if (schema2.Length == 0 || schema2[0] != SeatAppearanceWireV27.SchemaVersionPlacements)
             {
                 // Une vue de schéma 2 est attendue ici ; un autre octet
                 // de version est un état incohérent du conteneur.
@@ -507,7 +507,7 @@ namespace SOLVEDEX.Net.Skeleton
                 // Le préfixe est décodé comme un canonique de schéma 2.
                 byte[] source = new byte[longueur];
                 Buffer.BlockCopy(donnees, debut, source, 0, longueur);
-                source[0] = 2;
+                source[0] = SeatAppearanceWireV27.SchemaVersionPlacements;
                 SeatAppearanceV27 vue;
                 int prefixe;
                 if (!SeatAppearanceWireV27.TryDecodePrefixe(source, 0, source.Length,
@@ -572,7 +572,7 @@ namespace SOLVEDEX.Net.Skeleton
         private static bool EnTeteValide(int seat, uint revision, out string refus)
         {
             refus = null;
-            if (seat < 0 || seat >= 6)
+            if (seat < 0 || seat >= OnlineSessionPolicy.MaximumPlayers)
             {
                 refus = "seat_appearance_seat_outside_session";
                 return false;
@@ -708,7 +708,7 @@ namespace SOLVEDEX.Net.Skeleton
                 {
                     return false;
                 }
-                string[] cles = new string[19];
+                string[] cles = new string[SeatRewardsV29.NombreDeCles];
                 int curseur = debut + RewardsMessageHeaderBytes - 1;
                 int fin = debut + longueur;
                 string nomDuSiege = null;
@@ -894,33 +894,33 @@ namespace SOLVEDEX.Net.Skeleton
         /// dans <paramref name="refusDeValeur"/> et la lecture se poursuit.</summary>
         internal static string LireLaForme(SolvedexJsonValue siege, out string[] cles, ref string refusDeValeur)
         {
-            cles = new string[19];
-            string forme = LireLObjet(siege.Member("card"), SeatRewardsV29.NomsDeLaCarte, 0,
+            cles = new string[SeatRewardsV29.NombreDeCles];
+            string forme = LireLObjet(siege.Member("card"), SeatRewardsV29.NomsDeLaCarte, SeatRewardsV29.IndexIcone,
                 "seat_appearance_card_invalid", cles, ref refusDeValeur);
             if (forme != null)
             {
                 return forme;
             }
-            forme = LireLObjet(siege.Member("effects"), SeatRewardsV29.NomsDesEffets, 5,
+            forme = LireLObjet(siege.Member("effects"), SeatRewardsV29.NomsDesEffets, SeatRewardsV29.PremierIndexDesEffets,
                 "seat_appearance_effects_invalid", cles, ref refusDeValeur);
             if (forme != null)
             {
                 return forme;
             }
-            forme = LireLObjet(siege.Member("creature"), SeatRewardsV29.NomsDeLaCreature, 10,
+            forme = LireLObjet(siege.Member("creature"), SeatRewardsV29.NomsDeLaCreature, SeatRewardsV29.PremierIndexDeLaCreature,
                 "seat_appearance_creature_invalid", cles, ref refusDeValeur);
             if (forme != null)
             {
                 return forme;
             }
             SolvedexJsonValue roue = siege.Member("emote_wheel");
-            if (roue == null || roue.Kind != SolvedexJsonKind.Array || roue.Count != 8)
+            if (roue == null || roue.Kind != SolvedexJsonKind.Array || roue.Count != SeatRewardsV29.NombreDEmplacementsDeRoue)
             {
                 return "seat_appearance_emote_wheel_invalid";
             }
-            for (int face = 0; face < 8; face++)
+            for (int face = 0; face < SeatRewardsV29.NombreDEmplacementsDeRoue; face++)
             {
-                forme = LireLaValeur(roue.Item(face), 11 + face, cles, ref refusDeValeur);
+                forme = LireLaValeur(roue.Item(face), SeatRewardsV29.PremierIndexDeRoue + face, cles, ref refusDeValeur);
                 if (forme != null)
                 {
                     return forme;
