@@ -25,7 +25,7 @@ namespace SOLVEDEX.Net.Skeleton {
                 catalogFingerprint);
             var peers = new ServerPeer[6];
             var rejectedConnections = new NetworkConnection[8];
-            var observedReady = new int[6];
+            var assignmentCounts = new int[6];
             HostedAttestationEnvironment hostedAttestation
                 = HostedAttestationEnvironment.Current;
             if (hostedAttestation.State
@@ -77,10 +77,10 @@ namespace SOLVEDEX.Net.Skeleton {
             // Noms deja diffuses par siege.
             var broadcastedNames = new string[6];
             var broadcastedSocials = new string[6];
-            int firstAudioConnectionIndex = -1;
-            int reassignmentAssignments = 0;
-            int reassignmentMisses = 0;
-            bool reassignmentStarted = false;
+            int uncleanLeaveSlot = -1;
+            int cleanCloseCount = 0;
+            int readyReceivedCount = 0;
+            bool survivorHealthLogged = false;
             bool reassignmentScenario = ResolveReassignmentScenario();
             bool playableOnlineMatch
                 = PlayableOnlineHandoff.IsArmed;
@@ -160,8 +160,8 @@ namespace SOLVEDEX.Net.Skeleton {
                     sonde?.Avancer();
                     int releasedMask = FinalizeScheduledDisconnects(
                         owner, peers,
-                        ref reassignmentAssignments,
-                        ref firstAudioConnectionIndex, emptyShutdownPolicy,
+                        ref cleanCloseCount,
+                        ref uncleanLeaveSlot, emptyShutdownPolicy,
                         admissionRegistry);
                     if (matchmadeLobby) {
                         // Avant le lancement, un siege libere reste conserve
@@ -205,14 +205,14 @@ namespace SOLVEDEX.Net.Skeleton {
                         try {
                             eventProcessed = ProcessServerEvents(
                                 owner, peers, peerIndex, peer,
-                                protocolVersion, observedReady, state,
+                                protocolVersion, assignmentCounts, state,
                                 admissionRegistry, catalogFingerprint,
                                 matchmadeProgress, remotePlayScenario,
                                 ref startSent, ref customLaunchPending,
-                                ref reassignmentMisses,
-                                ref reassignmentAssignments,
-                                ref firstAudioConnectionIndex,
-                                ref reassignmentStarted);
+                                ref readyReceivedCount,
+                                ref cleanCloseCount,
+                                ref uncleanLeaveSlot,
+                                ref survivorHealthLogged);
                         } catch (PeerProtocolException exception) {
                             UnityEngine.Debug.LogWarning(
                                 "[SOLVEDEXNet] SKELETON_PEER_REJECTED slot="
@@ -327,8 +327,8 @@ namespace SOLVEDEX.Net.Skeleton {
                                 rejectedConnections,
                                 matchmadeSnapshot.ActorCount,
                                 matchmadeAiMask, emptyShutdownPolicy,
-                                admissionRegistry, ref reassignmentAssignments,
-                                ref firstAudioConnectionIndex,
+                                admissionRegistry, ref cleanCloseCount,
+                                ref uncleanLeaveSlot,
                                 "matchmade");
                             PlayableOnlineHandoff.StageServerRejoinFoundations(
                                 owner,
@@ -475,8 +475,8 @@ namespace SOLVEDEX.Net.Skeleton {
                                             pendingCustomSnapshot.ActorCount,
                                             aiMask, emptyShutdownPolicy,
                                             admissionRegistry,
-                                            ref reassignmentAssignments,
-                                            ref firstAudioConnectionIndex,
+                                            ref cleanCloseCount,
+                                            ref uncleanLeaveSlot,
                                             "custom");
                                         PlayableOnlineHandoff.StageServerRejoinFoundations(
                                             owner,
@@ -603,21 +603,21 @@ namespace SOLVEDEX.Net.Skeleton {
                     if (!reassignmentScenario && startSent
                         && activeAfterEvents == 0)
                     {
-                        if (reassignmentAssignments == 2
-                            || (reassignmentAssignments == 1
-                                && firstAudioConnectionIndex >= 0
-                                && reassignmentStarted))
+                        if (cleanCloseCount == 2
+                            || (cleanCloseCount == 1
+                                && uncleanLeaveSlot >= 0
+                                && survivorHealthLogged))
                         {
                             return 0;
                         }
                     }
                     if (reassignmentScenario && !startSent
                         && activeAfterEvents == 0
-                        && reassignmentAssignments == 2
-                        && reassignmentMisses == 0
-                        && observedReady[0] == 2
-                        && observedReady[1] == 0
-                        && firstAudioConnectionIndex < 0)
+                        && cleanCloseCount == 2
+                        && readyReceivedCount == 0
+                        && assignmentCounts[0] == 2
+                        && assignmentCounts[1] == 0
+                        && uncleanLeaveSlot < 0)
                     {
                         UnityEngine.Debug.Log(
                             "[SOLVEDEXNet] SKELETON_REASSIGNMENT_OK slot=0 assignments=2");
