@@ -70,13 +70,13 @@ namespace SOLVEDEX.Net.Skeleton {
             PlayableOnlineCustomGameSnapshot pendingCustomSnapshot = null;
             PlayableOnlineParticipantRoster pendingParticipantRoster = null;
             string[] rejoinNames = null;
-            string[] rejoinNamesAudit = null;
-            byte rejoinNamesLoadLimit = 0;
+            string[] rejoinAccounts = null;
+            byte rejoinNamesOccupation = 0;
             DepartDuSalon departDuSalon = null;
-            int customLaunchWitnessCollect = 0;
+            int customLaunchCount = 0;
             // Noms deja diffuses par siege.
             var broadcastedNames = new string[6];
-            var broadcastedSocials = new string[6];
+            var broadcastedAccounts = new string[6];
             int uncleanLeaveSlot = -1;
             int cleanCloseCount = 0;
             int readyReceivedCount = 0;
@@ -253,7 +253,7 @@ namespace SOLVEDEX.Net.Skeleton {
                         startSent, customLaunchPending,
                         pendingCustomSnapshot != null)) {
                         DiffuserLesNomsDesSieges(owner, peers,
-                            broadcastedNames, broadcastedSocials);
+                            broadcastedNames, broadcastedAccounts);
                     }
                     if (matchmadeLobby && !startSent
                         && !customLaunchPending) {
@@ -413,17 +413,17 @@ namespace SOLVEDEX.Net.Skeleton {
                                         admissionRegistry != null);
                                 rejoinNames
                                     = new string[6];
-                                rejoinNamesAudit
+                                rejoinAccounts
                                     = new string[6];
-                                rejoinNamesLoadLimit
+                                rejoinNamesOccupation
                                     = CalculerLaTableDesNoms(
                                         peers, rejoinNames,
-                                        rejoinNamesAudit);
+                                        rejoinAccounts);
                                 startSent = true;
                                 departDuSalon = DemarrerLeDepartDuSalon(
                                     pendingCustomSnapshot,
                                     pendingParticipantRoster,
-                                    ++customLaunchWitnessCollect,
+                                    ++customLaunchCount,
                                     scenario.Elapsed.TotalSeconds);
                             }
                             bool departReady
@@ -442,7 +442,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                     pendingCustomSnapshot = null;
                                     pendingParticipantRoster = null;
                                     rejoinNames = null;
-                                    rejoinNamesAudit = null;
+                                    rejoinAccounts = null;
                                     departDuSalon = null;
                                     ViderLesSiegesPartisPendantLeDepart(state,
                                         peers,
@@ -484,8 +484,8 @@ namespace SOLVEDEX.Net.Skeleton {
                                                 FigerLesFondationsDuRetour(peers,
                                                     pendingCustomSnapshot, aiMask,
                                                     admissionRegistry, null,
-                                                    rejoinNames, rejoinNamesAudit,
-                                                    rejoinNamesLoadLimit,
+                                                    rejoinNames, rejoinAccounts,
+                                                    rejoinNamesOccupation,
                                                     null),
                                                 catalogFingerprint),
                                             ReglageDuMatch);
@@ -511,9 +511,9 @@ namespace SOLVEDEX.Net.Skeleton {
                                             + " reason=la-tranche-legacy-exige-ses-deux-pairs");
                                         return FailureExitCode;
                                     }
-                                    NetworkConnection launchSlot0Index = FindConnectionForSlot(peers, 0);
-                                    NetworkConnection launchSlot1Index = FindConnectionForSlot(peers, 1);
-                                    return RemotePlaySliceProcess.RunServer(owner, launchSlot0Index, launchSlot1Index);
+                                    NetworkConnection launchSlot0Connection = FindConnectionForSlot(peers, 0);
+                                    NetworkConnection launchSlot1Connection = FindConnectionForSlot(peers, 1);
+                                    return RemotePlaySliceProcess.RunServer(owner, launchSlot0Connection, launchSlot1Connection);
                                 }
                             }
                         }
