@@ -74,10 +74,10 @@ namespace SOLVEDEX.Net.Skeleton
                 // reemission fiable, borne. Son `MatchTuningSeatMask` le porte ensuite.
                 if (MatchmadeLobbyPolicy.ShouldReemissionCarryMatchTuning(tuning.IsBase, peer.MatchTuningDelivered, peer.PresentationsSent))
                 {
-                    int tuningBytes;
-                    string tuningCause;
+                    int tuningStatus;
+                    string tuningStage;
                     LobbySendResult tuningResult = SendMatchTuning(
-                        owner, peer.Connection, peer.Slot, tuning, crierChaqueEchec: false, out tuningBytes, out tuningCause);
+                        owner, peer.Connection, peer.Slot, tuning, crierChaqueEchec: false, out tuningStatus, out tuningStage);
                     if (tuningResult == LobbySendResult.PeerUnreachable)
                     {
                         // Une liste morte : aucun roster a rejouer.
