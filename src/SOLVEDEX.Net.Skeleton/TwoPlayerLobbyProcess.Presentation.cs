@@ -340,7 +340,7 @@ namespace SOLVEDEX.Net.Skeleton
                 string degrade = "[SOLVEDEXNet] MATCHMADE_APPARENCES_REPLI motif=" + (recuperation.Motif ?? "(aucun)") +
                     " statut=" + recuperation.Statut.ToString(CultureInfo.InvariantCulture) + " dureeMs=" + dureeMs +
                     " consequence=casts-de-repli-sans-piece-match-conserve";
-                if (recuperation.Statut >= RejectionLingerMilliseconds)
+                if (recuperation.Statut >= 500)
                 {
                     // 502 = jeton de service absent/refuse : ANORMAL, doit etre visible
                     // chez le mainteneur (la doctrine V14 r8 : les repli legitimes restent
@@ -499,7 +499,7 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 return ObserveLobbySendFailure(LobbyMessage.MatchmadeSeatAppearance, startError, crierChaqueEchec);
             }
-            if (!SeatAppearanceWireV27.TryWrite(ref writer, CustomGameMessageLength, apparence, out octets, out string raison) || writer.HasFailedWrites)
+            if (!SeatAppearanceWireV27.TryWrite(ref writer, (byte)LobbyMessage.MatchmadeSeatAppearance, apparence, out octets, out string raison) || writer.HasFailedWrites)
             {
                 owner.AbortSend(writer);
                 Debug.LogError("[SOLVEDEXNet] SKELETON_APPEARANCE_PAYLOAD_REFUSED side=server slot=" + slot + " seat=" + apparence.Seat +
