@@ -327,7 +327,7 @@ internal static partial class TwoPlayerLobbyProcess
         int helloAttempts = 1;
         DataStreamReader reader = default;
         NetworkPipeline pipeline = default;
-        while (timeout.ElapsedMilliseconds < 3000)
+        while (timeout.ElapsedMilliseconds < HandshakeTimeoutMilliseconds)
         {
             owner.Pump();
             NetworkEvent.Type eventType;
@@ -472,7 +472,7 @@ internal static partial class TwoPlayerLobbyProcess
         }
 
         Debug.LogWarning("[SOLVEDEXNet] SKELETON_HANDSHAKE_TIMEOUT side=client timeoutMs=" +
-            3000.ToString());
+            HandshakeTimeoutMilliseconds.ToString());
         return FailureExitCode;
     }
 
@@ -491,7 +491,7 @@ internal static partial class TwoPlayerLobbyProcess
         int heartbeats = 0;
         int requiredHeartbeats = behavior == ClientBehavior.HoldAfterMatch
             ? HeldPostMatchHeartbeats
-            : 4;
+            : NormalPostMatchHeartbeats;
         bool matchStarted = false;
         bool ownReadyInFlight = readySent;
         PlayableOnlineCustomGameSnapshot matchStartSnapshot = null;
@@ -558,7 +558,7 @@ internal static partial class TwoPlayerLobbyProcess
                     pendingNonce = 0;
                     nextPingMilliseconds =
                         stopwatch.ElapsedMilliseconds
-                        + 250;
+                        + HeartbeatIntervalMilliseconds;
                     if (matchStarted)
                     {
                         heartbeats++;
@@ -675,7 +675,7 @@ internal static partial class TwoPlayerLobbyProcess
                     receivedMatchTuning);
             }
 
-            if (oneHeartbeat.ElapsedMilliseconds >= 3000)
+            if (oneHeartbeat.ElapsedMilliseconds >= PeerTimeoutMilliseconds)
             {
                 LogDisconnect("client", slot, "heartbeat-timeout");
                 return FailureExitCode;
@@ -711,7 +711,7 @@ internal static partial class TwoPlayerLobbyProcess
         var close = Stopwatch.StartNew();
         DataStreamReader reader = default;
         NetworkPipeline pipeline = default;
-        while (close.ElapsedMilliseconds < 3000)
+        while (close.ElapsedMilliseconds < PeerTimeoutMilliseconds)
         {
             owner.Pump();
             NetworkEvent.Type eventType;

@@ -273,7 +273,7 @@ namespace SOLVEDEX.Net.Skeleton
             int overflowStatus = owner.Disconnect(connection);
             DrainConnection(owner, connection);
             Debug.LogWarning("[SOLVEDEXNet] SKELETON_CAPACITY_REJECTION_OVERFLOW side=server cause=file-de-rejets-pleine capacity=" +
-                Convert.ToString(8, CultureInfo.InvariantCulture) + " action=rejet-en-place result=" +
+                Convert.ToString(RejectedConnectionCapacity, CultureInfo.InvariantCulture) + " action=rejet-en-place result=" +
                 Convert.ToString(overflowStatus, CultureInfo.InvariantCulture));
             return overflowStatus;
         }

@@ -612,7 +612,7 @@ namespace SOLVEDEX.Net.Skeleton
         private static void LogDisconnect(string side, int slot, string reason)
         {
             Debug.LogWarning("[SOLVEDEXNet] SKELETON_DISCONNECT_DETECTED side=" + side +
-                " slot=" + slot + " reason=" + reason + " timeoutMs=" + 3000);
+                " slot=" + slot + " reason=" + reason + " timeoutMs=" + PeerTimeoutMilliseconds);
         }
 
         // Sieges assis, joignables et non relaches, restreints aux sieges occupes du reglage fige.

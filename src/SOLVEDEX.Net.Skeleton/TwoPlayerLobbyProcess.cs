@@ -24,7 +24,7 @@ namespace SOLVEDEX.Net.Skeleton {
             catalogFingerprint = OnlineCastCatalogFingerprint.CopyValidated(
                 catalogFingerprint);
             var peers = new ServerPeer[6];
-            var rejectedConnections = new NetworkConnection[8];
+            var rejectedConnections = new NetworkConnection[RejectedConnectionCapacity];
             var assignmentCounts = new int[6];
             HostedAttestationEnvironment hostedAttestation
                 = HostedAttestationEnvironment.Current;
@@ -88,8 +88,8 @@ namespace SOLVEDEX.Net.Skeleton {
                 = playableOnlineMatch
                 || ResolveRemoteServerScenario();
             long scenarioTimeoutMs = playableOnlineMatch
-                ? matchmadeLobby ? 600000L : long.MaxValue
-                : 75000L;
+                ? matchmadeLobby ? PlayableScenarioTimeoutMilliseconds : long.MaxValue
+                : ScenarioTimeoutMilliseconds;
             try {
                 if (owner.Bind(endpoint) != 0 || owner.Listen() != 0) {
                     throw new InvalidOperationException(
@@ -231,19 +231,19 @@ namespace SOLVEDEX.Net.Skeleton {
                             continue;
                         }
                         if (peer.Rejecting
-                            && peer.Activity.ElapsedMilliseconds >= 500) {
+                            && peer.Activity.ElapsedMilliseconds >= RejectionLingerMilliseconds) {
                             RequestRelease(peer, "version-rejected", false);
                             continue;
                         }
                         if (peer.CloseRequested
-                            && peer.Activity.ElapsedMilliseconds >= 250) {
+                            && peer.Activity.ElapsedMilliseconds >= CloseLingerMilliseconds) {
                             RequestRelease(peer, "client-close", true);
                             continue;
                         }
                         if (!peer.CloseRequested && !peer.Rejecting
                             && (peer.Admission == null
                                 || !peer.Admission.IsInProgress)
-                            && peer.Activity.ElapsedMilliseconds >= 3000) {
+                            && peer.Activity.ElapsedMilliseconds >= PeerTimeoutMilliseconds) {
                             LogDisconnect("server", peer.Slot, "heartbeat-timeout");
                             RequestRelease(peer, "heartbeat-timeout", false);
                         }
