@@ -677,7 +677,7 @@ namespace SOLVEDEX.Net.Skeleton
             writer.WriteByte(snapshot.ReadyMask);
             writer.WriteByte(snapshot.OccupiedMask);
             writer.WriteByte((byte)snapshot.TimeEffectsWireValue);
-            writer.WriteByte(snapshot.Matchmade ? (byte)1 : (byte)0);
+            writer.WriteByte(snapshot.Matchmade ? MatchmadeWireValue : CustomWireValue);
             if (snapshot.TeamCount != 0)
             {
                 writer.WriteByte((byte)snapshot.TeamCount);
@@ -715,12 +715,12 @@ namespace SOLVEDEX.Net.Skeleton
             byte occupiedMask = reader.ReadByte();
             int timeEffects = reader.ReadByte();
             int rosterRegime = reader.ReadByte();
-            if (rosterRegime != 0 && rosterRegime != 1)
+            if (rosterRegime != CustomWireValue && rosterRegime != MatchmadeWireValue)
             {
                 throw new PeerProtocolException("Lobby message " + message +
                     " carries an unknown roster regime " + rosterRegime + " (expected 0 or 1).");
             }
-            bool matchmade = rosterRegime == 1;
+            bool matchmade = rosterRegime == MatchmadeWireValue;
             int teamCount = 0;
             int[] teamAssignments = new int[6];
             if (hasTeamExtension)
@@ -793,7 +793,7 @@ namespace SOLVEDEX.Net.Skeleton
         {
             if (castIndex == -1)
             {
-                return 0xFF;
+                return UnselectedCastWireValue;
             }
             if (!PlayableOnlineCustomGameSnapshot.IsCastIndexSelected(castIndex, maximumCastIndex))
             {
@@ -804,7 +804,7 @@ namespace SOLVEDEX.Net.Skeleton
 
         private static int FromWireCastIndex(byte castIndex)
         {
-            return castIndex == 0xFF ? -1 : castIndex;
+            return castIndex == UnselectedCastWireValue ? -1 : castIndex;
         }
 
         private static LobbySendResult SendSelectionUpdate(UtpDriverOwner owner,
