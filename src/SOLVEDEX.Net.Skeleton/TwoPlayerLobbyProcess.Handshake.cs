@@ -741,7 +741,7 @@ internal static partial class TwoPlayerLobbyProcess
                 }
                 Debug.Log("[SOLVEDEXNet] SKELETON_CLOSE_OK side=client slot=" + slot.ToString() +
                     " heartbeats=" + heartbeats.ToString());
-                return 0;
+                return SuccessExitCode;
             }
             System.Threading.Thread.Sleep(1);
         }

@@ -308,7 +308,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                 // Un lancement sans destinataire ferme le salon.
                                 FermerLeSalonAvecSaRaison(
                                     ServerCloseReason.LobbyNeverJoined);
-                                return 0;
+                                return SuccessExitCode;
                             }
                             UnityEngine.Debug.Log(
                                 "[SOLVEDEXNet] PLAYABLE_HANDOFF_READY side=server roster="
@@ -575,7 +575,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                 FermerLeSalonAvecSaRaison(
                                     CustomLobbyLifecyclePolicy
                                         .ReasonOf(customClose));
-                                return 0;
+                                return SuccessExitCode;
                             }
                         }
                     } else if (emptyShutdownPolicy != null
@@ -597,7 +597,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                 == DedicatedServerEmptyShutdownReason.NeverJoined
                             ? ServerCloseReason.LobbyNeverJoined
                             : ServerCloseReason.LobbyEmpty);
-                        return 0;
+                        return SuccessExitCode;
                     }
                     int activeAfterEvents = CountActive(peers);
                     if (!reassignmentScenario && startSent
@@ -608,7 +608,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                 && uncleanLeaveSlot >= 0
                                 && survivorHealthLogged))
                         {
-                            return 0;
+                            return SuccessExitCode;
                         }
                     }
                     if (reassignmentScenario && !startSent
@@ -621,10 +621,10 @@ namespace SOLVEDEX.Net.Skeleton {
                     {
                         UnityEngine.Debug.Log(
                             "[SOLVEDEXNet] SKELETON_REASSIGNMENT_OK slot=0 assignments=2");
-                        return 0;
+                        return SuccessExitCode;
                     }
                     if (!ContinueRunServerLoopForTests())
-                        return 0;
+                        return SuccessExitCode;
                     Thread.Sleep(1);
                 }
                 UnityEngine.Debug.LogWarning(
