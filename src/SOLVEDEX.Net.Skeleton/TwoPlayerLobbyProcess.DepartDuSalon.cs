@@ -14,7 +14,7 @@ namespace SOLVEDEX.Net.Skeleton
     internal static partial class TwoPlayerLobbyProcess
     {
         internal const double LivraisonDesApparencesDuSalonSecondes = 1.0;
-        internal const byte CurrentProtocolVersion = 34;
+        internal const byte CurrentProtocolVersion = NetProtocolVersion.Current;
         internal const int CustomGameMessageLength = 23;
         internal const int CustomGameTeamMessageLength = 30;
         internal const byte UnselectedCastWireValue = 0xFF;

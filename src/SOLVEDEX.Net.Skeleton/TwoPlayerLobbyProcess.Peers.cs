@@ -418,12 +418,12 @@ namespace SOLVEDEX.Net.Skeleton
             {
                 return configuredVersion;
             }
-            if (configuredVersion != 34)
+            if (configuredVersion != CurrentProtocolVersion)
             {
                 Debug.Log("[SOLVEDEXNet] PLAYABLE_PROTOCOL_PINNED configured=" + configuredVersion +
-                    " effective=" + 34);
+                    " effective=" + CurrentProtocolVersion);
             }
-            return 34;
+            return CurrentProtocolVersion;
         }
 
         private static void InvalidateReady(ServerPeer[] peers)
