@@ -422,7 +422,7 @@ namespace SOLVEDEX.Net.Skeleton
                             peer.UnacknowledgedFormerSlotMask = 0;
                         }
 
-                        if (operation == 1)
+                        if (operation == (byte)TeamConfigurationOperation.Assignment)
                         {
                             var rejection = OnlineTeamConfigurationPolicy.ValidateAssignment(
                                 peer.Slot, claimedSource, matchStarted, customGame.TeamCount, value);
@@ -481,7 +481,7 @@ namespace SOLVEDEX.Net.Skeleton
                             break;
                         }
 
-                        if (operation == 2)
+                        if (operation == (byte)TeamConfigurationOperation.TeamCount)
                         {
                             var rejection = OnlineTeamConfigurationPolicy.ValidateTeamCount(
                                 peer.Slot, claimedSource, matchStarted, value);
