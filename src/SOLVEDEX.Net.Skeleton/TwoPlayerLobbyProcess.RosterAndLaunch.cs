@@ -327,13 +327,13 @@ namespace SOLVEDEX.Net.Skeleton
                 case CustomLobbyCloseDecision.NeverJoined:
                     Debug.Log("[SOLVEDEXNet] SKELETON_EMPTY_SHUTDOWN reason=never-joined uptime=" +
                         uptime + " rule=custom-lobby graceSeconds=" +
-                        75.0.ToString(
+                        CustomLobbyLifecyclePolicy.NeverJoinedGraceSeconds.ToString(
                             "F0", CultureInfo.InvariantCulture) + tenu);
                     break;
                 case CustomLobbyCloseDecision.Empty:
                     Debug.Log("[SOLVEDEXNet] SKELETON_EMPTY_SHUTDOWN reason=all-left uptime=" +
                         uptime + " rule=custom-lobby graceSeconds=" +
-                        (lifecycle.LostDepartures > 0 ? 30.0 : 0.0).ToString(
+                        (lifecycle.LostDepartures > 0 ? CustomLobbyLifecyclePolicy.LostPlayerReturnGraceSeconds : 0.0).ToString(
                             "F0", CultureInfo.InvariantCulture) + " lostPlayers=" +
                         lifecycle.LostDepartures + tenu);
                     break;

@@ -274,7 +274,7 @@ namespace SOLVEDEX.Net.Skeleton
                             Debug.Log("[SOLVEDEXNet] SKELETON_LAUNCH_AWAITING_HOST slot=" + peer.Slot +
                                 " readyMask=" + snapshot.ReadyMask +
                                 " occupiedMask=" + snapshot.OccupiedMask +
-                                " authoritySlot=" + 0);
+                                " authoritySlot=" + OnlineLobbyLaunchPolicy.LaunchAuthoritySlot);
                         }
 
                         break;

@@ -150,10 +150,10 @@ namespace SOLVEDEX.Net.Skeleton {
                 if (customLobbyPolicy != null)
                     UnityEngine.Debug.Log(
                         "[SOLVEDEXNet] SKELETON_LOBBY_RULES mode=custom neverJoinedSeconds="
-                        + 75d.ToString("F0",
+                        + CustomLobbyLifecyclePolicy.NeverJoinedGraceSeconds.ToString("F0",
                             CultureInfo.InvariantCulture)
                         + " emptySeconds=0 inactivitySeconds="
-                        + 900d.ToString("F0",
+                        + CustomLobbyLifecyclePolicy.InactivitySeconds.ToString("F0",
                             CultureInfo.InvariantCulture));
                 while (scenario.ElapsedMilliseconds < scenarioTimeoutMs) {
                     owner.Pump();
@@ -553,7 +553,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                         + ordonnancePeer.Slot + " reason="
                                         + (ordonnancePeer.ReleaseReason
                                             ?? "none") + " graceSeconds="
-                                        + 30d.ToString("F0",
+                                        + CustomLobbyLifecyclePolicy.LostPlayerReturnGraceSeconds.ToString("F0",
                                             CultureInfo
                                             .InvariantCulture));
                             }
