@@ -90,26 +90,26 @@ namespace SOLVEDEX.Net.Skeleton
             visage = ReglagesDuVisageV30.Defaut;
             SolvedexJsonValue bloc = siege.Member("face");
             if (bloc == null || bloc.Kind != SolvedexJsonKind.Object
-                || bloc.Count != 3 || bloc.FirstUnknownKey(ReglagesDuVisageV30.NomsDesElements) != null)
+                || bloc.Count != ReglagesDuVisageV30.NombreDElements || bloc.FirstUnknownKey(ReglagesDuVisageV30.NomsDesElements) != null)
             {
                 return RefusDeForme;
             }
-            long[] valeurs = new long[15];
-            for (int element = 0; element < 3; element++)
+            long[] valeurs = new long[ReglagesDuVisageV30.NombreDeValeurs];
+            for (int element = 0; element < ReglagesDuVisageV30.NombreDElements; element++)
             {
                 SolvedexJsonValue ligne = bloc.Member(ReglagesDuVisageV30.NomsDesElements[element]);
-                if (ligne == null || ligne.Kind != SolvedexJsonKind.Array || ligne.Count != 5)
+                if (ligne == null || ligne.Kind != SolvedexJsonKind.Array || ligne.Count != ReglagesDuVisageV30.NombreDAxes)
                 {
                     return RefusDeForme;
                 }
-                for (int axe = 0; axe < 5; axe++)
+                for (int axe = 0; axe < ReglagesDuVisageV30.NombreDAxes; axe++)
                 {
                     SolvedexJsonValue valeur = ligne.Item(axe);
                     if (valeur == null || valeur.Kind != SolvedexJsonKind.Integer)
                     {
                         return RefusDeForme;
                     }
-                    valeurs[element * 5 + axe] = valeur.Integer;
+                    valeurs[element * ReglagesDuVisageV30.NombreDAxes + axe] = valeur.Integer;
                 }
             }
             for (int indice = 0; indice < valeurs.Length; indice++)
@@ -117,8 +117,8 @@ namespace SOLVEDEX.Net.Skeleton
                 if (ReglagesDuVisageV30.RefusDeValeur(indice, valeurs[indice]) != null)
                 {
                     refusDeValeur = refusDeValeur ?? "seat_appearance_face_value_out_of_range:"
-                        + ReglagesDuVisageV30.NomsDesElements[indice / 5] + "."
-                        + ReglagesDuVisageV30.NomsDesAxes[indice % 5];
+                        + ReglagesDuVisageV30.NomsDesElements[indice / ReglagesDuVisageV30.NombreDAxes] + "."
+                        + ReglagesDuVisageV30.NomsDesAxes[indice % ReglagesDuVisageV30.NombreDAxes];
                     return null;
                 }
             }
