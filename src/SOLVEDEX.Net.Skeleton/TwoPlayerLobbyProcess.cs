@@ -347,7 +347,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                 ProfilsDesFauxProfils(
                                     matchmadeProgress.Roster,
                                     matchmadeSnapshot.ActorCount));
-                            int matchmadeCount
+                            int matchmadeExitCode
                                 = PlayableOnlineHandoff.PublishServer(
                                     owner,
                                     ConnectionsBySlot(peers,
@@ -366,7 +366,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                 + " readyMask=" + matchmadeSnapshot.ReadyMask
                                 + " occupiedMask=" + matchmadeSnapshot.OccupiedMask
                                 + " mode=matchmaking");
-                            return matchmadeCount;
+                            return matchmadeExitCode;
                         }
                     }
                     if (!matchmadeLobby && remotePlayScenario
@@ -489,7 +489,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                                     null),
                                                 catalogFingerprint),
                                             ReglageDuMatch);
-                                        int launchCount
+                                        int launchExitCode
                                             = PlayableOnlineHandoff.PublishServer(owner,
                                                 ConnectionsBySlot(peers,
                                                     pendingCustomSnapshot.ActorCount,
@@ -497,7 +497,7 @@ namespace SOLVEDEX.Net.Skeleton {
                                                 pendingCustomSnapshot,
                                                 controlParticipants,
                                                 emptyShutdownPolicy, aiMask);
-                                        return launchCount;
+                                        return launchExitCode;
                                     }
                                     startSent = true;
                                     if (pendingCustomSnapshot.ActorCount != 2
