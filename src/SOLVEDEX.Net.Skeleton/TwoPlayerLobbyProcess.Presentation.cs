@@ -343,7 +343,7 @@ namespace SOLVEDEX.Net.Skeleton
                 if (recuperation.Statut >= 500)
                 {
                     // 502 = jeton de service absent/refuse : ANORMAL, doit etre visible
-                    // chez le mainteneur (la doctrine V14 r8 : les repli legitimes restent
+                    // chez le mainteneur (la doctrine V14 : les repli legitimes restent
                     // visibles). 404 = aucune tete vendue : LEGITIME pour tout joueur sans
                     // achat (le chemin nominal, pas un bruit) - ambre.
                     Debug.LogError(degrade);
@@ -418,7 +418,7 @@ namespace SOLVEDEX.Net.Skeleton
         }
 
         /// <summary>
-        /// V27 - r28.25 taxe D13 : l'acquittement de presentation peut precaire avant que le
+        /// V27 : l'acquittement de presentation peut precaire avant que le
         /// verdict des apparences ne tombe. Le match attend tout de meme ce verdict; une fenetre
         /// close doit donc le signaler sans paraître decidee a la cadence de l'image.
         /// </summary>
